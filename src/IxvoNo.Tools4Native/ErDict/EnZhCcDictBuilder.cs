@@ -1,0 +1,208 @@
+namespace IxvoNo.Cli.ErDict;
+
+using System;
+using System.IO;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json;
+using System.Threading;
+using Microsoft.Extensions.DependencyInjection;
+using IxvoNo.Cli;
+using IxvoNo.Cli.Bing;
+using IxvoNo.Cli.Utils;
+using IxvoNo.Internal;
+using IxvoNo.Internal.CommandLine;
+using IxvoNo.Internal.File;
+using IxvoNo.Lexicon;
+
+public class EnZhCcDictBuilder
+{
+    private readonly string _inputFilePath;
+    private List<EnZhMidRawEntity>? _enZhMidRawEntities;
+    private Dictionary<string, EnZhMidRawEntity>? _idToEnZhMidRawEntities;
+    private MarkdownLogWriter? _logWriter;
+
+    public EnZhCcDictBuilder(IServiceProvider ioC, string inputFilePath)
+    {
+        IoC = ioC;
+        _inputFilePath = inputFilePath;
+    }
+
+    public IServiceProvider IoC {get;}
+    public int InputItemCount {get; private set;}
+    public int OutputItemCount {get; private set;}
+    public int NoDefItemCount {get; private set;}
+    public int InvalidItemCount {get; private set;}
+
+    public void GenWordList(string outFilePath, string invalidWordsFilePath, int limit = -1, CancellationToken ct = default(CancellationToken))
+    {
+        if (IoC.GetRequiredService<IFileStore>().FileExists(outFilePath)) {throw new ArgumentException(outFilePath, outFilePath + " exists");}
+        _logWriter = MarkdownLogWriter.OpenLogFile(IoC.GetRequiredService<IFileStore>(), outFilePath + "-log.md");
+        using var ds = new EnZhMidRawDs.Factory(IoC).CreateDs(_inputFilePath);
+        LoadAllEnZhRawEntities(ds);
+
+        InputItemCount = 0;
+        OutputItemCount = 0;
+        NoDefItemCount = 0;
+
+        ConEx.DotProgress(0, final: false, ct);
+        var words = new List<string>();
+        var invalidWords = new List<string>();
+        foreach (var i in _enZhMidRawEntities ?? new List<EnZhMidRawEntity>())
+        {
+            if (limit >= 0 && InputItemCount >= limit) {break;}
+            if (!ConEx.DotProgress(++InputItemCount, false, ct, 1000, 5, null, null, null, () =>
+            {
+                words = words.OrderBy(t => t).Distinct().ToList();
+                OutputItemCount = words.Count;
+                File.WriteAllLines(outFilePath, words);
+
+                invalidWords = invalidWords.OrderBy(t => t).Distinct().ToList();
+                InvalidItemCount = invalidWords.Count;
+                File.WriteAllLines(invalidWordsFilePath, invalidWords);
+
+                return true;
+            })) {break;}
+
+            var wd = i.Hw;
+            if (string.IsNullOrWhiteSpace(wd)) {wd = i.Lw;}
+            wd = wd?.Trim();
+            if (string.IsNullOrEmpty(wd))
+            {
+                ++InvalidItemCount;
+            }
+            else if (wd.Any(c => c == ' '))
+            {
+                ++InvalidItemCount;
+                invalidWords.Add(wd);
+            }
+            else if (!char.IsLetter(wd[0]) || wd.Any(char.IsAsciiDigit) || wd.Any(c => !char.IsLetter(c) && !".-'’&".Contains(c)))
+            {
+                ++InvalidItemCount;
+                invalidWords.Add(wd);
+            }
+            else
+            {
+                if (wd.Contains('’')) {wd = wd.Replace('’', '\'');}
+                words.Add(wd);
+                ++OutputItemCount;
+            }
+        }
+
+        ConEx.DotProgress(InputItemCount, true, ct, 1000, 5, null, null, null, () =>
+        {
+            words = words.OrderBy(t => t).Distinct().ToList();
+            OutputItemCount = words.Count;
+            File.WriteAllLines(outFilePath, words);
+
+            invalidWords = invalidWords.OrderBy(t => t).Distinct().ToList();
+            InvalidItemCount = invalidWords.Count;
+            File.WriteAllLines(invalidWordsFilePath, invalidWords);
+
+            return true;
+        });
+
+        _logWriter.PrintSum();
+        _logWriter.Dispose();
+    }
+
+    public void Build(string outFilePath, int limit = -1, CancellationToken ct = default(CancellationToken))
+    {
+        if (IoC.GetRequiredService<IFileStore>().FileExists(outFilePath)) {throw new ArgumentException(outFilePath, outFilePath + " exists");}
+        _logWriter = MarkdownLogWriter.OpenLogFile(IoC.GetRequiredService<IFileStore>(), outFilePath + "-log.md");
+        using var ds = new EnZhMidRawDs.Factory(IoC).CreateDs(_inputFilePath);
+        LoadAllEnZhRawEntities(ds);
+        var outEntities = new List<LiteLemmaEntity>();
+
+        InputItemCount = 0;
+        OutputItemCount = 0;
+        NoDefItemCount = 0;
+
+        ConEx.DotProgress(0, final: false, ct);
+        var outDs = new LiteLemmaDs.Factory(IoC).CreateDs(outFilePath);
+        try
+        {
+            outDs.InitTable();
+            var pos = new List<PosMultipleDef>();
+            foreach (var i in _enZhMidRawEntities ?? new List<EnZhMidRawEntity>())
+            {
+                if (limit >= 0 && InputItemCount >= limit) {break;}
+                if (!ConEx.DotProgress(++InputItemCount, false, ct, 1000, 5, () =>
+                {
+                    var saveRet = outDs.CreateOrUpdateAll(outEntities);
+                    outEntities.Clear();
+                    if (!saveRet) {ConEx.Error("save failed!!!");}
+                    return saveRet;
+                }, null, null, null)) {break;}
+
+                pos.Clear();
+                if (!string.IsNullOrWhiteSpace(i.ConciseDefs))
+                {
+                    var defs = JsonSerializer.Deserialize<List<PosDef>>(i.ConciseDefs, JsonSerializerOptionsEx.Default) ?? new List<PosDef>();
+                    pos.AddRange(defs.Select(t => t.ToMultipleDef('；')));
+                }
+                else if (!string.IsNullOrWhiteSpace(i.TlWnDefs))
+                {
+                    var defs = JsonSerializer.Deserialize<List<PosMultipleDef>>(i.TlWnDefs, JsonSerializerOptionsEx.Default) ?? new List<PosMultipleDef>();
+                    pos.AddRange(defs);
+                }
+                else if (!string.IsNullOrWhiteSpace(i.SlWnDefs))
+                {
+                    var defs = JsonSerializer.Deserialize<List<PosMultipleDef>>(i.SlWnDefs, JsonSerializerOptionsEx.Default) ?? new List<PosMultipleDef>();
+                    pos.AddRange(defs);
+                }
+                else {++NoDefItemCount; continue;}
+                
+                var defStr = pos.Count == 0 ? null : string.Join("\n", pos.Select(t => t.ToString()));
+                outEntities.Add(new LiteLemmaEntity.Builder
+                {
+                    Iid = i.Iid,
+                    Id = i.Obid,
+                    RefId = i.RefId,
+                    Key = i.Lw,
+                    Title = i.Hw,
+                    PhoneticA = i.Ph,
+                    PhoneticB = i.AltPh,
+                    FreqRank = CalcFreqRank(i),
+                    Def = defStr
+                }.Build());
+                ++OutputItemCount;
+            }
+
+            ConEx.DotProgress(InputItemCount, true, ct, 1000, 5, null, null, null, () =>
+            {
+                var saveRet = outDs.CreateOrUpdateAll(outEntities);
+                outEntities.Clear();
+                if (!saveRet) {ConEx.Error("save failed!!!");}
+                return saveRet;
+            });
+
+            _logWriter.PrintSum();
+            _logWriter.Dispose();
+        }
+        finally {outDs?.Dispose();}
+    }
+
+    private void LoadAllEnZhRawEntities(IEnZhMidRawDs ds)
+    {
+        ConEx.Info("Loading EnZhMidDb...");
+        _idToEnZhMidRawEntities = new Dictionary<string, EnZhMidRawEntity>();
+        _enZhMidRawEntities = ds.FindAll().ToList();
+        foreach (var i in _enZhMidRawEntities)
+        {
+            _idToEnZhMidRawEntities.Add(i.Obid, i);
+        }
+    }
+
+    private int CalcFreqRank(EnZhMidRawEntity entity)
+    {
+        var actualEntity = entity;
+        if (!string.IsNullOrWhiteSpace(entity.RefId) && !_idToEnZhMidRawEntities!.TryGetValue(entity.RefId, out actualEntity!))
+        {
+            _logWriter?.WriteWarning($"{entity.Lw}\tHw: {entity.Hw}: RefId '{entity.RefId}' not found");
+            actualEntity = entity;
+        }
+
+        return FreqRankUtils.FreqRatioToRank(actualEntity.FreqRatio);
+    }
+}
