@@ -154,7 +154,7 @@ public class DictKitemDs : IDictKitemDs, IDisposable
       {
         _fileStore.EnsureFolderExists(parentPath);
       }
-      var conn = SqliteHelper.Open(nativePath, readOnly: false);
+      var conn = SqliteHelper.Open(nativePath, read_only: false);
       return new DictKitemDs(conn);
     }
   }
