@@ -31,12 +31,13 @@ public class CommandLineTests
     [InlineData("Util", "Nope")]
     [InlineData("Util", "GenObjectIds", "--count", "x")]
     [InlineData("Util", "GenObjectIds", "--size", "2")]
+    [InlineData("Corpus", "ImportWikiSourcesTable", "--inputs", "in.txt")]
     public void A_bad_command_line_prints_usage_and_exits_1(params string[] args)
     {
         var (exitCode, output) = Cli.Run(args);
 
         Assert.Equal(1, exitCode);
-        Assert.Contains("Util", output);
+        Assert.Contains(args[0], output, StringComparison.OrdinalIgnoreCase);
     }
 
     [Fact]
