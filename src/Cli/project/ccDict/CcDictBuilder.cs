@@ -29,7 +29,7 @@ public class CcDictBuilder
     private readonly IxvoNo.Article.IWordTranslatorFactory _wordTranslatorFactory;
     private readonly string _endPoint;
 
-    public CcDictBuilder(IServiceProvider ioC, string endPoint)
+    public CcDictBuilder(IServiceProvider ioC, string endPoint = "")
     {
         IoC = ioC;
         _wordTranslatorFactory = IoC.GetRequiredService<IxvoNo.Article.IWordTranslatorFactory>();
