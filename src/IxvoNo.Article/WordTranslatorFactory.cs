@@ -55,7 +55,7 @@ public class WordTranslatorFactory(ILoggerFactory loggerFactory) : IWordTranslat
         }
 
         string prompt =
-            $"You write a concise {source} dictionary. The user sends a comma-separated list of {source} words. " +
+            $"You write a concise dictionary of {source} words. The user sends a comma-separated list of them. " +
             "For each word, in the order given, answer one line with these columns, separated by a tab:\n" +
             ColumnsLinePrefix + string.Join(Delimiter, columns) + "\n" +
             explained +

@@ -80,6 +80,7 @@ public class CcDictBuilder
             var jsonString = await translator.TranslateToJsonAsync(words, ct: ct1);
 
             writer?.Write(downloadedText + '\n');
+            downloadedText = string.Empty;
 
             var mws = translator.DeserializeJson(jsonString);
 
@@ -92,6 +93,7 @@ public class CcDictBuilder
             }
 
             // remove redundancy
+            keys.UnionWith(mws.Select(mw => mw.Word?.ToLowerInvariant() ?? string.Empty)); // answered: no retry
             var adding = new List<string>();
             foreach (var word in words)
             {
@@ -229,6 +231,7 @@ public class CcDictBuilder
             var jsonString = await translator.TranslateToJsonAsync(words, ct: ct1);
 
             writer?.Write(downloadedText + '\n');
+            downloadedText = string.Empty;
 
             var mws = translator.DeserializeJson(jsonString);
 
@@ -990,6 +993,7 @@ public class CcDictBuilder
 
                         var json = JsonSerializer.Serialize(requestItem);
                         writer.WriteLine(json);
+                        OutputItemCount += words.Count;
 
                         words.Clear();
                     }

@@ -247,9 +247,9 @@ public class CcDictController(IServiceProvider ioC, ILoggerProvider logProvider)
 				})
 				.ToArray();
 
-		logFile = logFile != CcDictPrefix ? logFile : $"{CcDictPrefix}_{sourceLang}_{targetLangs.Replace(',', '-')}.log.md";
+		logFile ??= $"{CcDictPrefix}_{sourceLang}_{targetLangs.Replace(',', '-')}.log.md";
 		string logFilePath = Helper.ResolveFilePath(logFile, workingDir);
-		rawFile = rawFile != CcDictPrefix ? rawFile : $"{CcDictPrefix}_{sourceLang}_{targetLangs.Replace(',', '-')}.raw.tsv";
+		rawFile ??= $"{CcDictPrefix}_{sourceLang}_{targetLangs.Replace(',', '-')}.raw.tsv";
 		string rawFilePath = Helper.ResolveFilePath(rawFile, workingDir);
 		DateTime startTs = DateTime.UtcNow;
 
@@ -294,9 +294,9 @@ public class CcDictController(IServiceProvider ioC, ILoggerProvider logProvider)
 				})
 				.ToArray();
 
-		logFile = logFile != CcDictPrefix ? logFile : $"{CcDictPrefix}_{sourceLang}_{targetLangs.Replace(',', '-')}.log.md";
+		logFile ??= $"{CcDictPrefix}_{sourceLang}_{targetLangs.Replace(',', '-')}.log.md";
 		string logFilePath = Helper.ResolveFilePath(logFile, workingDir);
-		rawFile = rawFile != CcDictPrefix ? rawFile : $"{CcDictPrefix}_{sourceLang}_{targetLangs.Replace(',', '-')}.raw.tsv";
+		rawFile ??= $"{CcDictPrefix}_{sourceLang}_{targetLangs.Replace(',', '-')}.raw.tsv";
 		string rawFilePath = Helper.ResolveFilePath(rawFile, workingDir);
 
 		DateTime startTs = DateTime.UtcNow;
