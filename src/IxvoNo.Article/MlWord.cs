@@ -3,6 +3,9 @@ namespace IxvoNo.Article;
 /// <summary>A word as the LLM described it: its lemma, POS, IPA and one text per target language.</summary>
 public class MlWord
 {
+    /// <summary>The POS of a word whose POS was not asked for.</summary>
+    public const string UnknownPos = "x";
+
     public string? Word { get; set; }
 
     public string? Lemma { get; set; }

@@ -110,6 +110,7 @@ public class WordTranslator(WordTranslatorLlmApiOptions options, WordTranslatorQ
 
     /// <summary>
     /// Reads the columns that the system prompt names, in order; missing trailing columns and blank ones are null.
+    /// Without a pos column the POS is <see cref="MlWord.UnknownPos"/>.
     /// </summary>
     public MlWord? DecodeDelimiterString(string? line, string delimiter)
     {
@@ -135,7 +136,7 @@ public class WordTranslator(WordTranslatorLlmApiOptions options, WordTranslatorQ
         {
             Word = Column("word"),
             Lemma = Column("lemma"),
-            Pos = Column("pos"),
+            Pos = query.Columns.Contains("pos") ? Column("pos") : MlWord.UnknownPos,
             Ipa = Column("ipa"),
             Translations = options.TargetLangs.Select(lang => new MlTranslation(lang, Column(lang))).ToArray(),
         };

@@ -24,8 +24,8 @@ public class CcDictTests
     [InlineData("en", " able \t\tADJ", "\t", "able||ADJ||en=")]
     [InlineData("en", "\tabandon\tVERB\t/x/\tto leave", "\t", "|abandon|VERB|/x/|en=to leave")]
     [InlineData("en", "a\tb\tc\td\te\tf", "\t", "null")]
-    [InlineData("zh,ja", "abandon|放弃|捨てる", "|", "abandon||||zh=放弃,ja=捨てる")]
-    [InlineData("zh,ja", "zzz", "\t", "zzz||||zh=,ja=")]
+    [InlineData("zh,ja", "abandon|放弃|捨てる", "|", "abandon||x||zh=放弃,ja=捨てる")]
+    [InlineData("zh,ja", "zzz", "\t", "zzz||x||zh=,ja=")]
     [InlineData("zh,ja", "abandon\t放弃\t捨てる\textra", "\t", "null")]
     [InlineData("zh,ja", "  ", "\t", "null")]
     public void DecodeDelimiterString_reads_the_prompt_columns_in_order(string targetLangs, string line,
@@ -41,7 +41,7 @@ public class CcDictTests
 
         string json = translator.ConvertToJson("abandon\t放弃\r\n\nability\t能力\nbad\tline\tmore\n", out var invalid, "\t");
 
-        Assert.Equal(["abandon||||zh=放弃", "ability||||zh=能力"], translator.DeserializeJson(json).Select(Show));
+        Assert.Equal(["abandon||x||zh=放弃", "ability||x||zh=能力"], translator.DeserializeJson(json).Select(Show));
         Assert.Equal(["bad\tline\tmore"], invalid);
     }
 }
