@@ -54,7 +54,7 @@ public class Startup
         // services.AddScoped(typeof(LexiconController));
         // services.AddScoped(typeof(CorpusController));
         // services.AddScoped(typeof(BingDictController));
-        // services.AddScoped(typeof(EasyReadController));
+        services.AddScoped(typeof(EasyReadController));
         // services.AddScoped(typeof(WordNetController));
         // services.AddScoped(typeof(ErDictController));
         // services.AddScoped(typeof(MidDictController));
