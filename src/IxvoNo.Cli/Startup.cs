@@ -5,10 +5,10 @@ using Microsoft.Extensions.Logging.Abstractions;
 // using IxvoNo.Article;
 using IxvoNo.Cli.Controllers;
 // using IxvoNo.Cli.Gutenberg;
-// using IxvoNo.Cli.Lexicon;
+using IxvoNo.Cli.Lexicon;
 using IxvoNo.Internal.File;
 using IxvoNo.Internal.LogProviders;
-// using IxvoNo.Lexicon;
+using IxvoNo.Lexicon;
 // using IxvoNo.Omw;
 using SQLitePCL;
 
@@ -42,11 +42,12 @@ public class Startup
         services.AddScoped<ILoggerProvider, ConsoleLogProvider>();
 
         // services.AddScoped<IOmwLexiconWriterFactory, OmwLexiconWriterFactory>();
-        // services.AddScoped<ITextLexiconWriterFactory, TextLexiconWriterFactory>();
-        // services.AddScoped<IKbaseDictWriterFactory, KbaseDictWriterFactory>();
-        // services.AddScoped<IKvSqliteLexiconFactory, KvSqliteLexiconFactory>();
+        services.AddScoped<ITextLexiconWriterFactory, TextLexiconWriterFactory>();
+        services.AddScoped<IKbaseDictWriterFactory, KbaseDictWriterFactory>();
+        services.AddScoped<IKvSqliteLexiconFactory, KvSqliteLexiconFactory>();
         // services.AddScoped<IOmwTabParserFactory, OmwTabParserFactory>();
-        // services.AddScoped<ICeDictParserFactory, CeDictParserFactory>();
+        services.AddScoped<ICeDictParserFactory, CeDictParserFactory>();
+        services.AddScoped<IKbookParserFactory, KbookParserFactory>();
         // services.AddScoped<IWordTranslatorFactory, WordTranslatorFactory>();
 
         services.AddScoped(typeof(UtilController));

@@ -283,7 +283,7 @@ namespace IxvoNo.Cli.Controllers
         {
             var creator = new CorpusTableCreator("Kitems",  maxLines,
                 new ColDef[] {
-                    ColDef.IntCol(columnName: "Iid", primaryKey: true), ColDef.TextCol("Id"), ColDef.TextCol("R"), ColDef.TextCol("Q"), ColDef.TextCol("P"), ColDef.TextCol("A"), ColDef.TextCol("N")
+                    ColDef.IntCol(name: "Iid", isPrimaryKey: true), ColDef.TextCol("Id"), ColDef.TextCol("R"), ColDef.TextCol("Q"), ColDef.TextCol("P"), ColDef.TextCol("A"), ColDef.TextCol("N")
                 });
             await Task.Run(() => creator.CreateTable(inputs, dbFilePath, null, null, ct), ct);
         }

@@ -1,6 +1,6 @@
 namespace IxvoNo.Cli.Lexicon;
 
-using IxvoNo.Lexicon.LexiconHeader;
+using IxvoNo.Lexicon;
 using IxvoNo.Lexicon.Parser;
 using Microsoft.Extensions.Logging;
 
@@ -9,5 +9,5 @@ using Microsoft.Extensions.Logging;
 /// </summary>
 public interface ICeDictParserFactory
 {
-    ISimpleLexiconSourceParser CreateParser(string sourceFilePath, Builder headerBuilder, ILogger log);
+    ISimpleLexiconSourceParser CreateParser(string sourceFilePath, LexiconHeader.Builder headerBuilder, ILogger log);
 }

@@ -1,6 +1,6 @@
 namespace IxvoNo.Cli.Lexicon;
 
-using IxvoNo.Lexicon.LexiconHeader;
+using IxvoNo.Lexicon;
 using IxvoNo.Lexicon.Parser;
 using Microsoft.Extensions.Logging;
 
@@ -20,6 +20,6 @@ public interface IKbookParserFactory
     ISimpleLexiconSourceParser CreateParser(
         string bkid,
         bool discardNote,
-        Builder headerBuilder,
+        LexiconHeader.Builder headerBuilder,
         ILogger log);
 }
