@@ -52,7 +52,7 @@ public class Startup
 
         services.AddScoped(typeof(UtilController));
         // services.AddScoped(typeof(OmwController));
-        // services.AddScoped(typeof(LexiconController));
+        services.AddScoped(typeof(LexiconController));
         services.AddScoped(typeof(CorpusController));
         // services.AddScoped(typeof(BingDictController));
         // services.AddScoped(typeof(EasyReadController));

@@ -71,8 +71,8 @@ public static class KbookParserPostProcess
         IReadOnlyDictionary<string, IEnumerable<IDataSetEntry<string, string>>> entriesTable,
         CancellationToken ct)
     {
-        header.ShortName = "Mnemonics";
-        header.Name = "Mnemonics Lexicon";
+        header.ShortName = "Examples";
+        header.Name = "Examples Lexicon";
         if (entriesTable.Count != 1)
         {
             throw new ArgumentException("entriesTable should contain only 1 entry.");

@@ -53,11 +53,11 @@ public partial class WebsterParser
             }
             if (CodeTables.Accents.ContainsKey(key[1..]))
             {
-                return key[..2] + CodeTables.Accents[key[1..]];
+                return key[..1] + CodeTables.Accents[key[1..]];
             }
             if (CodeTables.DoubleAccents.ContainsKey(key[2..]))
             {
-                return key[..3] + CodeTables.Accents[key[2..]];
+                return key[..2] + CodeTables.DoubleAccents[key[2..]];
             }
             if (key.IndexOf("frac", StringComparison.Ordinal) == 0)
             {
