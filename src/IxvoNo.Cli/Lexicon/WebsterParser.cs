@@ -57,7 +57,7 @@ public partial class WebsterParser
             }
             if (CodeTables.DoubleAccents.ContainsKey(key[2..]))
             {
-                return key[..2] + CodeTables.DoubleAccents[key[2..]];
+                return key[..1] + CodeTables.DoubleAccents[key[2..]] + key[1..2];
             }
             if (key.IndexOf("frac", StringComparison.Ordinal) == 0)
             {
@@ -113,7 +113,7 @@ public partial class WebsterParser
                 var checkStr = input.Substring(startIndex, Math.Min(searchLen, end - startIndex));
                 if (CodeTables.Greek.ContainsKey(checkStr))
                 {
-                    if (checkStr == "s" && startIndex == end - 1)
+                    if (checkStr == "s" && (startIndex == end - 1 || !char.IsLetter(input[startIndex + 1])))
                     {
                         sb += "ς";
                     }
