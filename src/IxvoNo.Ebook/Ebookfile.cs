@@ -102,12 +102,11 @@ public partial class Ebookfile
 
         var doc = await CreateParser().ParseDocumentAsync(new MemoryStream(GetEntry(toc.DocumentPath)), default);
         var text = new StringBuilder();
-        foreach (var body in Elements(doc, "body").Take(1))
+        if (Elements(doc, "body").FirstOrDefault() is { } body)
         {
             CollectSegments(body, text, segments);
+            AddSegment(text, segments);
         }
-
-        AddSegment(text, segments);
         return segments;
     }
 
