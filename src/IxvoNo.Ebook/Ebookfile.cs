@@ -64,7 +64,7 @@ public partial class Ebookfile
         }
 
         var ncxId = Elements(opf, "spine").FirstOrDefault()?.GetAttribute("toc");
-        var ncx = manifest.FirstOrDefault(e => e.GetAttribute("id") == ncxId)
+        var ncx = manifest.FirstOrDefault(e => ncxId is not null && e.GetAttribute("id") == ncxId)
             ?? manifest.FirstOrDefault(e => e.GetAttribute("media-type") == "application/x-dtbncx+xml");
         if (ncx is not null)
         {
