@@ -207,7 +207,7 @@ public class GpEbookTableGpEbookEntityMapping
             ("AltTitles", Internal.JsonUtils.Serialize(entity.AltTitles)),
             ("Language", entity.Language),
             ("Languages",
-                entity.Languages?.Count <= 1 ? null : entity.Languages),
+                entity.Languages?.Count <= 1 ? null : Internal.JsonUtils.Serialize(entity.Languages)),
             ("TableOfContents", entity.TableOfContents),
             ("LoCNo", entity.LoCNo),
             ("Category", entity.Category),

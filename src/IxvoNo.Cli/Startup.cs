@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 // using IxvoNo.Article;
 using IxvoNo.Cli.Controllers;
-// using IxvoNo.Cli.Gutenberg;
+using IxvoNo.Cli.Gutenberg;
 // using IxvoNo.Cli.Lexicon;
 using IxvoNo.Internal.File;
 using IxvoNo.Internal.LogProviders;
@@ -60,6 +60,6 @@ public class Startup
         // services.AddScoped(typeof(MidDictController));
         // services.AddScoped(typeof(DistDictController));
         // services.AddScoped(typeof(CcDictController));
-        // services.AddScoped(typeof(GpController));
+        services.AddScoped(typeof(GpController));
     }
 }

@@ -89,8 +89,8 @@ namespace IxvoNo.Cli.Gutenberg
                         author.WebPages = mergedPages.Distinct().ToList();
 
                         // If everything matches, nothing changed → skip insert
-                        if (author.Aliases!.All(a => candidate.Aliases!.Contains(a)) &&
-                            author.WebPages!.All(w => candidate.WebPages!.Contains(w)))
+                        if (author.Aliases!.All(a => candidate.Aliases?.Contains(a) == true) &&
+                            author.WebPages!.All(w => candidate.WebPages?.Contains(w) == true))
                         {
                             yield return iid;
                             continue;
