@@ -1,4 +1,5 @@
 using System.Text;
+using IxvoNo.Catalyst.Base;
 
 namespace IxvoNo.Article;
 
@@ -9,11 +10,6 @@ public class WordTranslatorFactory(ILoggerFactory loggerFactory) : IWordTranslat
 
     /// <summary>Begins the prompt line that names the columns, joined by <see cref="Delimiter"/>.</summary>
     public const string ColumnsLinePrefix = "Columns: ";
-
-    // The universal POS tags (the PartOfSpeech names) an answer line may give.
-    static readonly string[] PosNames =
-        ["ADJ", "ADP", "ADV", "AUX", "CCONJ", "DET", "INTJ", "NOUN", "NUM", "PART", "PRON", "PROPN", "PUNCT",
-            "SCONJ", "SYM", "VERB", "X"];
 
     public IWordTranslator Create(WordTranslatorLlmApiOptions options) =>
         new WordTranslator(options, BuildQueryOptions(options), loggerFactory.CreateLogger<WordTranslator>());
@@ -37,7 +33,7 @@ public class WordTranslatorFactory(ILoggerFactory loggerFactory) : IWordTranslat
         if (!options.NoPos)
         {
             columns.Add("pos");
-            explained.AppendLine($"pos: its most common part of speech, one of {string.Join(", ", PosNames)}.");
+            explained.AppendLine($"pos: its most common part of speech, one of {string.Join(", ", Enum.GetNames<PartOfSpeech>())}.");
         }
 
         if (!options.NoIpa)
