@@ -55,7 +55,7 @@ public class Startup
         // services.AddScoped(typeof(CorpusController));
         // services.AddScoped(typeof(BingDictController));
         // services.AddScoped(typeof(EasyReadController));
-        // services.AddScoped(typeof(WordNetController));
+        services.AddScoped(typeof(WordNetController));
         // services.AddScoped(typeof(ErDictController));
         // services.AddScoped(typeof(MidDictController));
         // services.AddScoped(typeof(DistDictController));

@@ -97,12 +97,12 @@ public class WnDbDataBuilder(SqliteConnection conn, string wn3Dir)
             .Join(" ");
 
         string? ptrs = synset.Pointers
-            .Select(t => $"{t.PointerType.Symbol} {t.TargetOffset} {t.PartOfSpeech.Symbol} {t.Source:x}{t.Dest:x}")
+            .Select(t => $"{t.PointerType.Symbol} {t.TargetOffset} {t.PartOfSpeech.Symbol} {t.Source:x2}{t.Dest:x2}")
             .Join(" ");
 
         string? frames = synset.Frames.Count is 0 ? null
-            : $"{synset.Frames.Count}{synset.Frames
-                .Select(t => $"{t.Frame.FrameNum}{t.To:x}")
+            : $"{synset.Frames.Count:D2} {synset.Frames
+                .Select(t => $"+ {t.Frame.FrameNum:D2} {t.To:x2}")
                 .Join(" ")}";
 
         SqliteHelper.Execute(conn, sql,
