@@ -9,7 +9,7 @@ using IxvoNo.Cli.Controllers;
 using IxvoNo.Internal.File;
 using IxvoNo.Internal.LogProviders;
 // using IxvoNo.Lexicon;
-// using IxvoNo.Omw;
+using IxvoNo.Omw;
 using SQLitePCL;
 
 namespace IxvoNo.Cli;
@@ -41,16 +41,16 @@ public class Startup
         services.AddScoped<IFileStore>(_ => new FileStore(NullLogger<FileStore>.Instance));
         services.AddScoped<ILoggerProvider, ConsoleLogProvider>();
 
-        // services.AddScoped<IOmwLexiconWriterFactory, OmwLexiconWriterFactory>();
+        services.AddScoped<IOmwLexiconWriterFactory, OmwLexiconWriterFactory>();
         // services.AddScoped<ITextLexiconWriterFactory, TextLexiconWriterFactory>();
         // services.AddScoped<IKbaseDictWriterFactory, KbaseDictWriterFactory>();
         // services.AddScoped<IKvSqliteLexiconFactory, KvSqliteLexiconFactory>();
-        // services.AddScoped<IOmwTabParserFactory, OmwTabParserFactory>();
+        services.AddScoped<IOmwTabParserFactory, OmwTabParserFactory>();
         // services.AddScoped<ICeDictParserFactory, CeDictParserFactory>();
         // services.AddScoped<IWordTranslatorFactory, WordTranslatorFactory>();
 
         services.AddScoped(typeof(UtilController));
-        // services.AddScoped(typeof(OmwController));
+        services.AddScoped(typeof(OmwController));
         // services.AddScoped(typeof(LexiconController));
         // services.AddScoped(typeof(CorpusController));
         // services.AddScoped(typeof(BingDictController));
