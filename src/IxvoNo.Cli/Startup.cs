@@ -4,11 +4,11 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 // using IxvoNo.Article;
 using IxvoNo.Cli.Controllers;
-// using IxvoNo.Cli.Gutenberg;
-// using IxvoNo.Cli.Lexicon;
+using IxvoNo.Cli.Gutenberg;
+using IxvoNo.Cli.Lexicon;
 using IxvoNo.Internal.File;
 using IxvoNo.Internal.LogProviders;
-// using IxvoNo.Lexicon;
+using IxvoNo.Lexicon;
 using IxvoNo.Omw;
 using SQLitePCL;
 
@@ -42,24 +42,25 @@ public class Startup
         services.AddScoped<ILoggerProvider, ConsoleLogProvider>();
 
         services.AddScoped<IOmwLexiconWriterFactory, OmwLexiconWriterFactory>();
-        // services.AddScoped<ITextLexiconWriterFactory, TextLexiconWriterFactory>();
-        // services.AddScoped<IKbaseDictWriterFactory, KbaseDictWriterFactory>();
-        // services.AddScoped<IKvSqliteLexiconFactory, KvSqliteLexiconFactory>();
+        services.AddScoped<ITextLexiconWriterFactory, TextLexiconWriterFactory>();
+        services.AddScoped<IKbaseDictWriterFactory, KbaseDictWriterFactory>();
+        services.AddScoped<IKvSqliteLexiconFactory, KvSqliteLexiconFactory>();
         services.AddScoped<IOmwTabParserFactory, OmwTabParserFactory>();
-        // services.AddScoped<ICeDictParserFactory, CeDictParserFactory>();
+        services.AddScoped<ICeDictParserFactory, CeDictParserFactory>();
+        services.AddScoped<IKbookParserFactory, KbookParserFactory>();
         // services.AddScoped<IWordTranslatorFactory, WordTranslatorFactory>();
 
         services.AddScoped(typeof(UtilController));
         services.AddScoped(typeof(OmwController));
-        // services.AddScoped(typeof(LexiconController));
-        // services.AddScoped(typeof(CorpusController));
+        services.AddScoped(typeof(LexiconController));
+        services.AddScoped(typeof(CorpusController));
         // services.AddScoped(typeof(BingDictController));
-        // services.AddScoped(typeof(EasyReadController));
+        services.AddScoped(typeof(EasyReadController));
         services.AddScoped(typeof(WordNetController));
         // services.AddScoped(typeof(ErDictController));
         // services.AddScoped(typeof(MidDictController));
         // services.AddScoped(typeof(DistDictController));
         // services.AddScoped(typeof(CcDictController));
-        // services.AddScoped(typeof(GpController));
+        services.AddScoped(typeof(GpController));
     }
 }
