@@ -53,7 +53,7 @@ public class Startup
         // services.AddScoped(typeof(OmwController));
         // services.AddScoped(typeof(LexiconController));
         services.AddScoped(typeof(CorpusController));
-        // services.AddScoped(typeof(BingDictController));
+        services.AddScoped(typeof(BingDictController));
         // services.AddScoped(typeof(EasyReadController));
         // services.AddScoped(typeof(WordNetController));
         // services.AddScoped(typeof(ErDictController));

@@ -53,7 +53,7 @@ renamed to {Path.GetFileName(newOutputFilePath)}");
                 return false;
             }
 
-            var filePath = entryPath.EntryPath.Substring(dir.Length + 1);
+            var filePath = entryPath.EntryPath.Substring(dir.Length).TrimStart(Path.DirectorySeparatorChar, '/');
 
             using var reader = entryPath.StreamReader;
             textFileEntities.Add(new TextFileEntity.Builder { FilePath = filePath, Content = reader.ReadToEnd() }
