@@ -181,6 +181,24 @@ public class BingTests : IDisposable
     }
 
     [Fact]
+    public void BuildWebExs_links_translated_sentences_to_lemmas_and_adds_new_ids()
+    {
+        Cli.Run("BingDict", "BuildMidWebExsDb", CopyPages("exs", "save_2.html", "hello_1.html"), Path.Combine(_mid, "BingMidWebExs.db3"));
+        string exsIds = NewExsIds("'Save it.', 'known-id'");
+
+        var (exitCode, output) = Cli.Run("BingDict", "BuildWebExs");
+
+        Assert.Equal(0, exitCode);
+        Assert.Contains("2 items added", output);
+        string db = Path.Combine(_working, "BingWebExs.db3");
+        Assert.Equal(["Save it.|把它保存。||example.com", "Save your work.|保存你的工作。||example.org", "Say hello.|说你好。|shuō nǐ hǎo|example.com"],
+            Rows(db, "SELECT Text, Trans, Trans1, Src FROM Exses ORDER BY 1"));
+        Assert.Equal("known-id", Rows(db, "SELECT id FROM Exses WHERE Text = 'Save it.'")[0]);
+        Assert.Equal(["hello|1", "save|11", "save|12"], Rows(db, "SELECT Lemma, Ord FROM LemmaExs ORDER BY 1, 2"));
+        Assert.Equal(3, Rows(exsIds, "SELECT id FROM ExsIds").Count);
+    }
+
+    [Fact]
     public void BuildAuthExs_takes_the_sense_and_idiom_examples()
     {
         BuildDict();

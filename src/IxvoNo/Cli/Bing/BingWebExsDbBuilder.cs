@@ -106,10 +106,10 @@ public class BingWebExsDbBuilder
                     if (exsIdEntity.IsNullOrEmpty())
                     {
                         ExsIdEntity? exsId = exsids.FindOneByText(text);
-                        string id = exsId.IsEmpty ? MongoId.GenerateNewId().ToString() : exsId.Id;
+                        string id = exsId.IsNullOrEmpty() ? MongoId.GenerateNewId().ToString() : exsId.Id;
 
                         if (string.IsNullOrEmpty(id)) throw new Exception("Id should not be null. (in ExsIds." + text + ")");
-                        if (exsId.IsEmpty)
+                        if (exsId.IsNullOrEmpty())
                         {
                             exsids.CreateOrUpdate(new ExsIdEntity.Builder { Id = id, Text = text }.Build());
                             ItemCountAddedToExsIds++;
