@@ -12,10 +12,6 @@ public class BingDictHtmlParser
 {
     private readonly HtmlParser _parser = new();
 
-    public BingDictHtmlParser()
-    {
-    }
-
     /// <summary>The entry of a word page, or null when the page has no headword (e.g. a "did you mean" page).</summary>
     public BingDictEntryEntity? ParseHtml(string html)
     {
