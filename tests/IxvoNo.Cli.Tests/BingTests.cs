@@ -88,7 +88,7 @@ public class BingTests : IDisposable
         Assert.Equal(["v.:rescue,keep", "v.:waste", "v.+n.:save money"],
             e.Synonyms.Concat(e.Antonyms).Concat(e.Colls).Select(r => $"{r.Pos}:{string.Join(",", r.Words)}"));
         Assert.Equal(["v.\t保存；节省", "v.\tkeep safe"], e.EcDefs.Concat(e.EeDefs).Select(d => d.ToString()));
-        Assert.Equal("保存", Assert.Single(e.WebDefs).Def);
+        Assert.Equal(("保存", "sage"), (Assert.Single(e.WebDefs).Def, Assert.Single(e.Similars)));
 
         var pos = Assert.Single(e.EcAuthDef.PosVerboseDefs!);
         Assert.Equal(["救；救助|to keep sb/sth safe from harm:2", "储蓄|to keep money for later:1"],
