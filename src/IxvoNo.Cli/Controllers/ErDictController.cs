@@ -323,7 +323,7 @@ public class ErDictController
         }
 
         _erDictDbFileBuilder.BuildDbFile(sourceDbFilePath, outputFilePath, entry =>
-           entry.Exses?.Count == 0
+           entry.Exses is not { Count: > 0 }
                 ? null
                 : JsonSerializer.Serialize(entry.Exses, JsonSerializerOptionsEx.Default), maxItems, ct);
 

@@ -9,7 +9,6 @@ using IxvoNo.Lexicon;
 using IxvoNo.Omw;
 using IxvoNo.WordNet;
 using IxvoNo.Cli.Bing;
-using IxvoNo.Cli.Services;
 using IxvoNo.Cli.WordFreq;
 
 namespace IxvoNo.Cli.ErDict;
