@@ -57,9 +57,9 @@ public class Startup
         services.AddScoped(typeof(BingDictController));
         services.AddScoped(typeof(EasyReadController));
         services.AddScoped(typeof(WordNetController));
-        // services.AddScoped(typeof(ErDictController));
-        // services.AddScoped(typeof(MidDictController));
-        // services.AddScoped(typeof(DistDictController));
+        services.AddScoped(typeof(ErDictController));
+        services.AddScoped(typeof(MidDictController));
+        services.AddScoped(typeof(DistDictController));
         // services.AddScoped(typeof(CcDictController));
         services.AddScoped(typeof(GpController));
     }

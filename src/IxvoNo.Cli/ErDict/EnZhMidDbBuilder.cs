@@ -242,7 +242,7 @@ public class EnZhMidDbBuilder
                 hwKey = hwKey.Trim().ToLowerInvariant();
                 if (!string.IsNullOrEmpty(hwKey))
                 {
-                    _bingDictEntryIdToEntities[hwKey] = entity;
+                    _bingDictEntryIdToEntities.TryAdd(hwKey, entity);
                 }
             }
         }
@@ -366,7 +366,7 @@ public class EnZhMidDbBuilder
             }
             sxeStart += 4;
             var sxe = notes.Substring(sxeStart, sxeEnd - sxeStart).Trim();
-            sxe = Regex.Replace(sxe, @"@<p\s*.*>@", @"<p>");
+            sxe = Regex.Replace(sxe, @"<p\b[^>]*>", @"<p>");
 
             var ps = new ExsEntity.Builder();
             int j = 0;
