@@ -277,7 +277,7 @@ public class ErDictDbFileBuilder
             {
                 Hw = word == lw ? null : word,
                 Lw = lw.ToLowerInvariant(),
-                FreqRatio = (int)wordFreqEntity.Iid.GetValueOrDefault(),
+                FreqRatio = wordFreqEntity.Ratio,
                 ConciseDefs = null,
                 Ifls = null,
                 Synonyms = null,
@@ -296,7 +296,6 @@ public class ErDictDbFileBuilder
             }
             else
             {
-                enZhMidEntity.Iid = dictKitemEntity.Iid;
                 enZhMidEntity.Obid = dictKitemEntity.Id!;
                 enZhMidEntity.RefId = dictKitemEntity.Rid == dictKitemEntity.Id ? null : dictKitemEntity.Rid;
                 enZhMidEntity.Mm = ParseMnemonic(dictKitemEntity.Notes);
