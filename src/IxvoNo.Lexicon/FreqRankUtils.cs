@@ -3,7 +3,7 @@ namespace IxvoNo.Lexicon;
 public static class FreqRankUtils
 {
     /// <summary>The rank given to a word with no frequency at all.</summary>
-    public const int MaxRank = 30;
+    private const int MaxRank = 30;
 
     /// <summary>
     /// The frequency rank of a word whose frequency ratio (occurrences per million words) is
