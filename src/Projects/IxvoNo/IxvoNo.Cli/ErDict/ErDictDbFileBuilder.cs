@@ -9,7 +9,6 @@ using IxvoNo.Lexicon;
 using IxvoNo.Omw;
 using IxvoNo.WordNet;
 using IxvoNo.Cli.Bing;
-using IxvoNo.Cli.Services;
 using IxvoNo.Cli.WordFreq;
 
 namespace IxvoNo.Cli.ErDict;
@@ -278,7 +277,7 @@ public class ErDictDbFileBuilder
             {
                 Hw = word == lw ? null : word,
                 Lw = lw.ToLowerInvariant(),
-                FreqRatio = (int)wordFreqEntity.Iid.GetValueOrDefault(),
+                FreqRatio = wordFreqEntity.Ratio,
                 ConciseDefs = null,
                 Ifls = null,
                 Synonyms = null,
@@ -297,7 +296,6 @@ public class ErDictDbFileBuilder
             }
             else
             {
-                enZhMidEntity.Iid = dictKitemEntity.Iid;
                 enZhMidEntity.Obid = dictKitemEntity.Id!;
                 enZhMidEntity.RefId = dictKitemEntity.Rid == dictKitemEntity.Id ? null : dictKitemEntity.Rid;
                 enZhMidEntity.Mm = ParseMnemonic(dictKitemEntity.Notes);
