@@ -2,7 +2,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
-// using IxvoNo.Article;
+using IxvoNo.Article;
 using IxvoNo.Cli.Controllers;
 using IxvoNo.Cli.Gutenberg;
 using IxvoNo.Cli.Lexicon;
@@ -48,7 +48,7 @@ public class Startup
         services.AddScoped<IOmwTabParserFactory, OmwTabParserFactory>();
         services.AddScoped<ICeDictParserFactory, CeDictParserFactory>();
         services.AddScoped<IKbookParserFactory, KbookParserFactory>();
-        // services.AddScoped<IWordTranslatorFactory, WordTranslatorFactory>();
+        services.AddScoped<IWordTranslatorFactory, WordTranslatorFactory>();
 
         services.AddScoped(typeof(UtilController));
         services.AddScoped(typeof(OmwController));
@@ -60,7 +60,7 @@ public class Startup
         services.AddScoped(typeof(ErDictController));
         services.AddScoped(typeof(MidDictController));
         services.AddScoped(typeof(DistDictController));
-        // services.AddScoped(typeof(CcDictController));
+        services.AddScoped(typeof(CcDictController));
         services.AddScoped(typeof(GpController));
     }
 }

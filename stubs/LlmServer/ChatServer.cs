@@ -53,26 +53,40 @@ public sealed class ChatServer : IDisposable
     {
         while (_listener.IsListening)
         {
-            HttpListenerContext context;
             try
             {
-                context = await _listener.GetContextAsync();
+                var context = await _listener.GetContextAsync();
+                _ = Task.Run(() => HandleAsync(context)); // one request at a time would let a stuck one stop all
+            }
+            catch (HttpListenerException) when (_listener.IsListening)
+            {
+                // a request the listener refused itself
             }
             catch (Exception e) when (e is HttpListenerException or ObjectDisposedException)
             {
                 return;
             }
+        }
+    }
 
-            using var response = context.Response;
-            if (context.Request.HttpMethod != "POST" || context.Request.Url?.AbsolutePath != "/v1/chat/completions")
-            {
-                response.StatusCode = 404;
-                continue;
-            }
+    async Task HandleAsync(HttpListenerContext context)
+    {
+        using var response = context.Response;
+        if (context.Request.HttpMethod != "POST" || context.Request.Url?.AbsolutePath != "/v1/chat/completions")
+        {
+            response.StatusCode = 404;
+            return;
+        }
 
+        try
+        {
             var request = JsonNode.Parse(context.Request.InputStream)!;
             await RespondAsync(response, Answer(request["messages"]!.AsArray()),
                 request["stream"]?.GetValue<bool>() == true);
+        }
+        catch (Exception e) when (e is JsonException or InvalidOperationException or NullReferenceException)
+        {
+            response.StatusCode = 400;
         }
     }
 
