@@ -58,10 +58,6 @@ public sealed class ChatServer : IDisposable
                 var context = await _listener.GetContextAsync();
                 _ = Task.Run(() => HandleAsync(context)); // one request at a time would let a stuck one stop all
             }
-            catch (HttpListenerException) when (_listener.IsListening)
-            {
-                // a request the listener refused itself
-            }
             catch (Exception e) when (e is HttpListenerException or ObjectDisposedException)
             {
                 return;
