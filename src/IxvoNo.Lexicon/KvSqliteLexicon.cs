@@ -22,20 +22,12 @@ public class KvSqliteLexiconFactory(IFileStore fileStore) : IKvSqliteLexiconFact
 }
 
 /// <summary>A lexicon kept as a SQLite table of (Key, Value).</summary>
-public class KvSqliteLexicon : IDisposable
+public class KvSqliteLexicon(SqliteConnection conn) : SqliteDs(conn)
 {
-    SqliteConnection? _conn;
-
-    internal KvSqliteLexicon(SqliteConnection conn)
-    {
-        _conn = conn;
-    }
-
     /// <summary>Inserts the items in one transaction, replacing those whose key is there already.</summary>
     public void BatchCreateOrUpdate(IEnumerable<KvEntity> items)
     {
-        if (_conn == null) throw new InvalidOperationException("Lexicon not open");
-        _conn.RunInTransaction(conn =>
+        Conn.RunInTransaction(conn =>
         {
             using var cmd = conn.CreateInsertCommand("Entries", "Key", "Value");
             foreach (var item in items)
@@ -45,12 +37,6 @@ public class KvSqliteLexicon : IDisposable
                 cmd.ExecuteNonQuery();
             }
         });
-    }
-
-    public void Dispose()
-    {
-        _conn?.Dispose();
-        _conn = null;
     }
 }
 

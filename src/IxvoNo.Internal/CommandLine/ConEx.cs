@@ -70,7 +70,7 @@ public static class ConEx
 
     /// <summary>Progress with a dot per <paramref name="batchCount"/> items; false tells the caller to stop.</summary>
     public static bool DotProgress(long startSeqNo, bool stopBySpaceOrEsc, CancellationToken ct) =>
-        Progress(startSeqNo, false, ct, 1000, 5, [], [], [], null, null, stopBySpaceOrEsc);
+        Progress(startSeqNo, false, ct, 1000, 5, [], null, null, null, null, null, stopBySpaceOrEsc);
 
     /// <summary>
     /// Progress with a dot per batch of items and the running count at the end of each line.
@@ -89,12 +89,12 @@ public static class ConEx
     {
         int perDot = dotCount ?? flushCount ?? singleLineThreshold ?? batchCount;
         return Progress(startSeqNo, final, ct, perDot, width,
-            [doAction, flushHandler, onBatch], [delegateAfter60S], [delegateFinally, delegateOnStop],
+            [doAction, flushHandler, onBatch], delegateAfter60S, delegateFinally, delegateOnStop,
             dotColorFg ?? color, dotColorBg ?? backgroundColor, true);
     }
 
     static bool Progress(long seqNo, bool final, CancellationToken ct, int perDot, int width,
-        Func<bool>?[] onBatch, Func<bool>?[] periodic, Func<bool>?[] onFinal,
+        Func<bool>?[] onBatch, Func<bool>? periodic, Func<bool>? onFinal, Func<bool>? onStop,
         ConsoleColor? fg, ConsoleColor? bg, bool stopByKey)
     {
         perDot = Math.Max(1, perDot);
@@ -102,7 +102,7 @@ public static class ConEx
 
         if (final)
         {
-            keepGoing = RunAll(onFinal[..1]);
+            keepGoing = onFinal?.Invoke() ?? true;
             Ln(false);
             Write($"{seqNo:N0}", fg, bg);
             return keepGoing;
@@ -118,7 +118,7 @@ public static class ConEx
             if (DateTime.UtcNow - _lastPeriodicRun >= TimeSpan.FromSeconds(60))
             {
                 _lastPeriodicRun = DateTime.UtcNow;
-                keepGoing &= RunAll(periodic);
+                keepGoing &= periodic?.Invoke() ?? true;
             }
 
             Write(".", fg, bg, newLine: false);
@@ -135,7 +135,7 @@ public static class ConEx
 
         if (!keepGoing)
         {
-            RunAll(onFinal[1..]);
+            onStop?.Invoke();
         }
 
         return keepGoing;

@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using IxvoNo.Internal.File;
 using Microsoft.Data.Sqlite;
 
 namespace IxvoNo.Internal.Sqlite;
@@ -18,7 +19,7 @@ public static class SqliteHelper
         string fullPath = Path.GetFullPath(path);
         if (!read_only)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(fullPath)!);
+            FileEx.EnsureFolderExists(Path.GetDirectoryName(fullPath)!);
         }
 
         var conn = new SqliteConnection(new SqliteConnectionStringBuilder
