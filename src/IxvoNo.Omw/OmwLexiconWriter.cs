@@ -27,7 +27,7 @@ public class OmwLexiconWriter(IFileStore fs, ILogger<OmwLexiconWriter> log, OmwL
     public void CreateLexiconFile(string path)
     {
         string nativePath = fs.NativePath(path);
-        File.Delete(nativePath);
+        if (File.Exists(nativePath)) File.Delete(nativePath);
         using var conn = SqliteHelper.Open(nativePath);
         conn.ExecuteAll("""
             CREATE TABLE Header (Name Text, LangCode Text, Url Text, License Text);

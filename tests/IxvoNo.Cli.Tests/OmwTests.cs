@@ -35,7 +35,7 @@ public class OmwTests
     }
 
     [Fact]
-    public void BuildLexicon_writes_the_omw_beside_the_current_folder_and_Lookup_prints_its_senses()
+    public void BuildLexicon_writes_the_omw_beside_the_current_folder_or_into_a_new_folder_and_Lookup_prints_its_senses()
     {
         string tab = Path.Combine(TabDir(), "eng", "wn-data-eng.tab");
         string cwd = Environment.CurrentDirectory;
@@ -43,11 +43,12 @@ public class OmwTests
         try
         {
             Assert.Equal(0, Cli.Run("Omw", "BuildLexicon", tab).ExitCode);
+            Assert.Equal(0, Cli.Run("Omw", "BuildLexicon", tab, "dist/wns/eng/wn-data-eng.omw").ExitCode);
 
             var (exitCode, output) = Cli.Run("Omw", "Lookup", "speedy", "wn-data-eng.omw");
             Assert.Equal(0, exitCode);
             Assert.Contains("01: Lang Code: eng, POS: a, Synset Offset: 00000106", output);
-            Assert.Contains("'cat' not found in OMW lexicon", Cli.Run("Omw", "Lookup", "cat", "wn-data-eng.omw").Output);
+            Assert.Contains("'cat' not found in OMW lexicon", Cli.Run("Omw", "Lookup", "cat", "dist/wns/eng/wn-data-eng.omw").Output);
         }
         finally
         {
