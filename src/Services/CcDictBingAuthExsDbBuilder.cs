@@ -149,10 +149,7 @@ public class BingAuthExsDbBuilder
 
                         if (string.IsNullOrEmpty(sourceText)) continue;
 
-                        if (outEntities.FindIndex(t => t.Text.EqualsNoCase(sourceText)) >= 0)
-                            continue;
-
-                        BingExsEntity? curOutEntity = outDs.FindOneByText(sourceText);
+                        BingExsEntity? curOutEntity = outEntities.Find(t => t.Text.EqualsNoCase(sourceText)) ?? outDs.FindOneByText(sourceText);
                         int intId = !curOutEntity.IsNullOrEmpty()
                             ? curOutEntity.IntId
                             : ++ordinalId;

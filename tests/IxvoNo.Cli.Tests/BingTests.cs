@@ -171,19 +171,31 @@ public class BingTests : IDisposable
     }
 
     [Fact]
-    public void BuildMidWebExsDb_stores_the_examples_of_each_page()
+    public void BuildMidWebExsDb_stores_the_examples_of_each_page_of_a_folder_or_a_bare_file_name()
     {
-        string db = Path.Combine(_mid, "BingMidWebExs.db3");
+        string db = Path.Combine(_mid, "BingMidWebExs.db3"), bare = Path.Combine(_dir, "Bare.db3"), cwd = Directory.GetCurrentDirectory();
 
         Cli.Run("BingDict", "BuildMidWebExsDb", CopyPages("exs", "save_2.html", "hello_1.html", "hellp.html"), db);
+        Directory.SetCurrentDirectory(Path.Combine(_dir, "exs"));
+        try
+        {
+            Cli.Run("BingDict", "BuildMidWebExsDb", "save_2.html", bare);
+        }
+        finally
+        {
+            Directory.SetCurrentDirectory(cwd);
+        }
 
         Assert.Equal(["hello|1", "save|2"], Rows(db, "SELECT Word, Page FROM Entries ORDER BY 1"));
+        Assert.Equal(["save|2"], Rows(bare, "SELECT Word, Page FROM Entries"));
     }
 
     [Fact]
     public void BuildWebExs_links_translated_sentences_to_lemmas_and_adds_new_ids()
     {
-        Cli.Run("BingDict", "BuildMidWebExsDb", CopyPages("exs", "save_2.html", "hello_1.html"), Path.Combine(_mid, "BingMidWebExs.db3"));
+        string exs = CopyPages("exs", "save_2.html", "hello_1.html");
+        File.Copy(Path.Combine(exs, "save_2.html"), Path.Combine(exs, "keep_1.html"));
+        Cli.Run("BingDict", "BuildMidWebExsDb", exs, Path.Combine(_mid, "BingMidWebExs.db3"));
         string exsIds = NewExsIds("'Save it.', 'known-id'");
 
         var (exitCode, output) = Cli.Run("BingDict", "BuildWebExs");
@@ -194,7 +206,7 @@ public class BingTests : IDisposable
         Assert.Equal(["Save it.|把它保存。||example.com", "Save your work.|保存你的工作。||example.org", "Say hello.|说你好。|shuō nǐ hǎo|example.com"],
             Rows(db, "SELECT Text, Trans, Trans1, Src FROM Exses ORDER BY 1"));
         Assert.Equal("known-id", Rows(db, "SELECT id FROM Exses WHERE Text = 'Save it.'")[0]);
-        Assert.Equal(["hello|1", "save|11", "save|12"], Rows(db, "SELECT Lemma, Ord FROM LemmaExs ORDER BY 1, 2"));
+        Assert.Equal(["hello|1", "keep|1", "keep|2", "save|11", "save|12"], Rows(db, "SELECT Lemma, Ord FROM LemmaExs ORDER BY 1, 2"));
         Assert.Equal(3, Rows(exsIds, "SELECT id FROM ExsIds").Count);
     }
 

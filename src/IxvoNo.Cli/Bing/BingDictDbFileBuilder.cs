@@ -89,7 +89,7 @@ public class BingDictDbFileBuilder
                 if (maxItems >= 0 && num >= maxItems)
                     return false;
 
-                var rawFile = entryPath.EntryPath[(dir.Length + 1)..];
+                var rawFile = entryPath.EntryPath[dir.Length..].TrimStart(Path.DirectorySeparatorChar, '/');
                 using (var sr = entryPath.StreamReader)
                 {
                     var content = sr.ReadToEnd();

@@ -26,7 +26,7 @@ public class BingMidWebExsDbFileBuilder {
                 if (maxItems >= 0 && num >= maxItems) {
                     return false;
                 }
-                string entryName = entryPath.EntryPath[(dir!.Length + 1)..];
+                string entryName = entryPath.EntryPath[dir!.Length..].TrimStart(Path.DirectorySeparatorChar, '/');
                 using StreamReader sr = entryPath.StreamReader;
                 string html = sr.ReadToEnd();
                 BingMidWebExsEntity? entity = parser.ParseHtmlForExamples(html, Path.GetFileName(entryName));

@@ -97,9 +97,9 @@ public class BingWebExsDbBuilder
                     }
                 }
 
-                if (!string.IsNullOrWhiteSpace(trans) && !string.IsNullOrWhiteSpace(text) && outEntities.FindIndex(t => t.Text.EqualsNoCase(text)) < 0)
+                if (!string.IsNullOrWhiteSpace(trans) && !string.IsNullOrWhiteSpace(text))
                 {
-                    var exsIdEntity = outDs.FindOneByText(text);
+                    var exsIdEntity = outEntities.Find(t => t.Text.EqualsNoCase(text)) ?? outDs.FindOneByText(text);
 
                     int exsIid = !exsIdEntity.IsNullOrEmpty() ? exsIdEntity.IntId : ++maxIid;
 
