@@ -74,11 +74,15 @@ public class GutenbergTests
     }
 
     [Fact]
-    public void CreateEbooklists_writes_each_shelf_s_text_ebooks_by_downloads()
+    public void CreateEbooklists_writes_each_shelf_s_text_ebooks_by_downloads_each_name_once()
     {
         string dir = Cli.TempDir();
         string db = BuildCatalogDb(dir, false);
         string outDir = Path.Combine(dir, "lists");
+        using (var conn = SqliteHelper.Open(db))
+        {
+            conn.ExecuteAll("INSERT INTO Ebooks_Authors VALUES (11, 3, 'crt'), (11, 5, 'trl')");
+        }
 
         var (exitCode, output) = Cli.Run("Gp", "CreateEbooklists", "--inFile", db, "--outDir", outDir);
 
@@ -88,7 +92,7 @@ public class GutenbergTests
         Assert.Equal("pg-bookshelf-1", children.RootElement.GetProperty("Id").GetString());
         var items = children.RootElement.GetProperty("Items");
         Assert.Equal("""[{"Iid":12,"Title":"Looking-Glass","Languages":["en","fr"],"Authors":["Lewis Carroll"]},"""
-            + """{"Iid":11,"Title":"Alice","Languages":["en"],"Authors":["Lewis Carroll"],"Translators":["Jane Doe"]}]""",
+            + """{"Iid":11,"Title":"Alice","Languages":["en"],"Authors":["Lewis Carroll","Christina Rossetti"],"Translators":["Jane Doe","William Rossetti"]}]""",
             JsonSerializer.Serialize(items));
         Assert.True(File.Exists(Path.Combine(outDir, "ebooklist-2.json")));
     }

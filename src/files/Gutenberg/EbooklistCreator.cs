@@ -140,14 +140,14 @@ namespace IxvoNo.Cli.Gutenberg
 
             List<string>? translators = translatorsStr?
                 .Split(";")
-                .Distinct()
                 .Select(x => MakeFriendlyName(x))
+                .Distinct()
                 .ToList();
 
             List<string>? editors = editorsStr?
                 .Split(";")
-                .Distinct()
                 .Select(x => MakeFriendlyName(x))
+                .Distinct()
                 .ToList();
 
             return new EbooklistItem
