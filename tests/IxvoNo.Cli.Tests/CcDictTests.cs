@@ -75,8 +75,7 @@ public class CcDictTests : ErDataTests
     [Fact]
     public void GenBatchFile_writes_one_request_per_group_of_words()
     {
-        Write(Path.Combine(Mid, "wordlist"), "cc_dict_en.txt", WordList);
-        Directory.CreateDirectory(Path.Combine(Working, "cc_dict"));
+        Write(Path.Combine(Mid, "wordlist"), "cc_dict_en.txt", WordList + "\n");
 
         Assert.Contains("3 items saved", Run("CcDict", "GenBatchFile", "en", "zh,ja", "--wordsPerRequest", "2"));
 

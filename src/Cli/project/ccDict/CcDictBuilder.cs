@@ -941,6 +941,7 @@ public class CcDictBuilder
     {
         try
         {
+            FileEx.EnsureFolderExists(Path.GetDirectoryName(outFilePath)!);
             using (var reader = File.OpenText(wordListFilePath))
             using (var writer = File.AppendText(outFilePath))
             {
@@ -970,10 +971,10 @@ public class CcDictBuilder
                     if (string.IsNullOrWhiteSpace(word) || word.StartsWith("/") || word.StartsWith("#") ||
                         word.StartsWith("*"))
                     {
-                        continue;
+                        if (!reader.EndOfStream || words.Count == 0) continue;
                     }
+                    else words.Add(word);
 
-                    words.Add(word);
                     if (words.Count == wordsPerRequest || reader.EndOfStream)
                     {
                         var userPrompt = String.Join(',', words);

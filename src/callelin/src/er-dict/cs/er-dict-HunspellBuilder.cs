@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using WeCantSpell.Hunspell;
+using IxvoNo.Internal.File;
 
 namespace IxvoNo.Cli.ErDict
 {
@@ -61,6 +62,7 @@ namespace IxvoNo.Cli.ErDict
                 }
             }
 
+            FileEx.EnsureFolderExists(Path.GetDirectoryName(outFilePath)!);
             File.WriteAllLines(outFilePath, roots.Order());
         }
     }
