@@ -20,6 +20,8 @@ public class RoleContent
     [JsonPropertyName("content")] public string? Content { get; set; }
 
     public static RoleContent SystemRoleContent(string content) => new() { Role = "system", Content = content };
+
+    public static RoleContent UserRoleContent(string content) => new() { Role = "user", Content = content };
 }
 
 /// <summary>The chat-completion response body of one batch result line.</summary>

@@ -192,20 +192,19 @@ public class BingAuthExsDbBuilder
                 }
             }
 
-            if (outLemmaExsEntities.Count == 0)
+            if (lemmaMeaningSeqNo == 0)
                 AuthItemCountWithoutSentenceCount += 1;
 
             ConEx.DotProgress(InputItemCount, false, ct, _batchCount, 5, null, localFlushData);
         }
 
         SentenceCount = ordinalId;
+        ConEx.DotProgress(InputItemCount, true, ct, _batchCount, 5, null, null, null, localFlushData);
         outDs.Vacuum();
 
         // Vacuum ExsIds.mpk only if there were new items added to it
         if (ItemCountAddedToExsIds > 0)
             exsIdDs.Vacuum();
-
-        ConEx.DotProgress(InputItemCount, true, ct, _batchCount, 5, null, null, null, localFlushData);
         return Task.FromResult(0);
     }
 }

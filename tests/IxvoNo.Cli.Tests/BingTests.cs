@@ -142,6 +142,9 @@ public class BingTests : IDisposable
         }
 
         Assert.Equal(["pages/hello.html", "pages/save.html"], Rows(db, "SELECT FilePath FROM Files ORDER BY 1"));
+        using var ds = new TextFileDs.Factory(new Startup().Services).CreateDs(db);
+        ds.CreateOrUpdate(ds.FindAll().First());
+        Assert.Equal(2, ds.Count());
     }
 
     [Theory]
@@ -168,6 +171,12 @@ public class BingTests : IDisposable
         Assert.Equal(["Hello|hello", "save|save"], Rows(db, "SELECT Word, Headword FROM Entries ORDER BY 1"));
         var inflections = JsonUtils.Deserialize<List<Inflection>>(Rows(db, "SELECT Inflections FROM Entries WHERE Word = 'save'")[0])!;
         Assert.Equal("saving", inflections[1].Headword);
+        if (source == "db")
+        {
+            string cancelled = Path.Combine(_dir, "Cancelled.db3");
+            Cli.Run(new CancellationToken(true), "BingDict", "BuildSqliteDict", input, cancelled);
+            Assert.True(Rows(cancelled, "SELECT Word FROM Entries").Count < 2);
+        }
     }
 
     [Fact]

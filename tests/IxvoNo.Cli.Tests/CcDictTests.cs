@@ -82,6 +82,7 @@ public class CcDictTests : ErDataTests
         var messages = File.ReadLines(Path.Combine(Working, "cc_dict", "cc_dict_en_zh-ja.jsonl"))
             .Select(line => JsonNode.Parse(line)!["body"]!["messages"]!).ToList();
         Assert.Equal(["abandon,ability", "zzz"], messages.Select(m => (string)m[1]!["content"]!));
+        Assert.Equal("user", (string)messages[0][1]!["role"]!);
         Assert.Contains("\nColumns: word\tzh\tja\n", (string)messages[0][0]!["content"]!);
     }
 

@@ -9,7 +9,9 @@ public static class Cli
 {
     static readonly Startup Startup = new();
 
-    public static (int ExitCode, string Output) Run(params string[] args)
+    public static (int ExitCode, string Output) Run(params string[] args) => Run(CancellationToken.None, args);
+
+    public static (int ExitCode, string Output) Run(CancellationToken ct, params string[] args)
     {
         ControllerEntry.ResolveControllerFunc = type => Startup.Services.GetService(type)
             ?? throw new InvalidOperationException();
@@ -18,7 +20,7 @@ public static class Cli
         Console.SetOut(output);
         try
         {
-            int exitCode = ControllerEntry.ProcessArgsAndRun(Startup.Services, args, CancellationToken.None)
+            int exitCode = ControllerEntry.ProcessArgsAndRun(Startup.Services, args, ct)
                 .GetAwaiter().GetResult();
             return (exitCode, output.ToString());
         }

@@ -272,6 +272,9 @@ public class ErDictTests : ErDataTests
             Assert.Equal(count, rows.Count);
             Assert.StartsWith("save|" + saveDef, rows[0]);
         }
+
+        Environment.SetEnvironmentVariable("ErData_local_working_dir", null);
+        Assert.Contains("workingLexiconDir not set.", Run("DistDict", action));
     }
 
     [Fact]

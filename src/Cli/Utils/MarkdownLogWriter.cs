@@ -40,12 +40,12 @@ public class MarkdownLogWriter : IDisposable
 
         if (WarningCount > 0)
         {
-            ConEx.Error($"{WarningCount} warning(s)");
+            ConEx.Warn($"{WarningCount} warning(s)");
         }
 
         if (InfoCount > 0)
         {
-            ConEx.Error($"{InfoCount} info(s)");
+            ConEx.Info($"{InfoCount} info(s)");
         }
 
         if (ErrorCount > 0 || WarningCount > 0 || InfoCount > 0)

@@ -157,10 +157,6 @@ public class WebExsDbBuilder(
 				});
 		}
 		
-		// Cleanup database file size
-		exsDs.Vacuum();
-		lemmaExsesDs.Vacuum();
-		
 		ConEx.DotProgress(InputItemCount, true, ct, _batchCount, 5, null, null, null,
 			() =>
 			{
@@ -171,6 +167,10 @@ public class WebExsDbBuilder(
 				
 				return exsResult & lemmaExsesResult;
 			});
+		
+		// Cleanup database file size
+		exsDs.Vacuum();
+		lemmaExsesDs.Vacuum();
 		
 		return Task.FromResult(0);
 	}

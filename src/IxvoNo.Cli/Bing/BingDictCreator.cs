@@ -104,7 +104,7 @@ public class BingDictCreator
         {
             ConEx.Ln();
             ConEx.Error("Failed.");
-            return;
+            throw;
         }
 
         ConEx.Ln();

@@ -48,12 +48,13 @@ public class BingDictDbFileBuilder
 
                 bingDictEntries.Add(temp);
 
-                DotProgress(++count, ct: ct, flushCount: batchCount, flushHandler: () =>
+                if (!DotProgress(++count, ct: ct, flushCount: batchCount, flushHandler: () =>
                 {
                     var isAllCreated = bingDictDs.CreateOrUpdateAll(bingDictEntries);
                     bingDictEntries.Clear();
                     return isAllCreated;
-                });
+                }))
+                    break;
             }
 
             DotProgress(count, true, ct, 1000, 5, null, null, null, () =>

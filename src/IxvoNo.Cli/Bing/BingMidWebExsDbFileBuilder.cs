@@ -42,12 +42,12 @@ public class BingMidWebExsDbFileBuilder {
                     return res;
                 }, color: ConsoleColor.Magenta, backgroundColor: ConsoleColor.DarkMagenta);
             }, ct);
-            exsDs.Vacuum();
             _ = ConEx.DotProgress(count, true, ct, batchCount: batchCount, delegateFinally: () => {
                 bool res = exsDs.CreateOrUpdateAll(outEntities);
                 outEntities.Clear();
                 return res;
             }, color: ConsoleColor.Magenta, backgroundColor: ConsoleColor.DarkMagenta);
+            exsDs.Vacuum();
         } finally {
             exsDs?.Dispose();
         }

@@ -96,6 +96,10 @@ public class ErDictController
     public Task BuildEngCmnLiteDbFile(string? sourceDbFilePath = null, string? outputFilePath = null, int maxItems = -1, CancellationToken ct = default)
     {
         var workingLexiconDir = CheckWorkingLexiconsDir(null);
+        if (workingLexiconDir == null && (sourceDbFilePath == null || String.IsNullOrEmpty(outputFilePath)))
+        {
+            return Task.FromResult(-1);
+        }
         if (sourceDbFilePath == null)
         {
             sourceDbFilePath = Path.Combine(workingLexiconDir, DefaultEngCmnSourceDbFileName);
@@ -155,6 +159,10 @@ public class ErDictController
     public Task BuildEngCmnDbFile(string? sourceDbFilePath = null, string? outputFilePath = null, int maxItems = -1, CancellationToken ct = default)
     {
         var workingLexiconDir = CheckWorkingLexiconsDir(null);
+        if (workingLexiconDir == null && (sourceDbFilePath == null || String.IsNullOrEmpty(outputFilePath)))
+        {
+            return Task.FromResult(-1);
+        }
         sourceDbFilePath ??= Path.Combine(workingLexiconDir, DefaultEngCmnSourceDbFileName);
         if (String.IsNullOrEmpty(outputFilePath))
         {
@@ -173,6 +181,10 @@ public class ErDictController
     public Task BuildEngEngDbFile(string? sourceDbFilePath = null, string? outputFilePath = null, int maxItems = -1, CancellationToken ct = default)
     {
         var workingLexiconDir = CheckWorkingLexiconsDir(null);
+        if (workingLexiconDir == null && (sourceDbFilePath == null || String.IsNullOrEmpty(outputFilePath)))
+        {
+            return Task.FromResult(-1);
+        }
         sourceDbFilePath ??= Path.Combine(workingLexiconDir, DefaultEngCmnSourceDbFileName);
         if (String.IsNullOrEmpty(outputFilePath))
         {
@@ -192,6 +204,10 @@ public class ErDictController
     public Task BuildEngCmnSeDbFile(string? sourceDbFilePath = null, string? outputFilePath = null, int maxItems = -1, CancellationToken ct = default)
     {
         var workingLexiconDir = CheckWorkingLexiconsDir(null);
+        if (workingLexiconDir == null && (sourceDbFilePath == null || String.IsNullOrEmpty(outputFilePath)))
+        {
+            return Task.FromResult(-1);
+        }
         if (sourceDbFilePath == null)
         {
             sourceDbFilePath = Path.Combine(workingLexiconDir, DefaultEngCmnSourceDbFileName);
@@ -214,6 +230,10 @@ public class ErDictController
     public Task BuildEngCmnAuthDbFile(string? sourceDbFilePath = null, string? outputFilePath = null, int maxItems = -1, CancellationToken ct = default)
     {
         var workingLexiconDir = CheckWorkingLexiconsDir(null);
+        if (workingLexiconDir == null && (sourceDbFilePath == null || String.IsNullOrEmpty(outputFilePath)))
+        {
+            return Task.FromResult(-1);
+        }
         if (sourceDbFilePath == null)
         {
             sourceDbFilePath = Path.Combine(workingLexiconDir, DefaultEngCmnSourceDbFileName);
@@ -238,6 +258,10 @@ public class ErDictController
     public Task BuildEngRelativeDbFile(string? sourceDbFilePath = null, string? outputFilePath = null, int maxItems = -1, CancellationToken ct = default)
     {
         var workingLexiconDir = CheckWorkingLexiconsDir(null);
+        if (workingLexiconDir == null && (sourceDbFilePath == null || String.IsNullOrEmpty(outputFilePath)))
+        {
+            return Task.FromResult(-1);
+        }
         if (sourceDbFilePath == null)
         {
             sourceDbFilePath = Path.Combine(workingLexiconDir, DefaultEngCmnSourceDbFileName);
@@ -266,6 +290,10 @@ public class ErDictController
     public Task BuildEngInflectionDbFile(string? sourceDbFilePath = null, string? outputFilePath = null, int maxItems = -1, CancellationToken ct = default)
     {
         var workingLexiconDir = CheckWorkingLexiconsDir(null);
+        if (workingLexiconDir == null && (sourceDbFilePath == null || String.IsNullOrEmpty(outputFilePath)))
+        {
+            return Task.FromResult(-1);
+        }
         if (sourceDbFilePath == null)
         {
             sourceDbFilePath = Path.Combine(workingLexiconDir, DefaultEngCmnSourceDbFileName);
@@ -289,6 +317,10 @@ public class ErDictController
     public Task BuildEngCmnMmDbFile(string? sourceDbFilePath = null, string? outputFilePath = null, int maxItems = -1, CancellationToken ct = default)
     {
         var workingLexiconDir = CheckWorkingLexiconsDir(null);
+        if (workingLexiconDir == null && (sourceDbFilePath == null || String.IsNullOrEmpty(outputFilePath)))
+        {
+            return Task.FromResult(-1);
+        }
         if (sourceDbFilePath == null)
         {
             sourceDbFilePath = Path.Combine(workingLexiconDir, DefaultEngCmnSourceDbFileName);
@@ -312,6 +344,10 @@ public class ErDictController
     public Task BuildEngCmnExampleDbFile(string? sourceDbFilePath = null, string? outputFilePath = null, int maxItems = -1, CancellationToken ct = default)
     {
         var workingLexiconDir = CheckWorkingLexiconsDir(null);
+        if (workingLexiconDir == null && (sourceDbFilePath == null || String.IsNullOrEmpty(outputFilePath)))
+        {
+            return Task.FromResult(-1);
+        }
         if (sourceDbFilePath == null)
         {
             sourceDbFilePath = Path.Combine(workingLexiconDir, DefaultEngCmnSourceDbFileName);

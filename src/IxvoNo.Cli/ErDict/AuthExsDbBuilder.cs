@@ -76,7 +76,6 @@ public class AuthExsDbBuilder
             return ok;
           });
       }
-      exsDs.Vacuum();
       ConEx.DotProgress(SentenceCount, true, ct: ct, _batchCount, 5, null, null, null,
         () =>
         {
@@ -84,6 +83,7 @@ public class AuthExsDbBuilder
           outExsEntities.Clear();
           return ok;
         });
+      exsDs.Vacuum();
 
       ConEx.DotProgress(0, false, ct: ct);
       InputItemCount = 0;
@@ -122,7 +122,6 @@ public class AuthExsDbBuilder
             return ok;
           });
       }
-      lemmaExsesDs.Vacuum();
       ConEx.DotProgress(InputItemCount, true, ct: ct, _batchCount, 5, null, null, null,
         () =>
         {
@@ -130,6 +129,7 @@ public class AuthExsDbBuilder
           outLemmaExsesEntities.Clear();
           return ok;
         });
+      lemmaExsesDs.Vacuum();
     }
     return Task.FromResult(0);
   }

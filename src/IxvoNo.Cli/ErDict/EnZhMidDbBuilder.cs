@@ -60,7 +60,7 @@ public class EnZhMidDbBuilder
     {
         if (_ioC.GetRequiredService<IFileStore>().FileExists(outFilePath))
         {
-            throw new ArgumentException(outFilePath, $"{outFilePath} exists");
+            throw new ArgumentException($"{outFilePath} exists", nameof(outFilePath));
         }
 
         using var erDictDs = new DictKitemDs.Factory(_ioC).CreateDs(_erDictDbFilePath);
@@ -105,6 +105,8 @@ public class EnZhMidDbBuilder
         EnDefCount = 0;
         EnWnDefCount = 0;
         ZhWnDefCount = 0;
+        MmCount = 0;
+        ExsCount = 0;
         ConEx.DotProgress(0, false, ct, countPerDot, 5, null, null, null, null, ConsoleColor.Magenta, ConsoleColor.DarkMagenta);
         using var wordIdDs = new WordIdDs.Factory(_ioC).CreateDs(_wordIdDbFilePath);
         foreach (var wordIdEntu in wordIdDs.FindAll())

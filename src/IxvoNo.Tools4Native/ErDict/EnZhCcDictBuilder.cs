@@ -36,8 +36,8 @@ public class EnZhCcDictBuilder
 
     public void GenWordList(string outFilePath, string invalidWordsFilePath, int limit = -1, CancellationToken ct = default(CancellationToken))
     {
-        if (IoC.GetRequiredService<IFileStore>().FileExists(outFilePath)) {throw new ArgumentException(outFilePath, outFilePath + " exists");}
-        _logWriter = MarkdownLogWriter.OpenLogFile(IoC.GetRequiredService<IFileStore>(), outFilePath + "-log.md");
+        if (IoC.GetRequiredService<IFileStore>().FileExists(outFilePath)) {throw new ArgumentException(outFilePath + " exists", nameof(outFilePath));}
+        using var logWriter = _logWriter = MarkdownLogWriter.OpenLogFile(IoC.GetRequiredService<IFileStore>(), outFilePath + "-log.md");
         using var ds = new EnZhMidRawDs.Factory(IoC).CreateDs(_inputFilePath);
         LoadAllEnZhRawEntities(ds);
 
@@ -108,8 +108,8 @@ public class EnZhCcDictBuilder
 
     public void Build(string outFilePath, int limit = -1, CancellationToken ct = default(CancellationToken))
     {
-        if (IoC.GetRequiredService<IFileStore>().FileExists(outFilePath)) {throw new ArgumentException(outFilePath, outFilePath + " exists");}
-        _logWriter = MarkdownLogWriter.OpenLogFile(IoC.GetRequiredService<IFileStore>(), outFilePath + "-log.md");
+        if (IoC.GetRequiredService<IFileStore>().FileExists(outFilePath)) {throw new ArgumentException(outFilePath + " exists", nameof(outFilePath));}
+        using var logWriter = _logWriter = MarkdownLogWriter.OpenLogFile(IoC.GetRequiredService<IFileStore>(), outFilePath + "-log.md");
         using var ds = new EnZhMidRawDs.Factory(IoC).CreateDs(_inputFilePath);
         LoadAllEnZhRawEntities(ds);
         var outEntities = new List<LiteLemmaEntity>();

@@ -9,7 +9,7 @@ namespace IxvoNo.Cli.Bing;
 public class TextFileDs : ITextFileDs
 {
     private Microsoft.Data.Sqlite.SqliteConnection? _conn;
-    private static readonly string[] Columns = [@"FilePath", @"Content"];
+    private static readonly string[] Columns = [@"rowid", @"FilePath", @"Content"];
 
     public TextFileDs(Microsoft.Data.Sqlite.SqliteConnection conn)
     {
@@ -73,6 +73,7 @@ public class TextFileDs : ITextFileDs
 
     private static void SetParameters(Microsoft.Data.Sqlite.SqliteCommand cmd, TextFileEntity entity)
     {
+        cmd.Parameters[@"@rowid"].Value = entity.Iid ?? (object)DBNull.Value;
         cmd.Parameters[@"@FilePath"].Value = entity.FilePath ?? (object)DBNull.Value;
         cmd.Parameters[@"@Content"].Value = entity.Content ?? (object)DBNull.Value;
     }

@@ -455,6 +455,7 @@ public class CcDictBuilder
 
             invalidFileWriter?.Dispose();
             outRawFileWriter?.Dispose();
+            refDs?.Dispose();
 
             _logWriter?.PrintSum();
             _logWriter?.Dispose();
@@ -618,6 +619,7 @@ public class CcDictBuilder
                 await outRawFileWriter.DisposeAsync();
             }
 
+            refDs?.Dispose();
             _logWriter?.PrintSum();
             _logWriter?.Dispose();
         }
@@ -671,6 +673,7 @@ public class CcDictBuilder
         finally
         {
             ds.Dispose();
+            refDs?.Dispose();
 
             _logWriter?.PrintSum();
             _logWriter?.Dispose();
@@ -987,7 +990,7 @@ public class CcDictBuilder
                                 Messages =
                                 [
                                     RoleContent.SystemRoleContent(systemPrompt),
-                                    RoleContent.SystemRoleContent(userPrompt)
+                                    RoleContent.UserRoleContent(userPrompt)
                                 ]
                             }
                         };

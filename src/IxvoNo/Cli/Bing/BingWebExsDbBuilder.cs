@@ -140,11 +140,11 @@ public class BingWebExsDbBuilder
 
         SentenceCount = maxIid;
 
+        ConEx.DotProgress(InputItemCount, true, ct, _batchCount, 5, null, null, null, DoBatch, ConsoleColor.Magenta, ConsoleColor.DarkMagenta);
+
         outDs.Vacuum();
 
         if (ItemCountAddedToExsIds > 0) exsids.Vacuum();
-
-        ConEx.DotProgress(InputItemCount, true, ct, _batchCount, 5, null, null, null, DoBatch, ConsoleColor.Magenta, ConsoleColor.DarkMagenta);
         return Task.FromResult(0);
     }
 }

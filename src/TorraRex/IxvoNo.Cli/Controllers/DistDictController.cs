@@ -240,6 +240,10 @@ public class DistDictController(IServiceProvider ioC, IKbookParserFactory kbookP
         int maxItems = -1, CancellationToken ct = default)
     {
         var workingLexiconsDir = CheckWorkingLexiconsDir(null);
+        if (workingLexiconsDir is null && (sourceDbFilePath == null || string.IsNullOrEmpty(outputFilePath)))
+        {
+            return Task.FromResult(-1);
+        }
         
         if (sourceDbFilePath == null)
         {
@@ -270,6 +274,10 @@ public class DistDictController(IServiceProvider ioC, IKbookParserFactory kbookP
         int maxItems = -1, CancellationToken ct = default)
     {
         var workingLexiconsDir = CheckWorkingLexiconsDir(null);
+        if (workingLexiconsDir is null && (sourceDbFilePath == null || string.IsNullOrEmpty(outputFilePath)))
+        {
+            return Task.FromResult(-1);
+        }
         
         if (sourceDbFilePath == null)
         {
@@ -296,6 +304,10 @@ public class DistDictController(IServiceProvider ioC, IKbookParserFactory kbookP
         int maxItems = -1, CancellationToken ct = default)
     {
         var workingLexiconsDir = CheckWorkingLexiconsDir(null);
+        if (workingLexiconsDir is null && (sourceDbFilePath == null || string.IsNullOrEmpty(outputFilePath)))
+        {
+            return Task.FromResult(-1);
+        }
         
         if (sourceDbFilePath == null)
         {
@@ -323,6 +335,10 @@ public class DistDictController(IServiceProvider ioC, IKbookParserFactory kbookP
         int maxItems = -1, CancellationToken ct = default)
     {
         var workingLexiconsDir = CheckWorkingLexiconsDir(null);
+        if (workingLexiconsDir is null && (sourceDbFilePath == null || string.IsNullOrEmpty(outputFilePath)))
+        {
+            return Task.FromResult(-1);
+        }
         
         if (sourceDbFilePath == null)
         {
@@ -350,6 +366,10 @@ public class DistDictController(IServiceProvider ioC, IKbookParserFactory kbookP
         int maxItems = -1, CancellationToken ct = default)
     {
         var workingLexiconsDir = CheckWorkingLexiconsDir(null);
+        if (workingLexiconsDir is null && (sourceDbFilePath == null || string.IsNullOrEmpty(outputFilePath)))
+        {
+            return Task.FromResult(-1);
+        }
         
         if (sourceDbFilePath == null)
         {
@@ -386,6 +406,10 @@ public class DistDictController(IServiceProvider ioC, IKbookParserFactory kbookP
         int maxItems = -1, CancellationToken ct = default)
     {
         var workingLexiconsDir = CheckWorkingLexiconsDir(null);
+        if (workingLexiconsDir is null && (sourceDbFilePath == null || string.IsNullOrEmpty(outputFilePath)))
+        {
+            return Task.FromResult(-1);
+        }
         
         if (sourceDbFilePath == null)
         {
@@ -417,6 +441,10 @@ public class DistDictController(IServiceProvider ioC, IKbookParserFactory kbookP
         int maxItems = -1, CancellationToken ct = default)
     {
         var workingLexiconsDir = CheckWorkingLexiconsDir(null);
+        if (workingLexiconsDir is null && (sourceDbFilePath == null || string.IsNullOrEmpty(outputFilePath)))
+        {
+            return Task.FromResult(-1);
+        }
         
         if (sourceDbFilePath == null)
         {
@@ -447,6 +475,10 @@ public class DistDictController(IServiceProvider ioC, IKbookParserFactory kbookP
         int maxItems = -1, CancellationToken ct = default)
     {
         var workingLexiconsDir = CheckWorkingLexiconsDir(null);
+        if (workingLexiconsDir is null && (sourceDbFilePath == null || string.IsNullOrEmpty(outputFilePath)))
+        {
+            return Task.FromResult(-1);
+        }
         
         if (sourceDbFilePath == null)
         {

@@ -73,7 +73,8 @@ public class ErDictDbFileBuilder
                 Def = def
             }.Build();
             entities.Add(entity);
-            ConEx.DotProgress(++itemCounter, stopBySpaceOrEsc: false, ct);
+            if (!ConEx.DotProgress(++itemCounter, stopBySpaceOrEsc: false, ct))
+                break;
 
             if (itemCounter % batchSize == 0)
             {
@@ -159,7 +160,8 @@ public class ErDictDbFileBuilder
                 Def = def,
             }.Build();
             entities.Add(entity);
-            ConEx.DotProgress(++itemCounter, stopBySpaceOrEsc: false, ct);
+            if (!ConEx.DotProgress(++itemCounter, stopBySpaceOrEsc: false, ct))
+                break;
 
             if (itemCounter % batchSize == 0)
             {

@@ -69,7 +69,12 @@ public class ExsIdDs : IExsIdDs
             ("iid", entity.Iid.HasValue ? (object)entity.Iid.Value : DBNull.Value),
             ("text", entity.Text ?? (object)DBNull.Value),
             ("id", entity.Id ?? (object)DBNull.Value));
-        return entity;
+        return new ExsIdEntity.Builder
+        {
+            Iid = entity.Iid ?? SqliteHelper.QueryScalar<long>(_conn, "SELECT last_insert_rowid()"),
+            Text = entity.Text,
+            Id = entity.Id
+        }.Build();
     }
 
     public bool CreateOrUpdateAll(IEnumerable<ExsIdEntity> entities)
