@@ -126,6 +126,11 @@ public class WordNetController
                 var wnDbData = new WnDbDataBuilder(conn1, wn3Dir);
                 int wnDataCount = wnDbData.Build(ct);
                 ConEx.DarkGreenLn($"{wnDataCount} WnDb data items saved.");
+                if (senseCount < 0 || wnIdxCount < 0 || wnDataCount < 0)
+                {
+                    throw new InvalidDataException($"WordNet files in '{wn3Dir}' not imported");
+                }
+                ct.ThrowIfCancellationRequested();
             });
 
             ConEx.Succeed("BuildSqliteDb successfully.");
@@ -133,6 +138,7 @@ public class WordNetController
         catch 
         {
             ConEx.Error("BuildSqliteDb failed!");
+            throw;
         }
         return Task.FromResult(0);
     }

@@ -26,7 +26,11 @@ public class OmwController
     {
         try
         {
-            if (lexiconFilePath == null) return;
+            if (lexiconFilePath == null)
+            {
+                ConEx.Error("lexiconFilePath not set.");
+                return;
+            }
             using IOmwLexiconReader lr = new OmwLexiconFactory(IoC.GetRequiredService<IFileStore>(), NullLogger<OmwLexiconReader>.Instance)
                 .OpenLexicon(lexiconFilePath);
             var rlst = lr.LookupLemmas(word);

@@ -40,15 +40,20 @@ public partial class Ebookfile
     /// <summary>Reads the entries into memory, closes the file, then reads the package's table of contents.</summary>
     public async Task Unpack()
     {
-        foreach (var entry in _zip.Entries.Where(e => !e.FullName.EndsWith('/')))
+        try
         {
-            await using var stream = await entry.OpenAsync();
-            var bytes = new MemoryStream();
-            await stream.CopyToAsync(bytes);
-            _entries[entry.FullName] = bytes.ToArray();
+            foreach (var entry in _zip.Entries.Where(e => !e.FullName.EndsWith('/')))
+            {
+                await using var stream = await entry.OpenAsync();
+                var bytes = new MemoryStream();
+                await stream.CopyToAsync(bytes);
+                _entries[entry.FullName] = bytes.ToArray();
+            }
         }
-
-        _zip.Dispose();
+        finally
+        {
+            _zip.Dispose();
+        }
 
         var rootfile = Elements(ParseXml(ContainerPath), "rootfile").FirstOrDefault()
             ?? throw new InvalidDataException($"{ContainerPath} names no rootfile");

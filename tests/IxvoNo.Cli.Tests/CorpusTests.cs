@@ -55,6 +55,26 @@ public class CorpusTests
     }
 
     [Fact]
+    public void Import_stops_with_the_error_of_a_file_it_cannot_read()
+    {
+        string dir = Cli.TempDir();
+        string zip = Path.Combine(dir, "in.zip");
+        using (var archive = System.IO.Compression.ZipFile.Open(zip, System.IO.Compression.ZipArchiveMode.Create))
+        {
+            foreach (var name in new[] { "bad.txt", "good.txt" })
+            {
+                using var writer = new StreamWriter(archive.CreateEntry(name).Open());
+                writer.Write(string.Concat(Enumerable.Range(1, 100).Select(i => $"{i}\t1\t3\n")));
+            }
+        }
+        var bytes = File.ReadAllBytes(zip);
+        bytes[30 + BitConverter.ToUInt16(bytes, 26) + BitConverter.ToUInt16(bytes, 28)] = 0xFF;
+        File.WriteAllBytes(zip, bytes);
+
+        Assert.Throws<InvalidDataException>(() => Cli.Run("Corpus", "ImportCorpusTable", zip, Path.Combine(dir, "out.db3")));
+    }
+
+    [Fact]
     public void GenColl_counts_collocates_of_each_node_lemma()
     {
         string dir = Cli.TempDir();

@@ -42,7 +42,7 @@ public class WebsterTests
     {
         string outDir = Path.Combine(Cli.TempDir(), "out");
 
-        Cli.Run("Lexicon", "BuildWebsterJsonFile", SourceDir(CideA), outDir);
+        Cli.Run("Lexicon", "BuildWebsterJsonFile", SourceDir(CideA + "<p><q>Counted.</q> <def>Kept.</def></p>\n"), outDir);
 
         var prelim = JsonDocument.Parse(File.ReadAllText(Path.Combine(outDir, "dictPrelim.json"))).RootElement;
         Assert.True(prelim.TryGetProperty("Abacus", out _));
@@ -51,6 +51,7 @@ public class WebsterTests
         var first = Strings(entries["Abacus"], "Contents")[0];
         Assert.Contains("<q>Used for reckoning. <qau>Anon.</qau></q>", first);
         Assert.DoesNotContain("rj", first);
+        Assert.Contains("<def>Kept.", Strings(entries["Abacus"], "Contents")[2]);
     }
 
     [Fact]

@@ -54,6 +54,7 @@ public class CeDictParser(IFileStore fileStore) : LexiconSourceParser, ISimpleLe
         catch (Exception ex)
         {
             Log?.Error0($"Parse failed.\n{ex}");
+            throw;
         }
     }
 
@@ -144,6 +145,7 @@ public class CeDictParser(IFileStore fileStore) : LexiconSourceParser, ISimpleLe
         catch (Exception ex)
         {
             Log?.Error0($"Parse failed.\n{ex}");
+            throw;
         }
         return Task.FromResult(0);
     }

@@ -36,7 +36,7 @@ public static class FileReader
         {
             var pattern = fileOrDirName;
             var dir = Path.GetDirectoryName(filePathOrDir) ?? throw new InvalidOperationException();
-            var paths = Directory.GetFileSystemEntries(dir, pattern);
+            var paths = Directory.GetFileSystemEntries(dir.Length == 0 ? "." : dir, pattern);
 
             foreach (var path in paths)
             {

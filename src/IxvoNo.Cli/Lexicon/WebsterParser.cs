@@ -90,8 +90,8 @@ public partial class WebsterParser
     private static string ReplaceVarious(string input)
     {
         return input.RegexReplace("<!--.*?-->", "", RegexOptions.Multiline)
-            .RegexReplace("<!--", "", RegexOptions.Multiline).Replace("<?/", "").RegexReplace("--", "–", RegexOptions.Multiline)
-            .RegexReplace("---=", "–", RegexOptions.Multiline).RegexReplace("\\|\\|", "‖", RegexOptions.Multiline)
+            .RegexReplace("<!--", "", RegexOptions.Multiline).Replace("<?/", "").RegexReplace("---=", "–", RegexOptions.Multiline)
+            .RegexReplace("--", "–", RegexOptions.Multiline).RegexReplace("\\|\\|", "‖", RegexOptions.Multiline)
             .RegexReplace("\\\\'d8", "‖", RegexOptions.Multiline).RegexReplace("\\s*<pr>\\(\\?\\)<\\/pr>", "", RegexOptions.Multiline)
             .RegexReplace("\\s*<pr>\\(�\\)<\\/pr>", "", RegexOptions.Multiline).RegexReplace("<\\/(\\w+?)>(\\s+)", "$2</$1>", RegexOptions.Multiline)
             .RegexReplace("<\\/(\\w+?)>(\\s+)", "$2</$1>", RegexOptions.Multiline).Replace("<source>", "<dictsrc>")
@@ -292,7 +292,7 @@ public partial class WebsterParser
                 {
                     var elemNextSib = q.NextElementSibling;
                     var elems = elemNextSib?.QuerySelectorAll("qau");
-                    if (elems != null)
+                    if (elems is { Length: > 0 })
                     {
                         foreach (var qau in elems)
                         {

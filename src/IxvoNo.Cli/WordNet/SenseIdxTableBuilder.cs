@@ -21,7 +21,7 @@ public class SenseIdxTableBuilder(SqliteConnection conn, string wn3Dir)
             {
                 using StreamReader sr = File.OpenText(senseIdxFilePath);
 
-                while (!sr.EndOfStream)
+                while (!sr.EndOfStream && !ct.IsCancellationRequested)
                 {
                     try
                     {
@@ -49,8 +49,9 @@ public class SenseIdxTableBuilder(SqliteConnection conn, string wn3Dir)
 
             return lineNum;
         }
-        catch
+        catch (Exception e)
         {
+            ConEx.Exception(e);
             return -1;
         }
     }

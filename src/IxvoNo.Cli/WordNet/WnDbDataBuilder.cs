@@ -35,7 +35,7 @@ public class WnDbDataBuilder(SqliteConnection conn, string wn3Dir)
                 {
                     using StreamReader sr = File.OpenText(Path.Combine(wn3Dir, dataFileName));
 
-                    while (!sr.EndOfStream)
+                    while (!sr.EndOfStream && !ct.IsCancellationRequested)
                     {
                         try
                         {
@@ -70,8 +70,9 @@ public class WnDbDataBuilder(SqliteConnection conn, string wn3Dir)
 
             return lineNum;
         }
-        catch
+        catch (Exception e)
         {
+            ConEx.Exception(e);
             return -1;
         }
     }

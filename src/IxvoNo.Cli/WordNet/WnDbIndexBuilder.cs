@@ -33,7 +33,7 @@ public class WnDbIndexBuilder(SqliteConnection conn, string wn3Dir)
                 {
                     using StreamReader sr = File.OpenText(Path.Combine(wn3Dir, indexFileName));
 
-                    while (!sr.EndOfStream)
+                    while (!sr.EndOfStream && !ct.IsCancellationRequested)
                     {
                         try
                         {
@@ -68,8 +68,9 @@ public class WnDbIndexBuilder(SqliteConnection conn, string wn3Dir)
 
             return lineNum;
         }
-        catch
+        catch (Exception e)
         {
+            ConEx.Exception(e);
             return -1;
         }
     }

@@ -156,6 +156,7 @@ namespace IxvoNo.Cli.Corpus
             {
                 MagentaLn("");
                 Error("Save Collocates failed.");
+                throw;
             }
         }
 

@@ -104,6 +104,7 @@ public class CorpusTableCreator
 
         foreach(var streamReaderEntryPath in OpenFiles(filePathOrDir))
         {
+            using var streamReader = streamReaderEntryPath.StreamReader;
             string path = string.IsNullOrEmpty(existFolderFullPath)
                 ? streamReaderEntryPath.EntryPath
                 : streamReaderEntryPath.EntryPath.Substring(existFolderFullPath.Length + 1);
@@ -118,7 +119,7 @@ public class CorpusTableCreator
             }
             catch
             {
-                ;
+                throw;
             }
             if (MaxLines >= 0 && result.LineCount >= MaxLines)
             {
