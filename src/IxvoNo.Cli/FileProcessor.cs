@@ -41,7 +41,7 @@ public static class FileProcessor
             }
 
             FileEx.EnsureFolderExists(dirForTheFile);
-            string outputFilePath = Path.Combine(dirForTheFile, outputFileName) ?? "";
+            string outputFilePath = Path.Combine(dirForTheFile, outputFileName);
 
             if (skipExists && File.Exists(outputFilePath))
             {
@@ -67,7 +67,7 @@ public static class FileProcessor
 
                 if (e is FormatException)
                 {
-                    ConEx.Error(e.Message ?? "");
+                    ConEx.Error(e.Message);
                 }
                 else
                 {

@@ -1,4 +1,4 @@
-// Namespaces that first-commit files import and use nothing from.
+// Namespaces that some files import and use nothing from.
 namespace IxvoNo.Internal.Logging { }
 namespace IxvoNo.Internal.DataStore.Impl { }
 namespace IxvoNo.Internal.Logic { }
