@@ -48,7 +48,7 @@ public class BingDictDbFileBuilder
 
                 bingDictEntries.Add(temp);
 
-                if (!DotProgress(++count, ct: ct, flushCount: batchCount, flushHandler: () =>
+                if (!DotProgress(++count, ct: ct, batchCount: batchCount, onBatch: () =>
                 {
                     var isAllCreated = bingDictDs.CreateOrUpdateAll(bingDictEntries);
                     bingDictEntries.Clear();
@@ -107,7 +107,7 @@ public class BingDictDbFileBuilder
 
                     count = num + 1;
 
-                    return DotProgress(count, ct: ct1, flushCount: batchCount, flushHandler: () =>
+                    return DotProgress(count, ct: ct1, batchCount: batchCount, onBatch: () =>
                     {
                         var isAllCreated = bingDictDs.CreateOrUpdateAll(bingDictEntries);
                         bingDictEntries.Clear();

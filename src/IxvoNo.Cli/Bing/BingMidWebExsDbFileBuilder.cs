@@ -20,7 +20,7 @@ public class BingMidWebExsDbFileBuilder {
             var outEntities = new List<BingMidWebExsEntity>();
             int batchCount = 1000;
             int count = 0;
-            _ = ConEx.DotProgress(count, color: ConsoleColor.Magenta, backgroundColor: ConsoleColor.DarkMagenta);
+            _ = ConEx.DotProgress(count, dotColorFg: ConsoleColor.Magenta, dotColorBg: ConsoleColor.DarkMagenta);
 
             FileReader.ReadFiles(filePathOrDir, (num, entryPath, ct1) => {
                 if (maxItems >= 0 && num >= maxItems) {
@@ -40,13 +40,13 @@ public class BingMidWebExsDbFileBuilder {
                     bool res = exsDs.CreateOrUpdateAll(outEntities);
                     outEntities.Clear();
                     return res;
-                }, color: ConsoleColor.Magenta, backgroundColor: ConsoleColor.DarkMagenta);
+                }, dotColorFg: ConsoleColor.Magenta, dotColorBg: ConsoleColor.DarkMagenta);
             }, ct);
             _ = ConEx.DotProgress(count, true, ct, batchCount: batchCount, delegateFinally: () => {
                 bool res = exsDs.CreateOrUpdateAll(outEntities);
                 outEntities.Clear();
                 return res;
-            }, color: ConsoleColor.Magenta, backgroundColor: ConsoleColor.DarkMagenta);
+            }, dotColorFg: ConsoleColor.Magenta, dotColorBg: ConsoleColor.DarkMagenta);
             exsDs.Vacuum();
         } finally {
             exsDs?.Dispose();

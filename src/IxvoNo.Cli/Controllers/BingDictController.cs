@@ -60,7 +60,7 @@ renamed to {Path.GetFileName(newOutputFilePath)}");
                 .Build());
             count = num + 1;
 
-            return ConEx.DotProgress(count, ct: ct1, doAction: () =>
+            return ConEx.DotProgress(count, ct: ct1, onBatch: () =>
             {
                 var ok = ds.CreateOrUpdateAll(textFileEntities);
                 textFileEntities.Clear();
@@ -197,7 +197,7 @@ renamed to {Path.GetFileName(newOutputFilePath)}");
         var fKnown = 0;
         var batch = 10_000;
 
-        ConEx.DotProgress(k, false, ct: ct, singleLineThreshold: batch);
+        ConEx.DotProgress(k, false, ct: ct, batchCount: batch);
 
         var sources = ds.FindAll();
 
@@ -218,7 +218,7 @@ renamed to {Path.GetFileName(newOutputFilePath)}");
             if (string.IsNullOrEmpty(bingExsEntity.Id))
             {
                 ConEx.Error($"Id is NULL");
-                ConEx.DotProgress(k, false, ct: ct, singleLineThreshold: batch);
+                ConEx.DotProgress(k, false, ct: ct, batchCount: batch);
                 continue;
             }
 
@@ -227,7 +227,7 @@ renamed to {Path.GetFileName(newOutputFilePath)}");
             if (!known.IsNullOrEmpty() && !string.IsNullOrEmpty(known.Id))
             {
                 fKnown++;
-                ConEx.DotProgress(k, false, ct: ct, singleLineThreshold: batch);
+                ConEx.DotProgress(k, false, ct: ct, batchCount: batch);
                 continue;
             }
 
@@ -238,7 +238,7 @@ renamed to {Path.GetFileName(newOutputFilePath)}");
             }).Build();
 
             outEntities.Add(exsEntity);
-            ConEx.DotProgress(k, false, ct: ct, singleLineThreshold: batch, doAction: () =>
+            ConEx.DotProgress(k, false, ct: ct, batchCount: batch, onBatch: () =>
             {
                 var success = outDs.CreateOrUpdateAll(outEntities);
                 outEntities.Clear();

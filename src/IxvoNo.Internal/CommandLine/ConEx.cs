@@ -70,31 +70,23 @@ public static class ConEx
 
     /// <summary>Progress with a dot per <paramref name="batchCount"/> items; false tells the caller to stop.</summary>
     public static bool DotProgress(long startSeqNo, bool stopBySpaceOrEsc, CancellationToken ct) =>
-        Progress(startSeqNo, false, ct, 1000, 5, [], null, null, null, null, null, stopBySpaceOrEsc);
+        Progress(startSeqNo, false, ct, 1000, 5, null, null, null, null, null, null, stopBySpaceOrEsc);
 
     /// <summary>
     /// Progress with a dot per batch of items and the running count at the end of each line.
-    /// <paramref name="doAction"/> (with <paramref name="flushHandler"/> and <paramref name="onBatch"/>) runs at
-    /// each batch, <paramref name="delegateAfter60S"/> at a batch a minute after it last ran, and
-    /// <paramref name="delegateFinally"/> when <paramref name="final"/> is true. Returns false when
+    /// <paramref name="onBatch"/> runs at each batch, <paramref name="delegateAfter60S"/> at a batch a minute after
+    /// it last ran, and <paramref name="delegateFinally"/> when <paramref name="final"/> is true. Returns false when
     /// <paramref name="ct"/> is cancelled, Space or Esc is pressed, or a delegate returns false.
     /// </summary>
     public static bool DotProgress(long startSeqNo, bool final = false, CancellationToken ct = default,
         int batchCount = 1000, int width = 5,
-        Func<bool>? doAction = null, Func<bool>? delegateAfter60S = null, Func<bool>? delegateOnStop = null,
-        Func<bool>? delegateFinally = null, ConsoleColor? color = null, ConsoleColor? backgroundColor = null,
-        int? dotCount = null, int? flushCount = null, int? singleLineThreshold = null,
-        Func<bool>? flushHandler = null, Func<bool>? onBatch = null,
-        ConsoleColor? dotColorFg = null, ConsoleColor? dotColorBg = null)
-    {
-        int perDot = dotCount ?? flushCount ?? singleLineThreshold ?? batchCount;
-        return Progress(startSeqNo, final, ct, perDot, width,
-            [doAction, flushHandler, onBatch], delegateAfter60S, delegateFinally, delegateOnStop,
-            dotColorFg ?? color, dotColorBg ?? backgroundColor, true);
-    }
+        Func<bool>? onBatch = null, Func<bool>? delegateAfter60S = null, Func<bool>? delegateOnStop = null,
+        Func<bool>? delegateFinally = null, ConsoleColor? dotColorFg = null, ConsoleColor? dotColorBg = null) =>
+        Progress(startSeqNo, final, ct, batchCount, width, onBatch, delegateAfter60S, delegateFinally, delegateOnStop,
+            dotColorFg, dotColorBg, true);
 
     static bool Progress(long seqNo, bool final, CancellationToken ct, int perDot, int width,
-        Func<bool>?[] onBatch, Func<bool>? periodic, Func<bool>? onFinal, Func<bool>? onStop,
+        Func<bool>? onBatch, Func<bool>? periodic, Func<bool>? onFinal, Func<bool>? onStop,
         ConsoleColor? fg, ConsoleColor? bg, bool stopByKey)
     {
         perDot = Math.Max(1, perDot);
@@ -114,7 +106,7 @@ public static class ConEx
         }
         else if (seqNo % perDot == 0)
         {
-            keepGoing = RunAll(onBatch);
+            keepGoing = onBatch?.Invoke() ?? true;
             if (DateTime.UtcNow - _lastPeriodicRun >= TimeSpan.FromSeconds(60))
             {
                 _lastPeriodicRun = DateTime.UtcNow;
@@ -139,17 +131,6 @@ public static class ConEx
         }
 
         return keepGoing;
-    }
-
-    static bool RunAll(Func<bool>?[] actions)
-    {
-        bool ok = true;
-        foreach (var action in actions)
-        {
-            if (action is not null) ok &= action();
-        }
-
-        return ok;
     }
 
     static bool StopKeyPressed()

@@ -170,7 +170,7 @@ public class CcDictBuilder
                         await ProcessWords(keys, textWriter, ct);
                     }
 
-                    if (!ConEx.DotProgress(InputItemCount, ct: ct, dotCount: dotCount,
+                    if (!ConEx.DotProgress(InputItemCount, ct: ct, batchCount: dotCount,
                             dotColorFg: ConsoleColor.Magenta, dotColorBg: ConsoleColor.DarkMagenta))
                     {
                         break;
@@ -179,7 +179,7 @@ public class CcDictBuilder
 
                 await ProcessWords(keys, textWriter, ct); // processing any remaining words
 
-                ConEx.DotProgress(InputItemCount, true, ct: ct, dotCount: dotCount,
+                ConEx.DotProgress(InputItemCount, true, ct: ct, batchCount: dotCount,
                     dotColorFg: ConsoleColor.Magenta, dotColorBg: ConsoleColor.DarkMagenta);
             }
         }
@@ -339,7 +339,7 @@ public class CcDictBuilder
                         await TranslateAndSave(outDss, textWriter, false, ct);
                     }
 
-                    if (!ConEx.DotProgress(InputItemCount, ct: ct, dotCount: dotCount,
+                    if (!ConEx.DotProgress(InputItemCount, ct: ct, batchCount: dotCount,
                             dotColorFg: ConsoleColor.Magenta, dotColorBg: ConsoleColor.DarkMagenta))
                     {
                         break;
@@ -348,7 +348,7 @@ public class CcDictBuilder
 
                 await TranslateAndSave(outDss, textWriter, false, ct); // processing any remaining words
 
-                ConEx.DotProgress(InputItemCount, true, ct: ct, dotCount: dotCount,
+                ConEx.DotProgress(InputItemCount, true, ct: ct, batchCount: dotCount,
                     dotColorFg: ConsoleColor.Magenta, dotColorBg: ConsoleColor.DarkMagenta);
             }
         }
@@ -438,7 +438,7 @@ public class CcDictBuilder
 
                     InputItemCount++;
 
-                    if (!ConEx.DotProgress(InputItemCount, ct: ct, dotCount: dotCount,
+                    if (!ConEx.DotProgress(InputItemCount, ct: ct, batchCount: dotCount,
                             dotColorFg: ConsoleColor.Magenta, dotColorBg: ConsoleColor.DarkMagenta))
                     {
                         break;
@@ -461,7 +461,7 @@ public class CcDictBuilder
             _logWriter?.Dispose();
         }
 
-        ConEx.DotProgress(InputItemCount, true, ct: ct, dotCount: dotCount,
+        ConEx.DotProgress(InputItemCount, true, ct: ct, batchCount: dotCount,
             dotColorFg: ConsoleColor.Magenta, dotColorBg: ConsoleColor.DarkMagenta);
     }
 
@@ -860,7 +860,7 @@ public class CcDictBuilder
 
                     InputItemCount++;
 
-                    if (!ConEx.DotProgress(InputItemCount, ct: ct, dotCount: dotCount,
+                    if (!ConEx.DotProgress(InputItemCount, ct: ct, batchCount: dotCount,
                             dotColorFg: ConsoleColor.Magenta, dotColorBg: ConsoleColor.DarkMagenta))
                     {
                         break;
@@ -875,7 +875,7 @@ public class CcDictBuilder
 
         SortAndDistinctTextFile(outRawFilePath);
 
-        ConEx.DotProgress(InputItemCount, true, ct: ct, dotCount: dotCount,
+        ConEx.DotProgress(InputItemCount, true, ct: ct, batchCount: dotCount,
             dotColorFg: ConsoleColor.Magenta, dotColorBg: ConsoleColor.DarkMagenta);
     }
 
