@@ -6,9 +6,6 @@ public static class StringExtensions
 {
     public static bool EqualsNoCase(this string? a, string? b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
-    public static bool EqualsOrdinalIgnoreCase(this string? a, string? b) =>
-        string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
-
     public static string RegexReplace(this string input, string pattern, string replacement,
         RegexOptions options = RegexOptions.None) => Regex.Replace(input, pattern, replacement, options);
 

@@ -1030,7 +1030,7 @@ public class CcDictBuilder
 
             var origLower = mw.Word?.ToLowerInvariant() ?? string.Empty;
             var lemmaLower = !String.IsNullOrEmpty(mw.Lemma) ? mw.Lemma.ToLowerInvariant() : origLower;
-            var title = mw.Lemma.EqualsOrdinalIgnoreCase(mw.Word) ? mw.Lemma : mw.Word;
+            var title = mw.Lemma.EqualsNoCase(mw.Word) ? mw.Lemma : mw.Word;
             if (title == origLower)
             {
                 title = null;
@@ -1040,7 +1040,7 @@ public class CcDictBuilder
             var refId = (lemmaLower == origLower) ? null : StringUtils.GenMd5ObjectId(lemmaLower, salt);
             var id = StringUtils.GenMd5ObjectId(origLower, salt);
             var def = string.IsNullOrEmpty(transWord.Text) ? string.Empty : transWord.Text;
-            if (def.EqualsOrdinalIgnoreCase(origLower))
+            if (def.EqualsNoCase(origLower))
             {
                 def = string.Empty;
             }
