@@ -23,8 +23,8 @@ public class BingAuthExsDbBuilder
     /// Creates a new <see cref="BingAuthExsDbBuilder"/>.
     /// </summary>
     /// <param name="ioC"><see cref="IServiceProvider"/>.</param>
-    /// <param name="bingDictDbFilePath">The file path of the input file BingDictMeanings.mpk.</param>
-    /// <param name="exsIdDbFilePath">The file path of the file ExsIds.mpk.</param>
+    /// <param name="bingDictDbFilePath">The file path of the input file BingDict.db3.</param>
+    /// <param name="exsIdDbFilePath">The file path of the file ExsId.db3.</param>
     /// <param name="batchCount">Number of items processed per batch (before creating/updating the items on disk)</param>
     public BingAuthExsDbBuilder(IServiceProvider ioC, string bingDictDbFilePath, string exsIdDbFilePath,
         int batchCount = 1000)
@@ -56,16 +56,16 @@ public class BingAuthExsDbBuilder
     public int SentenceCount { get; private set; }
 
     /// <summary>
-    /// Gets the number of items added to ExsIds.mpk.
+    /// Gets the number of items added to ExsId.db3.
     /// </summary>
     public int ItemCountAddedToExsIds { get; private set; }
 
     /// <summary>
-    /// <p>Builds and generates db files from <see cref="BingDictEntryEntity"/> items in BingDictMeanings.mpk.</p>
+    /// <p>Builds and generates db files from <see cref="BingDictEntryEntity"/> items in BingDict.db3.</p>
     /// <p><see cref="InputItemCount"/>, <see cref="AuthItemCount"/>, <see cref="AuthItemCountWithoutSentenceCount"/>,
     /// <see cref="SentenceCount"/>, <see cref="ItemCountAddedToExsIds"/></p>
     /// </summary>
-    /// <param name="outFilePath">the output file path of BingExsMeanings.mpk</param>
+    /// <param name="outFilePath">the output file path of BingAuthExs.db3</param>
     /// <param name="limit">The max. number of input items, default value = -1 which means no restriction.</param>
     /// <param name="ct"><see cref="CancellationToken"/></param>
     public Task Build(string outFilePath, int limit = -1, CancellationToken ct = default)
@@ -130,17 +130,17 @@ public class BingAuthExsDbBuilder
                 if (pvDef?.VerboseDefs == null)
                     continue;
 
-                List<List<BilingualText>> bilingualTexts = pvDef.VerboseDefs.Select(t => t.BlExamples).ToList();
+                List<List<BilingualText>> exampleLists = pvDef.VerboseDefs.Select(t => t.BlExamples).ToList();
 
                 if (pvDef.IdiomDefs != null)
-                    bilingualTexts.AddRange(pvDef.IdiomDefs.Select(t => t.Examples));
+                    exampleLists.AddRange(pvDef.IdiomDefs.Select(t => t.Examples));
 
-                foreach (List<BilingualText> bilingualText in bilingualTexts)
+                foreach (List<BilingualText> examples in exampleLists)
                 {
-                    if (bilingualText == null)
+                    if (examples == null)
                         continue;
 
-                    foreach (BilingualText bt in bilingualText)
+                    foreach (BilingualText bt in examples)
                     {
                         // The text string before normalizing
                         string sourceText = bt.SourceText?.Trim();
@@ -202,7 +202,7 @@ public class BingAuthExsDbBuilder
         ConEx.DotProgress(InputItemCount, true, ct, _batchCount, 5, null, null, null, localFlushData);
         outDs.Vacuum();
 
-        // Vacuum ExsIds.mpk only if there were new items added to it
+        // Vacuum ExsId.db3 only if there were new items added to it
         if (ItemCountAddedToExsIds > 0)
             exsIdDs.Vacuum();
         return Task.FromResult(0);

@@ -10,52 +10,52 @@ public class BingDictCreator
 {
     private readonly string tableName = "BingDict";
 
-    private const string Col1 = "HeadWord";
-    private const string Col2 = "Word";
-    private const string Col3 = "PhoneticUs";
-    private const string Col4 = "PhoneticUk";
-    private const string Col5 = "PosDefs";
-    private const string Col6 = "Inflections";
-    private const string Col7 = "Synonyms";
-    private const string Col8 = "Antonyms";
-    private const string Col9 = "Colls";
-    private const string Col10 = "AuthEcDefs";
-    private const string Col11 = "EcDefs";
-    private const string Col12 = "EeDefs";
-    private const string Col13 = "WebDefs";
-    private const string Col14 = "Examples";
-    private const string Col15 = "Similars";
+    private const string HeadWordCol = "HeadWord";
+    private const string WordCol = "Word";
+    private const string PhoneticUsCol = "PhoneticUs";
+    private const string PhoneticUkCol = "PhoneticUk";
+    private const string PosDefsCol = "PosDefs";
+    private const string InflectionsCol = "Inflections";
+    private const string SynonymsCol = "Synonyms";
+    private const string AntonymsCol = "Antonyms";
+    private const string CollsCol = "Colls";
+    private const string AuthEcDefsCol = "AuthEcDefs";
+    private const string EcDefsCol = "EcDefs";
+    private const string EeDefsCol = "EeDefs";
+    private const string WebDefsCol = "WebDefs";
+    private const string ExamplesCol = "Examples";
+    private const string SimilarsCol = "Similars";
     private static readonly string[] InsertColumns =
     [
-        Col1, Col2, Col3, Col4, Col5, Col6, Col7, Col8, Col9, Col10,
-        Col11, Col12, Col13, Col14, Col15
+        HeadWordCol, WordCol, PhoneticUsCol, PhoneticUkCol, PosDefsCol, InflectionsCol, SynonymsCol, AntonymsCol, CollsCol, AuthEcDefsCol,
+        EcDefsCol, EeDefsCol, WebDefsCol, ExamplesCol, SimilarsCol
     ];
 
     private void CreateTable(SqliteConnection conn)
     {
         var sql = $"DROP TABLE IF EXISTS {tableName};\n" + $@"CREATE TABLE {tableName} " +
-            $@"({Col1}, {Col2}, {Col3}, {Col4}, {Col5}, {Col6}, {Col7}, {Col8}, {Col9}, {Col10}, {Col11}, {Col12}, {Col13}, {Col14}, {Col15});";
+            $@"({HeadWordCol}, {WordCol}, {PhoneticUsCol}, {PhoneticUkCol}, {PosDefsCol}, {InflectionsCol}, {SynonymsCol}, {AntonymsCol}, {CollsCol}, {AuthEcDefsCol}, {EcDefsCol}, {EeDefsCol}, {WebDefsCol}, {ExamplesCol}, {SimilarsCol});";
 
         SqliteHelper.ExecuteAll(conn, sql);
     }
 
     private static void SetInsertParameters(SqliteCommand cmd, BingDictEntryEntity dictContent)
     {
-        cmd.Parameters[$"@{Col1}"].Value = (object?)dictContent.Headword  ?? DBNull.Value;
-        cmd.Parameters[$"@{Col2}"].Value = (object?)dictContent.Word  ?? DBNull.Value;
-        cmd.Parameters[$"@{Col3}"].Value = (object?)dictContent.PhoneticUs  ?? DBNull.Value;
-        cmd.Parameters[$"@{Col4}"].Value = (object?)dictContent.PhoneticUk  ?? DBNull.Value;
-        cmd.Parameters[$"@{Col5}"].Value = (object?)JsonSerializer.Serialize(dictContent.PosDefs)  ?? DBNull.Value;
-        cmd.Parameters[$"@{Col6}"].Value = (object?)JsonSerializer.Serialize(dictContent.Inflections)  ?? DBNull.Value;
-        cmd.Parameters[$"@{Col7}"].Value = (object?)JsonSerializer.Serialize(dictContent.Synonyms)  ?? DBNull.Value;
-        cmd.Parameters[$"@{Col8}"].Value = (object?)JsonSerializer.Serialize(dictContent.Antonyms)  ?? DBNull.Value;
-        cmd.Parameters[$"@{Col9}"].Value = (object?)JsonSerializer.Serialize(dictContent.Colls)  ?? DBNull.Value;
-        cmd.Parameters[$"@{Col10}"].Value = (object?)JsonSerializer.Serialize(dictContent.EcAuthDef)  ?? DBNull.Value;
-        cmd.Parameters[$"@{Col11}"].Value = (object?)JsonSerializer.Serialize(dictContent.EcDefs)  ?? DBNull.Value;
-        cmd.Parameters[$"@{Col12}"].Value = (object?)JsonSerializer.Serialize(dictContent.EeDefs)  ?? DBNull.Value;
-        cmd.Parameters[$"@{Col13}"].Value = (object?)JsonSerializer.Serialize(dictContent.WebDefs)  ?? DBNull.Value;
-        cmd.Parameters[$"@{Col14}"].Value = (object?)JsonSerializer.Serialize(dictContent.Examples)  ?? DBNull.Value;
-        cmd.Parameters[$"@{Col15}"].Value = (object?)JsonSerializer.Serialize(dictContent.Similars)  ?? DBNull.Value;
+        cmd.Parameters[$"@{HeadWordCol}"].Value = (object?)dictContent.Headword  ?? DBNull.Value;
+        cmd.Parameters[$"@{WordCol}"].Value = (object?)dictContent.Word  ?? DBNull.Value;
+        cmd.Parameters[$"@{PhoneticUsCol}"].Value = (object?)dictContent.PhoneticUs  ?? DBNull.Value;
+        cmd.Parameters[$"@{PhoneticUkCol}"].Value = (object?)dictContent.PhoneticUk  ?? DBNull.Value;
+        cmd.Parameters[$"@{PosDefsCol}"].Value = JsonSerializer.Serialize(dictContent.PosDefs);
+        cmd.Parameters[$"@{InflectionsCol}"].Value = JsonSerializer.Serialize(dictContent.Inflections);
+        cmd.Parameters[$"@{SynonymsCol}"].Value = JsonSerializer.Serialize(dictContent.Synonyms);
+        cmd.Parameters[$"@{AntonymsCol}"].Value = JsonSerializer.Serialize(dictContent.Antonyms);
+        cmd.Parameters[$"@{CollsCol}"].Value = JsonSerializer.Serialize(dictContent.Colls);
+        cmd.Parameters[$"@{AuthEcDefsCol}"].Value = JsonSerializer.Serialize(dictContent.EcAuthDef);
+        cmd.Parameters[$"@{EcDefsCol}"].Value = JsonSerializer.Serialize(dictContent.EcDefs);
+        cmd.Parameters[$"@{EeDefsCol}"].Value = JsonSerializer.Serialize(dictContent.EeDefs);
+        cmd.Parameters[$"@{WebDefsCol}"].Value = JsonSerializer.Serialize(dictContent.WebDefs);
+        cmd.Parameters[$"@{ExamplesCol}"].Value = JsonSerializer.Serialize(dictContent.Examples);
+        cmd.Parameters[$"@{SimilarsCol}"].Value = JsonSerializer.Serialize(dictContent.Similars);
     }
 
     public void BuildFromDbFile(string sourceDbFilePath, string dbFilePath, int maxItems = -1,
@@ -67,7 +67,7 @@ public class BingDictCreator
 
         var parser = new BingDictHtmlParser();
 
-        var num = 0;
+        var count = 0;
         try
         {
             SqliteHelper.RunInTransaction(conn, c =>
@@ -75,15 +75,15 @@ public class BingDictCreator
                 var allContents = ReadHtmlContent(sourceConn);
 
                 using var insertCmd = SqliteHelper.CreateInsertCommand(c, tableName, InsertColumns);
-                ConEx.DotProgress(num, ct: ct);
+                ConEx.DotProgress(count, ct: ct);
                 foreach (var htmlFileNameContent in allContents)
                 {
-                    if (maxItems >= 0 && num >= maxItems)
+                    if (maxItems >= 0 && count >= maxItems)
                         break;
                     var name = htmlFileNameContent.Item1;
                     var content = htmlFileNameContent.Item2;
 
-                    var dictContent = parser.ParseHtml(content)!;
+                    var dictContent = parser.ParseHtml(content);
 
                     if (dictContent == null)
                     {
@@ -95,7 +95,7 @@ public class BingDictCreator
 
                     SetInsertParameters(insertCmd, dictContent);
                     insertCmd.ExecuteNonQuery();
-                    if (!ConEx.DotProgress(++num, ct: ct))
+                    if (!ConEx.DotProgress(++count, ct: ct))
                         break;
                 }
             });
@@ -108,7 +108,7 @@ public class BingDictCreator
         }
 
         ConEx.Ln();
-        ConEx.EmInfo($"{num} items saved.");
+        ConEx.EmInfo($"{count} items saved.");
     }
 
     private IEnumerable<(string, string)> ReadHtmlContent(SqliteConnection conn)
@@ -141,7 +141,7 @@ public class BingDictCreator
                 {
                     var content = sr.ReadToEnd();
 
-                    var dictContent = parser.ParseHtml(content)!;
+                    var dictContent = parser.ParseHtml(content);
 
                     if (dictContent == null)
                     {
@@ -149,7 +149,7 @@ public class BingDictCreator
                         return !ct.IsCancellationRequested;
                     }
 
-                    SetInsertParameters(cmd, dictContent!);
+                    SetInsertParameters(cmd, dictContent);
                     cmd.ExecuteNonQuery();
                 }
 

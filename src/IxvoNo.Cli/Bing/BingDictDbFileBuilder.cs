@@ -36,9 +36,9 @@ public class BingDictDbFileBuilder
                 var name = textFileEntity.FilePath;
                 var content = textFileEntity.Content;
 
-                var temp = parser.ParseHtml(content)!;
+                var entry = parser.ParseHtml(content);
 
-                if (temp == null)
+                if (entry == null)
                 {
                     Warn($"No input word found in '{name}'");
                     if (ct.IsCancellationRequested)
@@ -46,7 +46,7 @@ public class BingDictDbFileBuilder
                     continue;
                 }
 
-                bingDictEntries.Add(temp);
+                bingDictEntries.Add(entry);
 
                 if (!DotProgress(++count, ct: ct, batchCount: batchCount, onBatch: () =>
                 {
@@ -57,7 +57,7 @@ public class BingDictDbFileBuilder
                     break;
             }
 
-            DotProgress(count, true, ct, 1000, 5, null, null, null, () =>
+            DotProgress(count, true, ct, batchCount, 5, null, null, null, () =>
             {
                 var isAllCreated = bingDictDs.CreateOrUpdateAll(bingDictEntries);
                 bingDictEntries.Clear();
@@ -95,15 +95,15 @@ public class BingDictDbFileBuilder
                 {
                     var content = sr.ReadToEnd();
 
-                    var temp = parser.ParseHtml(content)!;
+                    var entry = parser.ParseHtml(content);
 
-                    if (temp == null)
+                    if (entry == null)
                     {
                         Warn($"No input word found in '{rawFile}'");
                         return !ct.IsCancellationRequested;
                     }
 
-                    bingDictEntries.Add(temp);
+                    bingDictEntries.Add(entry);
 
                     count = num + 1;
 
@@ -116,7 +116,7 @@ public class BingDictDbFileBuilder
                 }
             }, ct);
 
-            DotProgress(count, true, ct, 1000, 5, null, null, null, () =>
+            DotProgress(count, true, ct, batchCount, 5, null, null, null, () =>
             {
                 var isAllCreated = bingDictDs.CreateOrUpdateAll(bingDictEntries);
                 bingDictEntries.Clear();

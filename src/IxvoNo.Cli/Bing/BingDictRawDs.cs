@@ -29,17 +29,17 @@ public class BingDictRawDs : IBingDictRawDs
 
     public IEnumerable<BingDictRawEntity> FindAll()
     {
-        return SqliteHelper.Query(Conn, @"SELECT rowid, ""Word"", ""Headword"", ""PhoneticUs"", ""PhoneticUk"", ""PosDefs"", ""Inflections"", ""Synonyms"", ""Antonyms"", ""Colls"", ""EcAuthDef"", ""EcPmDefs"", ""EePmDefs"", ""WebDefs"", ""Similars"", ""Examples"" FROM ""Entries""", ReadEntity);
+        return SqliteHelper.Query(Conn, $@"SELECT {SelectCols} FROM ""Entries""", ReadEntity);
     }
 
     public BingDictRawEntity? FindOneByWord(string word)
     {
-        return SqliteHelper.QuerySingle(Conn, @"SELECT rowid, ""Word"", ""Headword"", ""PhoneticUs"", ""PhoneticUk"", ""PosDefs"", ""Inflections"", ""Synonyms"", ""Antonyms"", ""Colls"", ""EcAuthDef"", ""EcPmDefs"", ""EePmDefs"", ""WebDefs"", ""Similars"", ""Examples"" FROM ""Entries"" WHERE ""Word"" = @p COLLATE NOCASE LIMIT 1", ReadEntity, ("p", word));
+        return SqliteHelper.QuerySingle(Conn, $@"SELECT {SelectCols} FROM ""Entries"" WHERE ""Word"" = @p COLLATE NOCASE LIMIT 1", ReadEntity, ("p", word));
     }
 
     public BingDictRawEntity? FindByIid(long iid)
     {
-        return SqliteHelper.QuerySingle(Conn, @"SELECT rowid, ""Word"", ""Headword"", ""PhoneticUs"", ""PhoneticUk"", ""PosDefs"", ""Inflections"", ""Synonyms"", ""Antonyms"", ""Colls"", ""EcAuthDef"", ""EcPmDefs"", ""EePmDefs"", ""WebDefs"", ""Similars"", ""Examples"" FROM ""Entries"" WHERE rowid = @iid LIMIT 1", ReadEntity, ("iid", iid));
+        return SqliteHelper.QuerySingle(Conn, $@"SELECT {SelectCols} FROM ""Entries"" WHERE rowid = @iid LIMIT 1", ReadEntity, ("iid", iid));
     }
 
     public void InitTable()

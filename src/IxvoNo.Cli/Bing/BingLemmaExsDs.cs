@@ -71,8 +71,8 @@ public class BingLemmaExsDs: IBingLemmaExsDs {
 
     private static void SetParameters(SqliteCommand cmd, BingLemmaExsEntity entity) {
         cmd.Parameters["@Lemma"].Value = (object?)entity.Lemma ?? DBNull.Value;
-        cmd.Parameters["@ExsId"].Value = (object?)entity.ExsId ?? DBNull.Value;
-        cmd.Parameters["@Ord"].Value = (object?)entity.Ordinal ?? DBNull.Value;
+        cmd.Parameters["@ExsId"].Value = entity.ExsId;
+        cmd.Parameters["@Ord"].Value = entity.Ordinal;
     }
 
     private static BingLemmaExsEntity ReadEntity(SqliteDataReader reader) {

@@ -105,7 +105,7 @@ public class BingMidWebExsDs : IBingMidWebExsDs
     private static void SetParameters(SqliteCommand cmd, BingMidWebExsEntity entity)
     {
         cmd.Parameters["@Word"].Value = entity.Word ?? (object)DBNull.Value;
-        cmd.Parameters["@Page"].Value = (object?)entity.Page ?? DBNull.Value;
+        cmd.Parameters["@Page"].Value = entity.Page;
         cmd.Parameters["@Examples"].Value = entity.Examples == null ? DBNull.Value : JsonSerializer.Serialize(entity.Examples, JsonSerializerOptionsEx.Default);
     }
 

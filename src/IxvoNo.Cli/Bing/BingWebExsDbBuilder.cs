@@ -34,8 +34,8 @@ public class BingWebExsDbBuilder
         }
 
 
-        using var mwed = new BingMidWebExsDs.Factory(_ioC).CreateDs(_bingMidWebExsDbFilePath);
-        using var exsids = new ExsIdDs.Factory(_ioC).CreateDs(_exsIdDbFilePath);
+        using var midWebExsDs = new BingMidWebExsDs.Factory(_ioC).CreateDs(_bingMidWebExsDbFilePath);
+        using var exsIdDs = new ExsIdDs.Factory(_ioC).CreateDs(_exsIdDbFilePath);
         using var outDs = new BingExsDs.Factory(_ioC).CreateDs(outFilePath);
         using var outLemmaExsDs = new BingLemmaExsDs.Factory(_ioC).CreateDs(outFilePath);
 
@@ -54,12 +54,12 @@ public class BingWebExsDbBuilder
             return r1 & r2;
         };
 
-        var list = mwed.FindAll();
+        var midEntities = midWebExsDs.FindAll();
 
         int maxIid = 0;
-        const int lemmaPageModifier = 10;
+        const int examplesPerPage = 10;
         ConEx.DotProgress(InputItemCount, false, ct, _batchCount, 5, null, null, null, null, ConsoleColor.Magenta, ConsoleColor.DarkMagenta);
-        foreach (BingMidWebExsEntity e in list)
+        foreach (BingMidWebExsEntity e in midEntities)
         {
             if (limit >= 0 && InputItemCount >= limit) break;
             if (ct.IsCancellationRequested) break;
@@ -67,29 +67,29 @@ public class BingWebExsDbBuilder
             InputItemCount++;
 
             var lemma = e.Word.ToLowerInvariant().Trim();
-            var lp = Math.Max(e.Page, 1);
-            int lpi = 0;
-            foreach (var href in e.Examples)
+            var page = Math.Max(e.Page, 1);
+            int indexOnPage = 0;
+            foreach (var example in e.Examples)
             {
-                lpi++;
+                indexOnPage++;
                 string? text = null;
                 string? trans = null;
-                string? trans1 = null;
-                string src = href.Href.Title;
-                foreach (var exsEx in href.Examples)
+                string? pinyin = null;
+                string src = example.Href.Title;
+                foreach (var line in example.Examples)
                 {
-                    var lang = exsEx.Language;
+                    var lang = line.Language;
                     if (lang == "en")
                     {
-                        text = exsEx.ToSentence();
+                        text = line.ToSentence();
                     }
                     else if (lang == "cn")
                     {
-                        trans = exsEx.ToSentence();
+                        trans = line.ToSentence();
                     }
                     else if (lang == "pinyin")
                     {
-                        trans1 = exsEx.ToSentence();
+                        pinyin = line.ToSentence();
                     }
                     else
                     {
@@ -99,19 +99,19 @@ public class BingWebExsDbBuilder
 
                 if (!string.IsNullOrWhiteSpace(trans) && !string.IsNullOrWhiteSpace(text))
                 {
-                    var exsIdEntity = outEntities.Find(t => t.Text.EqualsNoCase(text)) ?? outDs.FindOneByText(text);
+                    var exsEntity = outEntities.Find(t => t.Text.EqualsNoCase(text)) ?? outDs.FindOneByText(text);
 
-                    int exsIid = !exsIdEntity.IsNullOrEmpty() ? exsIdEntity.IntId : ++maxIid;
+                    int exsIid = !exsEntity.IsNullOrEmpty() ? exsEntity.IntId : ++maxIid;
 
-                    if (exsIdEntity.IsNullOrEmpty())
+                    if (exsEntity.IsNullOrEmpty())
                     {
-                        ExsIdEntity? exsId = exsids.FindOneByText(text);
-                        string id = exsId.IsNullOrEmpty() ? MongoId.GenerateNewId().ToString() : exsId.Id;
+                        ExsIdEntity? exsIdEntity = exsIdDs.FindOneByText(text);
+                        string id = exsIdEntity.IsNullOrEmpty() ? MongoId.GenerateNewId().ToString() : exsIdEntity.Id;
 
                         if (string.IsNullOrEmpty(id)) throw new Exception("Id should not be null. (in ExsIds." + text + ")");
-                        if (exsId.IsNullOrEmpty())
+                        if (exsIdEntity.IsNullOrEmpty())
                         {
-                            exsids.CreateOrUpdate(new ExsIdEntity.Builder { Id = id, Text = text }.Build());
+                            exsIdDs.CreateOrUpdate(new ExsIdEntity.Builder { Id = id, Text = text }.Build());
                             ItemCountAddedToExsIds++;
                         }
 
@@ -121,7 +121,7 @@ public class BingWebExsDbBuilder
                             Id = id,
                             Text = text,
                             Trans = trans,
-                            Trans1 = trans1,
+                            Trans1 = pinyin,
                             Src = src,
                         }.Build());
                     }
@@ -130,7 +130,7 @@ public class BingWebExsDbBuilder
                     {
                         Lemma = lemma,
                         ExsId = exsIid,
-                        Ordinal = (lp - 1) * lemmaPageModifier + lpi,
+                        Ordinal = (page - 1) * examplesPerPage + indexOnPage,
                     }.Build());
                 }
             }
@@ -144,7 +144,7 @@ public class BingWebExsDbBuilder
 
         outDs.Vacuum();
 
-        if (ItemCountAddedToExsIds > 0) exsids.Vacuum();
+        if (ItemCountAddedToExsIds > 0) exsIdDs.Vacuum();
         return Task.FromResult(0);
     }
 }

@@ -193,17 +193,17 @@ renamed to {Path.GetFileName(newOutputFilePath)}");
 
         var outEntities = new List<ExsIdEntity>();
 
-        var k = 0;
-        var fKnown = 0;
+        var inputCount = 0;
+        var knownCount = 0;
         var batch = 10_000;
 
-        ConEx.DotProgress(k, false, ct: ct, batchCount: batch);
+        ConEx.DotProgress(inputCount, false, ct: ct, batchCount: batch);
 
         var sources = ds.FindAll();
 
         foreach (var bingExsEntity in sources)
         {
-            if (limit >= 0 && k >= limit)
+            if (limit >= 0 && inputCount >= limit)
             {
                 break;
             }
@@ -213,12 +213,12 @@ renamed to {Path.GetFileName(newOutputFilePath)}");
                 break;
             }
 
-            k++;
+            inputCount++;
 
             if (string.IsNullOrEmpty(bingExsEntity.Id))
             {
                 ConEx.Error($"Id is NULL");
-                ConEx.DotProgress(k, false, ct: ct, batchCount: batch);
+                ConEx.DotProgress(inputCount, false, ct: ct, batchCount: batch);
                 continue;
             }
 
@@ -226,19 +226,19 @@ renamed to {Path.GetFileName(newOutputFilePath)}");
 
             if (!known.IsNullOrEmpty() && !string.IsNullOrEmpty(known.Id))
             {
-                fKnown++;
-                ConEx.DotProgress(k, false, ct: ct, batchCount: batch);
+                knownCount++;
+                ConEx.DotProgress(inputCount, false, ct: ct, batchCount: batch);
                 continue;
             }
 
-            var exsEntity = (new ExsIdEntity.Builder
+            var exsIdEntity = (new ExsIdEntity.Builder
             {
                 Id = bingExsEntity.Id,
                 Text = bingExsEntity.Text
             }).Build();
 
-            outEntities.Add(exsEntity);
-            ConEx.DotProgress(k, false, ct: ct, batchCount: batch, onBatch: () =>
+            outEntities.Add(exsIdEntity);
+            ConEx.DotProgress(inputCount, false, ct: ct, batchCount: batch, onBatch: () =>
             {
                 var success = outDs.CreateOrUpdateAll(outEntities);
                 outEntities.Clear();
@@ -246,14 +246,14 @@ renamed to {Path.GetFileName(newOutputFilePath)}");
             });
         }
 
-        ConEx.DotProgress(k, true, ct, batch, 5, null, null, null, () =>
+        ConEx.DotProgress(inputCount, true, ct, batch, 5, null, null, null, () =>
         {
             var success = outDs.CreateOrUpdateAll(outEntities);
             outEntities.Clear();
             return success;
         });
 
-        ConEx.Info($"Found: {fKnown}");
+        ConEx.Info($"Found: {knownCount}");
 
         return Task.FromResult(0);
     }
