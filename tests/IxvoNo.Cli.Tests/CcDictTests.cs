@@ -9,7 +9,7 @@ namespace IxvoNo.Cli.Tests;
 public class CcDictTests : ErDataTests
 {
     const string WordList = "# comment\nabandon\nability\n/skip\nzzz\n";
-    const string Columns = "SELECT Key, Title, RefId IS NOT NULL, PhoneticA, Def FROM Entries";
+    const string EntriesSql = "SELECT Key, Title, RefId IS NOT NULL, PhoneticA, Def FROM Entries";
 
     string CcDir => Path.Combine(Working, "cc_dicts", "en");
     string DistDir => Path.Combine(Root, "dist", "cc_dicts", "en");
@@ -112,8 +112,8 @@ public class CcDictTests : ErDataTests
 
         Run("CcDict", "BuildCcDictFromJsonl", "en", "zh,ja");
 
-        Assert.Equal(["abandon||0||x\t放弃"], Rows(Path.Combine(DistDir, "cc_dict_en_zh.db3"), Columns));
-        Assert.Equal(["abandon||0||x\t捨てる"], Rows(Path.Combine(DistDir, "cc_dict_en_ja.db3"), Columns));
+        Assert.Equal(["abandon||0||x\t放弃"], Rows(Path.Combine(DistDir, "cc_dict_en_zh.db3"), EntriesSql));
+        Assert.Equal(["abandon||0||x\t捨てる"], Rows(Path.Combine(DistDir, "cc_dict_en_ja.db3"), EntriesSql));
         Assert.Equal(["bad\tline\tof\tfour"], File.ReadAllLines(Path.Combine(CcDir, "cc_dict_en_zh-ja_batch_invalid.tsv")));
     }
 
@@ -127,10 +127,10 @@ public class CcDictTests : ErDataTests
         Run("CcDict", "BuildCcDictFromTsv", "en", "zh");
 
         string en = Path.Combine(DistDir, "cc_dict_en_en.db3");
-        Assert.Equal(["abandon||0|ə|VERB\tto leave", "abandoned|Abandoned|1|əd|ADJ\tleft"], Rows(en, Columns));
+        Assert.Equal(["abandon||0|ə|VERB\tto leave", "abandoned|Abandoned|1|əd|ADJ\tleft"], Rows(en, EntriesSql));
         Assert.Equal(Rows(en, "SELECT Id FROM Entries WHERE Key = 'abandon'"),
             Rows(en, "SELECT RefId FROM Entries WHERE Key = 'abandoned'"));
-        Assert.Equal(["abandoned|Abandoned|1|əd|ADJ\t被抛弃的"], Rows(Path.Combine(DistDir, "cc_dict_en_zh.db3"), Columns));
+        Assert.Equal(["abandoned|Abandoned|1|əd|ADJ\t被抛弃的"], Rows(Path.Combine(DistDir, "cc_dict_en_zh.db3"), EntriesSql));
     }
 
     [Theory]
@@ -147,7 +147,7 @@ public class CcDictTests : ErDataTests
         string[] args = ["CcDict", "FixCcDict", "en", "--inFile", "cc_dict_en_zh.db3", "--refFile", "cc_dict_en_en.db3"];
         Run(fields == null ? args : [.. args, "--fields", fields]);
 
-        Assert.Equal([expected], Rows(Path.Combine(DistDir, "cc_dict_en_zh.db3"), Columns));
+        Assert.Equal([expected], Rows(Path.Combine(DistDir, "cc_dict_en_zh.db3"), EntriesSql));
     }
 
     [Fact]

@@ -9,7 +9,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using IxvoNo.Article;
 using IxvoNo.Catalyst.Base;
-using IxvoNo.Cli.CcDict;
 using IxvoNo.Cli.Utils;
 using IxvoNo.Internal;
 using IxvoNo.Internal.CommandLine;
@@ -26,13 +25,13 @@ public class CcDictBuilder
 {
     public const string CcDictsDirName = "cc_dicts";
     private readonly Dictionary<string, List<string>> _keyLines = new();
-    private readonly IxvoNo.Article.IWordTranslatorFactory _wordTranslatorFactory;
+    private readonly IWordTranslatorFactory _wordTranslatorFactory;
     private readonly string _endPoint;
 
     public CcDictBuilder(IServiceProvider ioC, string endPoint = "")
     {
         IoC = ioC;
-        _wordTranslatorFactory = IoC.GetRequiredService<IxvoNo.Article.IWordTranslatorFactory>();
+        _wordTranslatorFactory = IoC.GetRequiredService<IWordTranslatorFactory>();
         _endPoint = endPoint;
     }
 
@@ -125,7 +124,7 @@ public class CcDictBuilder
 
             using (var reader = File.OpenText(wordListFilePath))
             {
-                while (!reader.EndOfStream == true)
+                while (!reader.EndOfStream)
                 {
                     if (limit >= 0 && InputItemCount >= limit)
                     {
@@ -294,7 +293,7 @@ public class CcDictBuilder
         {
             using (var reader = File.OpenText(wordListFilePath))
             {
-                while (!reader.EndOfStream == true)
+                while (!reader.EndOfStream)
                 {
                     if (limit >= 0 && InputItemCount >= limit)
                     {
@@ -402,7 +401,7 @@ public class CcDictBuilder
         {
             using (var reader = File.OpenText(batchResultFilePath))
             {
-                while (!reader.EndOfStream == true)
+                while (!reader.EndOfStream)
                 {
                     var line = await reader.ReadLineAsync(ct);
                     if (string.IsNullOrEmpty(line))
@@ -431,7 +430,7 @@ public class CcDictBuilder
                     var mwStrings = jsonString.Split('\n');
                     foreach (var mwString in mwStrings)
                     {
-                        await TranslateWordsAndSaveAsync(translator, sourceLang, targetLangs,
+                        await DecodeAndSaveAsync(translator, sourceLang, targetLangs,
                             outDss, mwString,
                             invalidFileWriter, refDs, delimiter, ct);
                     }
@@ -465,21 +464,20 @@ public class CcDictBuilder
             dotColorFg: ConsoleColor.Magenta, dotColorBg: ConsoleColor.DarkMagenta);
     }
 
-    private async Task TranslateWordsAndSaveAsync(IxvoNo.Article.IWordTranslator translator,
+    private async Task DecodeAndSaveAsync(IWordTranslator translator,
         string sourceLang, string[] targetLangs, LiteLemmaDs[] dss, 
         string queryResult,
-        StreamWriter? invalidFileWriter1, LiteLemmaDs? refDs = null, string delimiter = "\t",
-        CancellationToken ct1 = default)
+        StreamWriter? invalidFileWriter, LiteLemmaDs? refDs = null, string delimiter = "\t",
+        CancellationToken ct = default)
     {
-        List<string> invalidLines;
-        var mwsJson = translator.ConvertToJson(queryResult, out invalidLines, delimiter);
+        var mwsJson = translator.ConvertToJson(queryResult, out var invalidLines, delimiter);
 
-        if (invalidFileWriter1 != null)
+        if (invalidFileWriter != null)
         {
             foreach (var line in invalidLines)
             {
-                await invalidFileWriter1.WriteLineAsync(line);
-                await invalidFileWriter1.FlushAsync(ct1);
+                await invalidFileWriter.WriteLineAsync(line);
+                await invalidFileWriter.FlushAsync(ct);
             }
         }
 
@@ -498,8 +496,7 @@ public class CcDictBuilder
             {
                 foreach (var entity in entities)
                 {
-                    var temp = FixEntity(entity, refDs);
-                    list.Add(temp);
+                    list.Add(FixEntity(entity, refDs));
                 }
             }
 
@@ -520,7 +517,7 @@ public class CcDictBuilder
     /// <summary>
     /// Apply this method if you got a properly formed .db file in the first place.
     /// </summary>
-    public async Task BuildCcDictTsvFile(string sourceLang, string[] targetLangs,
+    public async Task BuildCcDictFromTsv(string sourceLang, string[] targetLangs,
         string tsvFilePath,
         string? refDbFilePath, string[] outDbFilePaths,
         string? invalidFilePath, string? outRawFilePath,
@@ -559,7 +556,7 @@ public class CcDictBuilder
         {
             using (var reader = File.OpenText(tsvFilePath))
             {
-                while (!reader.EndOfStream == true)
+                while (!reader.EndOfStream)
                 {
                     var mwString = await reader.ReadLineAsync(ct);
                     if (string.IsNullOrEmpty(mwString))
@@ -690,8 +687,7 @@ public class CcDictBuilder
         {
             foreach (var entity in entities)
             {
-                var temp = fixer.FixEntity(entity);
-                list.Add(temp);
+                list.Add(fixer.FixEntity(entity));
             }
         }
 
@@ -721,8 +717,7 @@ public class CcDictBuilder
             {
                 foreach (var entity in entities)
                 {
-                    var temp = fixer.FixEntity(entity);
-                    list.Add(temp);
+                    list.Add(fixer.FixEntity(entity));
                 }
             }
 
@@ -746,8 +741,8 @@ public class CcDictBuilder
             return entity;
         }
 
-        var refE = refDs.FindOneByKey(entity.Key);
-        if (refE == null || refE.IsEmpty)
+        var refEntity = refDs.FindOneByKey(entity.Key);
+        if (refEntity == null || refEntity.IsEmpty)
         {
             return entity;
         }
@@ -755,13 +750,13 @@ public class CcDictBuilder
         var builder = new LiteLemmaEntity.Builder();
         builder.CopyFrom(entity);
 
-        builder.Id = refE.Id;
-        builder.RefId = refE.RefId;
-        builder.Title = refE.Title;
-        builder.Key = refE.Key;
-        builder.PhoneticA = refE.PhoneticA;
-        builder.PhoneticB = refE.PhoneticB;
-        builder.FreqRank = refE.FreqRank;
+        builder.Id = refEntity.Id;
+        builder.RefId = refEntity.RefId;
+        builder.Title = refEntity.Title;
+        builder.Key = refEntity.Key;
+        builder.PhoneticA = refEntity.PhoneticA;
+        builder.PhoneticB = refEntity.PhoneticB;
+        builder.FreqRank = refEntity.FreqRank;
 
         return builder.Build();
     }
@@ -793,7 +788,7 @@ public class CcDictBuilder
         {
             using (var reader = File.OpenText(inRawFilePath))
             {
-                while (!reader.EndOfStream == true)
+                while (!reader.EndOfStream)
                 {
                     var line = await reader.ReadLineAsync(ct);
                     var mwString = line?.Trim();
@@ -821,8 +816,8 @@ public class CcDictBuilder
                         // No Word
                         IncKeyCount("No Word", mwString);
                     }
-                    else if ((noPos == false && string.IsNullOrEmpty(mw.Pos)) ||
-                             (noPos == false && !validPosNames.Contains(mw.Pos)))
+                    else if ((!noPos && string.IsNullOrEmpty(mw.Pos)) ||
+                             (!noPos && !validPosNames.Contains(mw.Pos)))
                     {
                         // Invalid Pos
                         IncKeyCount("Invalid POS", mwString);
@@ -835,13 +830,13 @@ public class CcDictBuilder
                             IncKeyCount("Partial Trans", mwString);
                         }
 
-                        if (noIpa == false && string.IsNullOrWhiteSpace(mw.Ipa))
+                        if (!noIpa && string.IsNullOrWhiteSpace(mw.Ipa))
                         {
                             // No Ipa
                             IncKeyCount("No IPA", mwString);
                         }
 
-                        if (noPos == false && string.IsNullOrWhiteSpace(mw.Pos))
+                        if (!noPos && string.IsNullOrWhiteSpace(mw.Pos))
                         {
                             // No Pos
                             IncKeyCount("No POS", mwString);
@@ -1050,7 +1045,7 @@ public class CcDictBuilder
                 NoDefItemCount++;
             }
 
-            var value = new PosMultipleDef() { Pos = mw.Pos!, Defs = [def] }.ToString()!;
+            var posDef = new PosMultipleDef() { Pos = mw.Pos!, Defs = [def] }.ToString();
             var entity = new LiteLemmaEntity.Builder()
             {
                 Id = id,
@@ -1060,7 +1055,7 @@ public class CcDictBuilder
                 Title = title,
                 Key = origLower,
                 PhoneticA = mw.Ipa?.Trim('/'),
-                Def = value
+                Def = posDef
             }.Build();
 
             entities.Add(entity);
@@ -1069,7 +1064,7 @@ public class CcDictBuilder
         return entities;
     }
 
-    private IxvoNo.Article.IWordTranslator CreateWordTranslator(string sourceLang, string[] targetLangs,
+    private IWordTranslator CreateWordTranslator(string sourceLang, string[] targetLangs,
         bool noLemma, bool noIpa, bool noPos, string endPoint, string apiKey)
     {
         return _wordTranslatorFactory.Create(new WordTranslatorLlmApiOptions()
@@ -1087,9 +1082,9 @@ public class CcDictBuilder
         });
     }
 
-    private LiteLemmaDs CreateOutDs(string x)
+    private LiteLemmaDs CreateOutDs(string dbFilePath)
     {
-        var ds = new LiteLemmaDs.Factory(IoC).CreateDs(x);
+        var ds = new LiteLemmaDs.Factory(IoC).CreateDs(dbFilePath);
         ds.InitTable();
         return ds;
     }

@@ -1,3 +1,4 @@
+using IxvoNo.Article;
 using IxvoNo.Lexicon;
 
 namespace IxvoNo.Cli.CcDict;
@@ -28,41 +29,41 @@ public class LiteLemmaEntityFixer
         if (_refDs == null) return entity;
         if (_fields.Count == 0) return entity;
 
-        LiteLemmaEntity? ref_ = _refDs.FindOneByKey(entity.Key);
+        LiteLemmaEntity? refEntity = _refDs.FindOneByKey(entity.Key);
 
-        if (ref_ == null || ref_.IsEmpty) return entity;
+        if (refEntity == null || refEntity.IsEmpty) return entity;
 
         var builder = new LiteLemmaEntity.Builder();
         builder.CopyFrom(entity);
 
-        if (_fields.Contains("Id", StringComparer.InvariantCultureIgnoreCase)) builder.Id = ref_.Id;
-        if (_fields.Contains("RefId", StringComparer.InvariantCultureIgnoreCase)) builder.RefId = ref_.RefId;
-        if (_fields.Contains("Title", StringComparer.InvariantCultureIgnoreCase)) builder.Title = ref_.Title;
-        if (_fields.Contains("Key", StringComparer.InvariantCultureIgnoreCase)) builder.Key = ref_.Key;
+        if (_fields.Contains("Id", StringComparer.InvariantCultureIgnoreCase)) builder.Id = refEntity.Id;
+        if (_fields.Contains("RefId", StringComparer.InvariantCultureIgnoreCase)) builder.RefId = refEntity.RefId;
+        if (_fields.Contains("Title", StringComparer.InvariantCultureIgnoreCase)) builder.Title = refEntity.Title;
+        if (_fields.Contains("Key", StringComparer.InvariantCultureIgnoreCase)) builder.Key = refEntity.Key;
 
         if (_fields.Contains("PhoneticA", StringComparer.InvariantCultureIgnoreCase) &&
-            !string.IsNullOrEmpty(ref_.PhoneticA))
-            builder.PhoneticA = ref_.PhoneticA;
+            !string.IsNullOrEmpty(refEntity.PhoneticA))
+            builder.PhoneticA = refEntity.PhoneticA;
 
         if (_fields.Contains("PhoneticB", StringComparer.InvariantCultureIgnoreCase) &&
-            !string.IsNullOrEmpty(ref_.PhoneticB))
-            builder.PhoneticB = ref_.PhoneticB;
+            !string.IsNullOrEmpty(refEntity.PhoneticB))
+            builder.PhoneticB = refEntity.PhoneticB;
 
-        if (_fields.Contains("FreqRank", StringComparer.InvariantCultureIgnoreCase)) builder.FreqRank = ref_.FreqRank;
-        if (_fields.Contains("Def", StringComparer.InvariantCultureIgnoreCase)) builder.Def = ref_.Def;
+        if (_fields.Contains("FreqRank", StringComparer.InvariantCultureIgnoreCase)) builder.FreqRank = refEntity.FreqRank;
+        if (_fields.Contains("Def", StringComparer.InvariantCultureIgnoreCase)) builder.Def = refEntity.Def;
 
         // When the POS field is listed and (only) the POS is 'x', try to fix the POS from the 'pos' field in the _refDs
         if (_fields.Contains("POS", StringComparer.InvariantCultureIgnoreCase))
         {
             List<PosMultipleDef> defs = PosMultipleDef.ParseList(builder.Def).ToList();
-            List<PosMultipleDef> refDefs = PosMultipleDef.ParseList(ref_.Def).ToList();
+            List<PosMultipleDef> refDefs = PosMultipleDef.ParseList(refEntity.Def).ToList();
 
             if (defs.Count == 1 && refDefs.Count == 1)
             {
                 PosMultipleDef def = defs[0];
                 PosMultipleDef refDef = refDefs[0];
 
-                if (def.Pos == "x" && refDef.Pos != "x")
+                if (def.Pos == MlWord.UnknownPos && refDef.Pos != MlWord.UnknownPos)
                 {
                     def.Pos = refDef.Pos;
                     builder.Def = def.ToString();

@@ -106,8 +106,7 @@ public class CcDictController(IServiceProvider ioC, ILoggerProvider logProvider)
 
 		string[] outDbFilePaths = targetLangs.Split(',')
 				.Select(targetLang => {
-					string curDbFile = outDbFile != CcDictPrefix ? outDbFile : CcDictPrefix;
-					string outDbFilePath = Helper.ResolveFilePath($"{curDbFile}_{sourceLang}_{targetLang}.db3", distDir);
+					string outDbFilePath = Helper.ResolveFilePath($"{outDbFile}_{sourceLang}_{targetLang}.db3", distDir);
 					Helper.RenameToNextNumberedNameIfApplicable(outDbFilePath);
 					return outDbFilePath;
 				})
@@ -158,8 +157,7 @@ public class CcDictController(IServiceProvider ioC, ILoggerProvider logProvider)
 
 		string[] outDbFilePaths = targetLangs.Split(',')
 				.Select(targetLang => {
-					string curDbFile = outDbFile != CcDictPrefix ? outDbFile : CcDictPrefix;
-					string outDbFilePath = Helper.ResolveFilePath($"{curDbFile}_{sourceLang}_{targetLang}.db3", distDir);
+					string outDbFilePath = Helper.ResolveFilePath($"{outDbFile}_{sourceLang}_{targetLang}.db3", distDir);
 					Helper.RenameToNextNumberedNameIfApplicable(outDbFilePath);
 					return outDbFilePath;
 				})
@@ -183,7 +181,7 @@ public class CcDictController(IServiceProvider ioC, ILoggerProvider logProvider)
 		DateTime startTs = DateTime.UtcNow;
 
 		CcDictBuilder builder = new CcDictBuilder(_ioC);
-		await builder.BuildCcDictTsvFile(sourceLang, targetLangs.Split(','), tsvFilePath,
+		await builder.BuildCcDictFromTsv(sourceLang, targetLangs.Split(','), tsvFilePath,
 				refDbFilePath, outDbFilePaths, invalidRawFilePath, outRawFilePath,
 				noLemma ?? (sourceLang != targetLangs), noIpa ?? (sourceLang != targetLangs),
 				noPos ?? (sourceLang != targetLangs),
@@ -213,8 +211,8 @@ public class CcDictController(IServiceProvider ioC, ILoggerProvider logProvider)
 		string refFilePath = Helper.ResolveFilePath(refFile, distDir);
 
 		CcDictBuilder builder = new CcDictBuilder(_ioC);
-		string[] fields1 = fields != null ? fields.Split(',') : [];
-		await builder.FixCcDict(inFilePath, refFilePath, fields1, ct);
+		string[] fieldNames = fields != null ? fields.Split(',') : [];
+		await builder.FixCcDict(inFilePath, refFilePath, fieldNames, ct);
 
 		ConEx.Ln(false);
 		ConEx.EmInfo($"{builder.InputItemCount:N0} input items");
@@ -241,9 +239,7 @@ public class CcDictController(IServiceProvider ioC, ILoggerProvider logProvider)
 		string workingDir = Path.Combine(ErDataDir.Working, CcDictsDirName, sourceLang);
 		string[] outFilePaths = targetLangs.Split(',')
 				.Select(targetLang => {
-					string curOutFile = outFile != CcDictPrefix ? outFile : CcDictPrefix;
-					string outFilePath = Helper.ResolveFilePath($"{curOutFile}_{sourceLang}_{targetLang}.db3", workingDir);
-					return outFilePath;
+					return Helper.ResolveFilePath($"{outFile}_{sourceLang}_{targetLang}.db3", workingDir);
 				})
 				.ToArray();
 
@@ -288,9 +284,7 @@ public class CcDictController(IServiceProvider ioC, ILoggerProvider logProvider)
 		string workingDir = Path.Combine(ErDataDir.Working, CcDictsDirName, sourceLang);
 		string[] outFilePaths = targetLangs.Split(',')
 				.Select(targetLang => {
-					string curOutFile = outFile != CcDictPrefix ? outFile : CcDictPrefix;
-					string outFilePath = Helper.ResolveFilePath($"{curOutFile}_{sourceLang}_{targetLang}.db3", workingDir);
-					return outFilePath;
+					return Helper.ResolveFilePath($"{outFile}_{sourceLang}_{targetLang}.db3", workingDir);
 				})
 				.ToArray();
 
@@ -342,7 +336,7 @@ public class CcDictController(IServiceProvider ioC, ILoggerProvider logProvider)
 
 		dictFile ??= "index.dic";
 		List<string> dictFilePaths = subDictDirs.Select(x => Helper.ResolveFilePath(dictFile, x)).ToList();
-		outFile ??= "cc_dict_" + lang + ".txt";
+		outFile ??= $"{CcDictPrefix}_{lang}.txt";
 		string outFilePath = Helper.ResolveFilePath(outFile, ErDataDir.Working);
 		Helper.RenameToNextNumberedNameIfApplicable(outFilePath);
 
