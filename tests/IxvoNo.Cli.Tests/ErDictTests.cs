@@ -4,8 +4,8 @@ using IxvoNo.Internal.Sqlite;
 namespace IxvoNo.Cli.Tests;
 
 /// <summary>
-/// A data root for the MidDict, ErDict and DistDict jobs (ErData_dir, ErData_local_working_dir), with the small
-/// inputs of gaps/D.md §5: WordFreq, ErDict Kitems, BingDict, OMW lexicons, a previous WordId and Lw2RefLw.
+/// A data root for the MidDict, ErDict and DistDict jobs (ErData_dir, ErData_local_working_dir), with small
+/// inputs: WordFreq, ErDict Kitems, BingDict, OMW lexicons, a previous WordId and Lw2RefLw.
 /// </summary>
 public abstract class ErDataTests : IDisposable
 {

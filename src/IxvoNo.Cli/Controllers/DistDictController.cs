@@ -221,17 +221,17 @@ public class DistDictController(IServiceProvider ioC, IKbookParserFactory kbookP
         [Help("Max items to process")] int limit = -1,
         CancellationToken ct = default)
     {
-        var bingWebExsDbFilePath = Helper.ResolveFilePath(bingWebExsFile, ErDataDir.Mid);
+        var bingAuthExsDbFilePath = Helper.ResolveFilePath(bingWebExsFile, ErDataDir.Mid);
         
-        var webExsFilePath = Helper.ResolveFilePath(outFile, ErDataDir.Working);
-        Helper.RenameToNextNumberedNameIfApplicable(webExsFilePath, false);
+        var authExsFilePath = Helper.ResolveFilePath(outFile, ErDataDir.Working);
+        Helper.RenameToNextNumberedNameIfApplicable(authExsFilePath, false);
         
-        AuthExsDbBuilder builder = new AuthExsDbBuilder(_ioC, bingWebExsDbFilePath, batch);
-        await builder.Build(webExsFilePath, limit, ct);
+        AuthExsDbBuilder builder = new AuthExsDbBuilder(_ioC, bingAuthExsDbFilePath, batch);
+        await builder.Build(authExsFilePath, limit, ct);
         
         ConEx.Info($"{builder.InputItemCount} input words");
         ConEx.Info($"{builder.OutputItemCount} output words");
-        ConEx.Info($"{builder.SentenceCount} sentences saved to {webExsFilePath}.");
+        ConEx.Info($"{builder.SentenceCount} sentences saved to {authExsFilePath}.");
     }
 
     [Action]
@@ -394,7 +394,7 @@ public class DistDictController(IServiceProvider ioC, IKbookParserFactory kbookP
                     Synonyms = entry.Synonyms,
                     Antonyms = entry.Antonyms,
                     Collocates = entry.Collocates,
-                }, (JsonSerializerOptions?) null);
+                });
             }, maxItems, ct);
         
         return Task.FromResult(0);

@@ -142,16 +142,16 @@ public class ErDictController
         [Help("Max items to process")] int limit = -1,
         CancellationToken ct = default)
     {
-        var bingWebExsFilePath = Helper.ResolveFilePath(bingWebExsFile, ErDataDir.Mid);
-        var webExsFilePath = Helper.ResolveFilePath(outFile, ErDataDir.Working);
+        var bingAuthExsFilePath = Helper.ResolveFilePath(bingWebExsFile, ErDataDir.Mid);
+        var authExsFilePath = Helper.ResolveFilePath(outFile, ErDataDir.Working);
 
-        Helper.RenameToNextNumberedNameIfApplicable(webExsFilePath);
-        var builder = new AuthExsDbBuilder(_ioC, bingWebExsFilePath, batch);
-        await builder.Build(webExsFilePath, limit, ct);
+        Helper.RenameToNextNumberedNameIfApplicable(authExsFilePath);
+        var builder = new AuthExsDbBuilder(_ioC, bingAuthExsFilePath, batch);
+        await builder.Build(authExsFilePath, limit, ct);
 
         Info($"{builder.InputItemCount} input words");
         Info($"{builder.OutputItemCount} output words");
-        Info($"{builder.SentenceCount} sentences saved to {webExsFilePath}.");
+        Info($"{builder.SentenceCount} sentences saved to {authExsFilePath}.");
     }
 
 

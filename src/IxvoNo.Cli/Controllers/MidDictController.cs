@@ -20,9 +20,8 @@ namespace IxvoNo.Cli.Controllers
             var inflectionFilePath = Helper.ResolveFilePath(outFile, ErDataDir.Working);
             Helper.RenameToNextNumberedNameIfApplicable(inflectionFilePath, false);
 
-            IflDbBuilder iflDbBuilder;
-            iflDbBuilder = new IflDbBuilder(_ioC, bingDict, batch);
-            iflDbBuilder.BuildEngVocabDbFile(inflectionFilePath, limit, ct);
+            var iflDbBuilder = new IflDbBuilder(_ioC, bingDict, batch);
+            iflDbBuilder.BuildInflectionDbFile(inflectionFilePath, limit, ct);
 
             ConEx.Ln(false);
             ConEx.Info($"{iflDbBuilder.InputItemCount} input items");
@@ -82,10 +81,10 @@ namespace IxvoNo.Cli.Controllers
             var erDict = Helper.ResolveFilePath(erDictDbFile, ErDataDir.Mid);
 
             var bingDict = Helper.ResolveFilePath(bingDictDbFile, ErDataDir.Mid);
-            var enTfe = Helper.ResolveFilePath(enOmwLexiconFile, Path.Combine(ErDataDir.Dist, "wns", "eng"));
-            var zhTfe = Helper.ResolveFilePath(zhOmwLexiconFile, Path.Combine(ErDataDir.Dist, "wns", "cow"));
+            var enOmwLexiconFilePath = Helper.ResolveFilePath(enOmwLexiconFile, Path.Combine(ErDataDir.Dist, "wns", "eng"));
+            var zhOmwLexiconFilePath = Helper.ResolveFilePath(zhOmwLexiconFile, Path.Combine(ErDataDir.Dist, "wns", "cow"));
 
-            var builder = new EnZhMidDbBuilder(_ioC, wordIdDb, erDict, bingDict, enTfe, zhTfe);
+            var builder = new EnZhMidDbBuilder(_ioC, wordIdDb, erDict, bingDict, enOmwLexiconFilePath, zhOmwLexiconFilePath);
             var outPath = Helper.ResolveFilePath(outFile, ErDataDir.Working);
             Helper.RenameToNextNumberedNameIfApplicable(outPath, false);
             builder.Build(outPath, limit, batch, ct);

@@ -99,13 +99,13 @@ public class AuthExsDbBuilder
           break;
         }
         InputItemCount++;
-        var lemmaOfItems = bingLemmaExsDs.FindByLemma(lemma).OrderBy(t => t.Ordinal).ToList();
+        var lemmaExsItems = bingLemmaExsDs.FindByLemma(lemma).OrderBy(t => t.Ordinal).ToList();
         List<long?> exsIds = [];
-        foreach (var lemmaOfItem in lemmaOfItems)
+        foreach (var lemmaExsItem in lemmaExsItems)
         {
-          if (!bingAuthExsDs.FindByIid(lemmaOfItem.ExsId).IsNullOrEmpty())
+          if (!bingAuthExsDs.FindByIid(lemmaExsItem.ExsId).IsNullOrEmpty())
           {
-            exsIds.Add(lemmaOfItem.ExsId);
+            exsIds.Add(lemmaExsItem.ExsId);
           }
         }
         outLemmaExsesEntities.Add(new LemmaExsesEntity.Builder

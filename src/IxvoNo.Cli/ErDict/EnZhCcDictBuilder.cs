@@ -34,7 +34,7 @@ public class EnZhCcDictBuilder
     public int NoDefItemCount {get; private set;}
     public int InvalidItemCount {get; private set;}
 
-    public void GenWordList(string outFilePath, string invalidWordsFilePath, int limit = -1, CancellationToken ct = default(CancellationToken))
+    public void GenWordList(string outFilePath, string invalidWordsFilePath, int limit = -1, CancellationToken ct = default)
     {
         if (IoC.GetRequiredService<IFileStore>().FileExists(outFilePath)) {throw new ArgumentException(outFilePath + " exists", nameof(outFilePath));}
         using var logWriter = _logWriter = MarkdownLogWriter.OpenLogFile(IoC.GetRequiredService<IFileStore>(), outFilePath + "-log.md");
@@ -48,7 +48,7 @@ public class EnZhCcDictBuilder
         ConEx.DotProgress(0, final: false, ct);
         var words = new List<string>();
         var invalidWords = new List<string>();
-        foreach (var i in _enZhMidRawEntities ?? new List<EnZhMidRawEntity>())
+        foreach (var midEntity in _enZhMidRawEntities ?? new List<EnZhMidRawEntity>())
         {
             if (limit >= 0 && InputItemCount >= limit) {break;}
             if (!ConEx.DotProgress(++InputItemCount, false, ct, 1000, 5, null, null, null, () =>
@@ -64,27 +64,27 @@ public class EnZhCcDictBuilder
                 return true;
             })) {break;}
 
-            var wd = i.Hw;
-            if (string.IsNullOrWhiteSpace(wd)) {wd = i.Lw;}
-            wd = wd?.Trim();
-            if (string.IsNullOrEmpty(wd))
+            var word = midEntity.Hw;
+            if (string.IsNullOrWhiteSpace(word)) {word = midEntity.Lw;}
+            word = word?.Trim();
+            if (string.IsNullOrEmpty(word))
             {
                 ++InvalidItemCount;
             }
-            else if (wd.Any(c => c == ' '))
+            else if (word.Any(c => c == ' '))
             {
                 ++InvalidItemCount;
-                invalidWords.Add(wd);
+                invalidWords.Add(word);
             }
-            else if (!char.IsLetter(wd[0]) || wd.Any(char.IsAsciiDigit) || wd.Any(c => !char.IsLetter(c) && !".-'’&".Contains(c)))
+            else if (!char.IsLetter(word[0]) || word.Any(char.IsAsciiDigit) || word.Any(c => !char.IsLetter(c) && !".-'’&".Contains(c)))
             {
                 ++InvalidItemCount;
-                invalidWords.Add(wd);
+                invalidWords.Add(word);
             }
             else
             {
-                if (wd.Contains('’')) {wd = wd.Replace('’', '\'');}
-                words.Add(wd);
+                if (word.Contains('’')) {word = word.Replace('’', '\'');}
+                words.Add(word);
                 ++OutputItemCount;
             }
         }
@@ -106,7 +106,7 @@ public class EnZhCcDictBuilder
         _logWriter.Dispose();
     }
 
-    public void Build(string outFilePath, int limit = -1, CancellationToken ct = default(CancellationToken))
+    public void Build(string outFilePath, int limit = -1, CancellationToken ct = default)
     {
         if (IoC.GetRequiredService<IFileStore>().FileExists(outFilePath)) {throw new ArgumentException(outFilePath + " exists", nameof(outFilePath));}
         using var logWriter = _logWriter = MarkdownLogWriter.OpenLogFile(IoC.GetRequiredService<IFileStore>(), outFilePath + "-log.md");
@@ -123,47 +123,47 @@ public class EnZhCcDictBuilder
         try
         {
             outDs.InitTable();
-            var pos = new List<PosMultipleDef>();
-            foreach (var i in _enZhMidRawEntities ?? new List<EnZhMidRawEntity>())
+            var posDefs = new List<PosMultipleDef>();
+            foreach (var midEntity in _enZhMidRawEntities ?? new List<EnZhMidRawEntity>())
             {
                 if (limit >= 0 && InputItemCount >= limit) {break;}
                 if (!ConEx.DotProgress(++InputItemCount, false, ct, 1000, 5, () =>
                 {
-                    var saveRet = outDs.CreateOrUpdateAll(outEntities);
+                    var saved = outDs.CreateOrUpdateAll(outEntities);
                     outEntities.Clear();
-                    if (!saveRet) {ConEx.Error("save failed!!!");}
-                    return saveRet;
+                    if (!saved) {ConEx.Error("save failed!!!");}
+                    return saved;
                 }, null, null, null)) {break;}
 
-                pos.Clear();
-                if (!string.IsNullOrWhiteSpace(i.ConciseDefs))
+                posDefs.Clear();
+                if (!string.IsNullOrWhiteSpace(midEntity.ConciseDefs))
                 {
-                    var defs = JsonSerializer.Deserialize<List<PosDef>>(i.ConciseDefs, JsonSerializerOptionsEx.Default) ?? new List<PosDef>();
-                    pos.AddRange(defs.Select(t => t.ToMultipleDef('；')));
+                    var defs = JsonSerializer.Deserialize<List<PosDef>>(midEntity.ConciseDefs, JsonSerializerOptionsEx.Default) ?? new List<PosDef>();
+                    posDefs.AddRange(defs.Select(t => t.ToMultipleDef('；')));
                 }
-                else if (!string.IsNullOrWhiteSpace(i.TlWnDefs))
+                else if (!string.IsNullOrWhiteSpace(midEntity.TlWnDefs))
                 {
-                    var defs = JsonSerializer.Deserialize<List<PosMultipleDef>>(i.TlWnDefs, JsonSerializerOptionsEx.Default) ?? new List<PosMultipleDef>();
-                    pos.AddRange(defs);
+                    var defs = JsonSerializer.Deserialize<List<PosMultipleDef>>(midEntity.TlWnDefs, JsonSerializerOptionsEx.Default) ?? new List<PosMultipleDef>();
+                    posDefs.AddRange(defs);
                 }
-                else if (!string.IsNullOrWhiteSpace(i.SlWnDefs))
+                else if (!string.IsNullOrWhiteSpace(midEntity.SlWnDefs))
                 {
-                    var defs = JsonSerializer.Deserialize<List<PosMultipleDef>>(i.SlWnDefs, JsonSerializerOptionsEx.Default) ?? new List<PosMultipleDef>();
-                    pos.AddRange(defs);
+                    var defs = JsonSerializer.Deserialize<List<PosMultipleDef>>(midEntity.SlWnDefs, JsonSerializerOptionsEx.Default) ?? new List<PosMultipleDef>();
+                    posDefs.AddRange(defs);
                 }
                 else {++NoDefItemCount; continue;}
                 
-                var defStr = pos.Count == 0 ? null : string.Join("\n", pos.Select(t => t.ToString()));
+                var defStr = posDefs.Count == 0 ? null : string.Join("\n", posDefs.Select(t => t.ToString()));
                 outEntities.Add(new LiteLemmaEntity.Builder
                 {
-                    Iid = i.Iid,
-                    Id = i.Obid,
-                    RefId = i.RefId,
-                    Key = i.Lw,
-                    Title = i.Hw,
-                    PhoneticA = i.Ph,
-                    PhoneticB = i.AltPh,
-                    FreqRank = CalcFreqRank(i),
+                    Iid = midEntity.Iid,
+                    Id = midEntity.Obid,
+                    RefId = midEntity.RefId,
+                    Key = midEntity.Lw,
+                    Title = midEntity.Hw,
+                    PhoneticA = midEntity.Ph,
+                    PhoneticB = midEntity.AltPh,
+                    FreqRank = CalcFreqRank(midEntity),
                     Def = defStr
                 }.Build());
                 ++OutputItemCount;
@@ -171,10 +171,10 @@ public class EnZhCcDictBuilder
 
             ConEx.DotProgress(InputItemCount, true, ct, 1000, 5, null, null, null, () =>
             {
-                var saveRet = outDs.CreateOrUpdateAll(outEntities);
+                var saved = outDs.CreateOrUpdateAll(outEntities);
                 outEntities.Clear();
-                if (!saveRet) {ConEx.Error("save failed!!!");}
-                return saveRet;
+                if (!saved) {ConEx.Error("save failed!!!");}
+                return saved;
             });
 
             _logWriter.PrintSum();
@@ -188,9 +188,9 @@ public class EnZhCcDictBuilder
         ConEx.Info("Loading EnZhMidDb...");
         _idToEnZhMidRawEntities = new Dictionary<string, EnZhMidRawEntity>();
         _enZhMidRawEntities = ds.FindAll().ToList();
-        foreach (var i in _enZhMidRawEntities)
+        foreach (var midEntity in _enZhMidRawEntities)
         {
-            _idToEnZhMidRawEntities.Add(i.Obid, i);
+            _idToEnZhMidRawEntities.Add(midEntity.Obid, midEntity);
         }
     }
 

@@ -23,7 +23,7 @@ public class EnZhMidDbBuilder
     private readonly string _wordIdDbFilePath;
     private readonly string _enOmwLexiconFilePath;
     private readonly string _zhOmwLexiconFilePath;
-    private Dictionary<string, BingDictRawEntity>? _bingDictEntryIdToEntities;
+    private Dictionary<string, BingDictRawEntity>? _bingDictWordToEntities;
     private Dictionary<string, DictKitemEntity>? _erDictKitemIdToEntities;
 
     public EnZhMidDbBuilder(
@@ -85,13 +85,13 @@ public class EnZhMidDbBuilder
 
         bool SaveOutEntries()
         {
-            bool scRes = outDs.CreateOrUpdateAll(outEntries);
+            bool saved = outDs.CreateOrUpdateAll(outEntries);
             outEntries.Clear();
-            if (!scRes)
+            if (!saved)
             {
                 ConEx.Error("save failed!!!");
             }
-            return scRes;
+            return saved;
         }
 
         InputItemCount = 0;
@@ -109,7 +109,7 @@ public class EnZhMidDbBuilder
         ExsCount = 0;
         ConEx.DotProgress(0, false, ct, countPerDot, 5, null, null, null, null, ConsoleColor.Magenta, ConsoleColor.DarkMagenta);
         using var wordIdDs = new WordIdDs.Factory(_ioC).CreateDs(_wordIdDbFilePath);
-        foreach (var wordIdEntu in wordIdDs.FindAll())
+        foreach (var wordIdEntity in wordIdDs.FindAll())
         {
             if (inputLimit >= 0 && InputItemCount >= inputLimit)
             {
@@ -121,18 +121,18 @@ public class EnZhMidDbBuilder
                 break;
             }
 
-            var lw = wordIdEntu.Lw;
+            var lw = wordIdEntity.Lw;
 
             var outEntBuilder = new EnZhMidRawEntity.Builder
             {
-                Iid = wordIdEntu.Iid,
-                Obid = wordIdEntu.Obid,
-                RefId = wordIdEntu.RefId,
+                Iid = wordIdEntity.Iid,
+                Obid = wordIdEntity.Obid,
+                RefId = wordIdEntity.RefId,
                 Lw = lw,
-                FreqRatio = wordIdEntu.FreqRatio
+                FreqRatio = wordIdEntity.FreqRatio
             };
 
-            var erDictEntity = GetDictKitemEntity(erDictDs, wordIdEntu.Obid);
+            var erDictEntity = GetDictKitemEntity(erDictDs, wordIdEntity.Obid);
             if (!erDictEntity.IsNullOrEmpty())
             {
                 outEntBuilder.Mm = ParseMnemonic(erDictEntity.Notes);
@@ -148,16 +148,16 @@ public class EnZhMidDbBuilder
                 outEntBuilder.Hw = bingDict.Headword == lw ? null : bingDict.Headword;
                 outEntBuilder.Ph = TrimPhonetic(bingDict.PhoneticUs, "US");
                 outEntBuilder.AltPh = TrimPhonetic(bingDict.PhoneticUk, "UK");
-                outEntBuilder.ConciseDefs = Iw(bingDict.PosDefs);
-                outEntBuilder.Ifls = Iw(bingDict.Inflections);
-                outEntBuilder.Synonyms = Iw(bingDict.Synonyms);
-                outEntBuilder.Antonyms = Iw(bingDict.Antonyms);
-                outEntBuilder.Collocates = Iw(bingDict.Colls);
-                outEntBuilder.Simulars = Iw(bingDict.Similars);
-                outEntBuilder.SlDefs = Iw(bingDict.EeDefs);
-                outEntBuilder.TlDefs = Iw(bingDict.EcDefs);
-                outEntBuilder.TlWebDefs = Iw(bingDict.WebDefs);
-                outEntBuilder.TlAuthDefs = Iw(bingDict.EcAuthDef);
+                outEntBuilder.ConciseDefs = NullIfEmptyJson(bingDict.PosDefs);
+                outEntBuilder.Ifls = NullIfEmptyJson(bingDict.Inflections);
+                outEntBuilder.Synonyms = NullIfEmptyJson(bingDict.Synonyms);
+                outEntBuilder.Antonyms = NullIfEmptyJson(bingDict.Antonyms);
+                outEntBuilder.Collocates = NullIfEmptyJson(bingDict.Colls);
+                outEntBuilder.Simulars = NullIfEmptyJson(bingDict.Similars);
+                outEntBuilder.SlDefs = NullIfEmptyJson(bingDict.EeDefs);
+                outEntBuilder.TlDefs = NullIfEmptyJson(bingDict.EcDefs);
+                outEntBuilder.TlWebDefs = NullIfEmptyJson(bingDict.WebDefs);
+                outEntBuilder.TlAuthDefs = NullIfEmptyJson(bingDict.EcAuthDef);
 
                 CcDefCount += outEntBuilder.ConciseDefs == null ? 0 : 1;
                 ZhAuthDefCount += outEntBuilder.TlAuthDefs == null ? 0 : 1;
@@ -169,22 +169,22 @@ public class EnZhMidDbBuilder
             //WordNet defs
             var slWnDefs = new List<PosMultipleDef>();
             var tlWnDefs = new List<PosMultipleDef>();
-            var lines = lw == null ? Array.Empty<OmwLemmaContent>() : enLexicon.LookupLemmas(lw);
-            foreach (var item in lines)
+            var synsetLinks = lw == null ? Array.Empty<OmwLemmaContent>() : enLexicon.LookupLemmas(lw);
+            foreach (var item in synsetLinks)
             {
                 int offset = item.SynsetOffset;
                 var wnPos = PartOfSpeechDef.ByteToFlag(item.PosByte);
 
-                var slPmd = Ppd(enLexicon, offset, wnPos);
-                if (slPmd != null)
+                var slDef = LookupDef(enLexicon, offset, wnPos);
+                if (slDef != null)
                 {
-                    slWnDefs.Add(slPmd);
+                    slWnDefs.Add(slDef);
                 }
 
-                var tlPmd = Ppd(zhLexicon, offset, wnPos);
-                if (tlPmd != null)
+                var tlDef = LookupDef(zhLexicon, offset, wnPos);
+                if (tlDef != null)
                 {
-                    tlWnDefs.Add(tlPmd);
+                    tlWnDefs.Add(tlDef);
                 }
             }
             if (slWnDefs.Count > 0)
@@ -227,12 +227,12 @@ public class EnZhMidDbBuilder
     {
         ConEx.Info("Loading BingDict...");
         var entities = ds.FindAll().ToList();
-        _bingDictEntryIdToEntities = new Dictionary<string, BingDictRawEntity>(entities.Count());
+        _bingDictWordToEntities = new Dictionary<string, BingDictRawEntity>(entities.Count());
 
         foreach (var entity in entities)
         {
             var key = entity.Word.Trim().ToLowerInvariant();
-            _bingDictEntryIdToEntities[key] = entity;
+            _bingDictWordToEntities[key] = entity;
 
             if (entity.Headword != null)
             {
@@ -244,7 +244,7 @@ public class EnZhMidDbBuilder
                 hwKey = hwKey.Trim().ToLowerInvariant();
                 if (!string.IsNullOrEmpty(hwKey))
                 {
-                    _bingDictEntryIdToEntities.TryAdd(hwKey, entity);
+                    _bingDictWordToEntities.TryAdd(hwKey, entity);
                 }
             }
         }
@@ -282,13 +282,13 @@ public class EnZhMidDbBuilder
             return null!;
         }
 
-        if (_bingDictEntryIdToEntities == null)
+        if (_bingDictWordToEntities == null)
         {
             return ds.FindOneByWord(lw);
         }
         else
         {
-            _bingDictEntryIdToEntities!.TryGetValue(lw, out var entity);
+            _bingDictWordToEntities!.TryGetValue(lw, out var entity);
             return entity!;
         }
     }
@@ -334,8 +334,7 @@ public class EnZhMidDbBuilder
         }
 
         string extractedText = content[startIndex..endIndex];
-        string cleanedText = extractedText.Replace("<br>", "\n").Trim();
-        return cleanedText;
+        return extractedText.Replace("<br>", "\n").Trim();
     }
 
     public static List<ExsEntity> ParseUsageExamples(string? notes, string lw= "")
@@ -356,30 +355,30 @@ public class EnZhMidDbBuilder
         int i = 0;
         do
         {
-            int sxeStart = notes.IndexOf(@"<li>", StringComparison.InvariantCulture);
-            if (sxeStart == -1)
+            int itemStart = notes.IndexOf(@"<li>", StringComparison.InvariantCulture);
+            if (itemStart == -1)
             {
                 break;
             }
-            int sxeEnd = notes.IndexOf(@"</li>", StringComparison.InvariantCulture);
-            if (sxeEnd == -1)
+            int itemEnd = notes.IndexOf(@"</li>", StringComparison.InvariantCulture);
+            if (itemEnd == -1)
             {
                 break;
             }
-            sxeStart += 4;
-            var sxe = notes.Substring(sxeStart, sxeEnd - sxeStart).Trim();
-            sxe = Regex.Replace(sxe, @"<p\b[^>]*>", @"<p>");
+            itemStart += 4;
+            var item = notes.Substring(itemStart, itemEnd - itemStart).Trim();
+            item = Regex.Replace(item, @"<p\b[^>]*>", @"<p>");
 
-            var ps = new ExsEntity.Builder();
+            var exsBuilder = new ExsEntity.Builder();
             int j = 0;
             while (true)
             {
-                int pStart = sxe.IndexOf(@"<p>", StringComparison.InvariantCulture);
+                int pStart = item.IndexOf(@"<p>", StringComparison.InvariantCulture);
                 if (pStart == -1)
                 {
                     break;
                 }
-                int pEnd = sxe.IndexOf(@"</p>", StringComparison.InvariantCulture);
+                int pEnd = item.IndexOf(@"</p>", StringComparison.InvariantCulture);
                 if (pEnd == -1)
                 {
                     break;
@@ -391,7 +390,7 @@ public class EnZhMidDbBuilder
                     ConEx.Error($"Failed to parse Exs of '{lw}' \n{notes}");
                     break;
                 }
-                var p = sxe.Substring(pStart, len).Trim();
+                var p = item.Substring(pStart, len).Trim();
                 if (j > 2 || p.Length == 0)
                 {
                     j = 0;
@@ -401,28 +400,28 @@ public class EnZhMidDbBuilder
                 if (j == 0)
                 {
                     //text
-                    ps.Text = p.StripHtml(true);
+                    exsBuilder.Text = p.StripHtml(true);
                 }
                 else if (j == 1)
                 {
                     //Translation
-                    ps.Trans = p;
+                    exsBuilder.Trans = p;
                 }
                 else if (j == 2)
                 {
                     //Source
-                    ps.Src = p;
+                    exsBuilder.Src = p;
                 }
 
-                sxe = sxe[(pEnd + 4)..];
+                item = item[(pEnd + 4)..];
                 j++;
             }
             if (j != 0)
             {
-                result.Add(ps.Build());
+                result.Add(exsBuilder.Build());
             }
 
-            notes = notes[(sxeEnd + 5)..];
+            notes = notes[(itemEnd + 5)..];
 
             i++;
         } while (i < 30);
@@ -431,9 +430,9 @@ public class EnZhMidDbBuilder
     }
 
     /// <summary>
-    /// IsNullOrEmptyWhiteSpaceOr()
+    /// Null for a blank text or an empty JSON array or object, else the text.
     /// </summary>
-    internal static string? Iw(string s)
+    internal static string? NullIfEmptyJson(string s)
     {
         if (string.IsNullOrWhiteSpace(s) || s == "[]" || s == "{}")
         {
@@ -442,7 +441,7 @@ public class EnZhMidDbBuilder
         return s;
     }
 
-    private static PosMultipleDef? Ppd(IOmwLexiconReader omwLexicon, int offset, PartOfSpeechFlag pos)
+    private static PosMultipleDef? LookupDef(IOmwLexiconReader omwLexicon, int offset, PartOfSpeechFlag pos)
     {
         var defs = omwLexicon.LookupSynsets(offset, pos).Where(t => t.Attribute == OmwItemAttribute.Lemma).Select(t => t.Content).ToList();
         if (defs.Count > 0)

@@ -199,14 +199,14 @@ public class ErDictDbFileBuilder
     {
         if (string.IsNullOrEmpty(content))
             return null;
-        const string pattern1 = @"<div id=""notes_mmethod""><p>【记】<br>";
-        const string pattern2 = "</p></div>";
-        var p1 = content.IndexOf(pattern1, StringComparison.Ordinal);
-        if (p1 < 0) return null;
-        p1 += pattern1.Length;
-        var p2 = content.IndexOf(pattern2, p1, StringComparison.Ordinal);
-        if (p2 < 0) return null;
-        return content.Substring(p1, p2 - p1).Replace("<br>", "\n").Trim();
+        const string startMarker = @"<div id=""notes_mmethod""><p>【记】<br>";
+        const string endMarker = "</p></div>";
+        var startIndex = content.IndexOf(startMarker, StringComparison.Ordinal);
+        if (startIndex < 0) return null;
+        startIndex += startMarker.Length;
+        var endIndex = content.IndexOf(endMarker, startIndex, StringComparison.Ordinal);
+        if (endIndex < 0) return null;
+        return content.Substring(startIndex, endIndex - startIndex).Replace("<br>", "\n").Trim();
     }
 
     private static string? ParseExamples(string? content)
@@ -214,14 +214,14 @@ public class ErDictDbFileBuilder
         if (string.IsNullOrEmpty(content))
             return null;
 
-        const string pattern1 = @"<div id=""notes_samples""><p>【例】</p>";
-        const string pattern2 = "</div>";
-        var p1 = content.IndexOf(pattern1, StringComparison.Ordinal);
-        if (p1 < 0) return null;
-        p1 += pattern1.Length;
-        var p2 = content.IndexOf(pattern2, p1, StringComparison.Ordinal);
-        if (p2 < 0) return null;
-        return content.Substring(p1, p2 - p1).Replace("<br>", "\n").Trim();
+        const string startMarker = @"<div id=""notes_samples""><p>【例】</p>";
+        const string endMarker = "</div>";
+        var startIndex = content.IndexOf(startMarker, StringComparison.Ordinal);
+        if (startIndex < 0) return null;
+        startIndex += startMarker.Length;
+        var endIndex = content.IndexOf(endMarker, startIndex, StringComparison.Ordinal);
+        if (endIndex < 0) return null;
+        return content.Substring(startIndex, endIndex - startIndex).Replace("<br>", "\n").Trim();
     }
 
     private static PosMultipleDef? LookupDef(IOmwLexiconReader omwLexicon, ref (int offset, PartOfSpeechFlag pos) pair)
@@ -324,20 +324,18 @@ public class ErDictDbFileBuilder
 
             var slDefs = new List<PosMultipleDef>(); // source language: English
             var tlDefs = new List<PosMultipleDef>(); // target language: Chinese
-            var omwEngLexicon = engOmwLexiconReader; // English lexicon
-            var omwCmnLexicon = cmnOmwLexiconReader; // Chinese lexicon
-            var omwSynsetLinks = omwEngLexicon.LookupLemmas(lw); // Collect links from English lexicon
+            var omwSynsetLinks = engOmwLexiconReader.LookupLemmas(lw); // Collect links from English lexicon
             foreach (var omwSynsetLink in omwSynsetLinks)
             {
                 (int offset, PartOfSpeechFlag pos) pair;
                 pair.offset = omwSynsetLink.SynsetOffset;
                 pair.pos = PartOfSpeechDef.ByteToFlag(omwSynsetLink.PosByte);
 
-                var slDef = LookupDef(omwEngLexicon, ref pair);
+                var slDef = LookupDef(engOmwLexiconReader, ref pair);
                 if (slDef != null)
                     slDefs.Add(slDef);
 
-                var tlDef = LookupDef(omwCmnLexicon, ref pair);
+                var tlDef = LookupDef(cmnOmwLexiconReader, ref pair);
                 if (tlDef != null)
                     tlDefs.Add(tlDef);
             }

@@ -19,7 +19,7 @@ public class IflDbBuilder
     public int InputItemCount { get; private set; }
     public int OutputItemCount { get; private set; }
 
-    public void BuildEngVocabDbFile(string outputFilePath, int maxItems = -1, CancellationToken ct = default)
+    public void BuildInflectionDbFile(string outputFilePath, int maxItems = -1, CancellationToken ct = default)
     {
         if (File.Exists(outputFilePath))
         {
@@ -62,13 +62,13 @@ public class IflDbBuilder
                 {
                     foreach (var inInfl in inInflections)
                     {
-                        var flLw = inInfl.Headword?.ToLowerInvariant();
-                        if (!string.IsNullOrWhiteSpace(flLw))
+                        var iflLw = inInfl.Headword?.ToLowerInvariant();
+                        if (!string.IsNullOrWhiteSpace(iflLw))
                         {
                             outBuilders.Add(new()
                             {
                                 RefLw = headword,
-                                IflLw = flLw,
+                                IflLw = iflLw,
                                 Ifl = BingIflLabelToIfl(inInfl.Type),
                             });
                         }
@@ -82,16 +82,16 @@ public class IflDbBuilder
                 {
                     foreach (var inInfl in inInflections)
                     {
-                        var flLw = inInfl.Headword?.ToLowerInvariant();
-                        if (!string.IsNullOrWhiteSpace(flLw))
+                        var iflLw = inInfl.Headword?.ToLowerInvariant();
+                        if (!string.IsNullOrWhiteSpace(iflLw))
                         {
                             outBuilders.Add(new()
                             {
                                 RefLw = headword,
-                                IflLw = flLw,
+                                IflLw = iflLw,
                                 Ifl = BingIflLabelToIfl(inInfl.Type),
                             });
-                            if (!wordCoveredByIfl && flLw == word)
+                            if (!wordCoveredByIfl && iflLw == word)
                                 wordCoveredByIfl = true;
                         }
                     }

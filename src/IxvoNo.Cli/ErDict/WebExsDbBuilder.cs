@@ -9,7 +9,7 @@ namespace IxvoNo.Cli.ErDict;
 public class WebExsDbBuilder(
 	IServiceProvider ioC,
 	string bingWebExsDbFilePath,
-	string engCmgSourceDbFilePath,
+	string engCmnSourceDbFilePath,
 	int batchCount = 1000)
 {
 	private readonly int _batchCount = batchCount;
@@ -18,7 +18,7 @@ public class WebExsDbBuilder(
 	
 	private readonly string _bingExsDbFilePath = bingWebExsDbFilePath;
 	
-	private readonly string _engCmgSourceDbFilePath = engCmgSourceDbFilePath;
+	private readonly string _engCmnSourceDbFilePath = engCmnSourceDbFilePath;
 	
 	public int InputItemCount { get; private set; }
 	
@@ -46,8 +46,8 @@ public class WebExsDbBuilder(
 		
 		ConEx.DotProgress(0, ct: ct);
 		
-		using var engCmgSourceDs = new EnZhMidDs.Factory(_ioC).CreateDs(_engCmgSourceDbFilePath);
-		using var bingExsourceDs = new BingExsDs.Factory(_ioC).CreateDs(_bingExsDbFilePath);
+		using var engCmnSourceDs = new EnZhMidDs.Factory(_ioC).CreateDs(_engCmnSourceDbFilePath);
+		using var bingExsDs = new BingExsDs.Factory(_ioC).CreateDs(_bingExsDbFilePath);
 		using var bingLemmaExsDs = new BingLemmaExsDs.Factory(_ioC).CreateDs(_bingExsDbFilePath);
 		using var exsDs = new ExsDs.Factory(_ioC).CreateDs(outFilePath);
 		using var lemmaExsesDs = new LemmaExsesDs.Factory(_ioC).CreateDs(outFilePath);
@@ -57,7 +57,7 @@ public class WebExsDbBuilder(
 		
 		var exsIds = new List<long?>();
 		var exses = new List<BingExsEntity>();
-		foreach (var erDictEntity in engCmgSourceDs.FindAll())
+		foreach (var sourceEntity in engCmnSourceDs.FindAll())
 		{
 			if (maxItems >= 0 && InputItemCount >= maxItems)
 			{
@@ -72,14 +72,14 @@ public class WebExsDbBuilder(
 			
 			InputItemCount++;
 			
-			var freqRank = erDictEntity.FreqRatio.FreqRatioToRank();
+			var freqRank = sourceEntity.FreqRatio.FreqRatioToRank();
 			if (maxFreqRank > 0 && freqRank > maxFreqRank)
 			{
 				ConEx.DotProgress(InputItemCount, ct: ct, batchCount: _batchCount);
 				continue;
 			}
 			
-			var entryWord = (string.IsNullOrEmpty(erDictEntity.Lw) ? erDictEntity.Hw : erDictEntity.Lw)
+			var entryWord = (string.IsNullOrEmpty(sourceEntity.Lw) ? sourceEntity.Hw : sourceEntity.Lw)
 				.ToLowerInvariant();
 			var lemmaExsEntityItems = bingLemmaExsDs.FindByLemma(entryWord).ToList()
 				.OrderBy(t => t.Ordinal);
@@ -88,7 +88,7 @@ public class WebExsDbBuilder(
 			exses.Clear();
 			foreach (var lemmaExsEntity in lemmaExsEntityItems)
 			{
-				var sentence = bingExsourceDs.FindByIid(lemmaExsEntity.ExsId);
+				var sentence = bingExsDs.FindByIid(lemmaExsEntity.ExsId);
 				if (!sentence.IsNullOrEmpty())
 				{
 					exses.Add(sentence);
@@ -138,7 +138,7 @@ public class WebExsDbBuilder(
 			
 			lemmaExsEntities.Add(new LemmaExsesEntity.Builder
 			{
-				Iid = erDictEntity.Iid,
+				Iid = sourceEntity.Iid,
 				Lemma = entryWord,
 				ExsIds = exsIds.Select(t => (int)t.GetValueOrDefault()).ToList(),
 			}.Build());

@@ -126,9 +126,9 @@ public class WordIdDbBuilder
         using var newLogWriter = MarkdownLogWriter.Open(IoC.GetRequiredService<IFileStore>(), newLogPath);
         newLogWriter.WriteHeader("lw", "refLw");
 
-        var rePointedLogPath = outFilePath + ".added.md";
-        using var rePointedLogWriter = MarkdownLogWriter.Open(IoC.GetRequiredService<IFileStore>(), rePointedLogPath);
-        rePointedLogWriter.WriteHeader("lw", "refLw");
+        var addedLogPath = outFilePath + ".added.md";
+        using var addedLogWriter = MarkdownLogWriter.Open(IoC.GetRequiredService<IFileStore>(), addedLogPath);
+        addedLogWriter.WriteHeader("lw", "refLw");
 
         var removedLogPath = outFilePath + ".removed.md";
         using var removedLogWriter = MarkdownLogWriter.Open(IoC.GetRequiredService<IFileStore>(), removedLogPath);
@@ -146,12 +146,12 @@ public class WordIdDbBuilder
 
         var outEntries = new List<WordIdEntity>();
         var allOutEntries = new Dictionary<string, WordIdEntity>();
-        bool PerformUpdateWhenScoreChanged()
+        bool SaveOutEntries()
         {
-            var r = outEntries.Count == 0 || outDs.CreateOrUpdateAll(outEntries);
+            var saved = outEntries.Count == 0 || outDs.CreateOrUpdateAll(outEntries);
             outEntries.Clear();
-            if (!r) ConEx.Error("save failed!!!");
-            return r;
+            if (!saved) ConEx.Error("save failed!!!");
+            return saved;
         }
 
         WordIdEntity FindOrCreateWordLw(string refLw, out bool isNew)
@@ -177,9 +177,7 @@ public class WordIdDbBuilder
         Lw2RefLwItemCount = lw2RefLwTable.Count;
 
         LoadWordFreqData(wordFreqDs, out _wordFreqEntities, out _lwToWordFreqs);
-        LoadPrevData(preVerDs, out var pvIdToWordIdEntityDictionary, out var pvLwToWordIdEntityDictionary);
-        _pvIdToWordIdEntityDictionary = pvIdToWordIdEntityDictionary;
-        _pvLwToWordIdEntityDictionary = pvLwToWordIdEntityDictionary;
+        LoadPrevData(preVerDs, out _pvIdToWordIdEntityDictionary, out _pvLwToWordIdEntityDictionary);
         LoadIflData(iflDs, out _iflEntities, out _iflLwToEntities, out _refLwToEntities);
 
         foreach (var rawWord in BuildWordList())
@@ -194,7 +192,7 @@ public class WordIdDbBuilder
             }
 
             if (!ConEx.DotProgress(++InputItemCount, false, ct, _batchCount, width,
-                    PerformUpdateWhenScoreChanged, null, null, null,
+                    SaveOutEntries, null, null, null,
                     ConsoleColor.Magenta, ConsoleColor.DarkMagenta))
                 break;
 
@@ -224,7 +222,7 @@ public class WordIdDbBuilder
                 FreqRatio = CalcFreq(curLw)
             };
 
-            var refWord = (WordIdEntity?)null;
+            WordIdEntity? refWord = null;
             var isNew = false;
             if (lw2RefLwTable.TryGetValue(curLw, out var refLw))
             {
@@ -279,7 +277,7 @@ public class WordIdDbBuilder
                 if (oldRefId == null && entity.RefId != null)
                 {
                     RefIdAddedItemCount++;
-                    rePointedLogWriter.WriteRow(entity.Lw, entity.RefLw!);
+                    addedLogWriter.WriteRow(entity.Lw, entity.RefLw!);
                 }
                 else if (oldRefId != null && entity.RefId == null)
                 {
@@ -297,7 +295,7 @@ public class WordIdDbBuilder
         }
 
         ConEx.DotProgress(InputItemCount, true, ct, _batchCount, width,
-            null, null, null, PerformUpdateWhenScoreChanged,
+            null, null, null, SaveOutEntries,
             ConsoleColor.Magenta, ConsoleColor.DarkMagenta);
     }
 
@@ -314,8 +312,8 @@ public class WordIdDbBuilder
         var totalFreq = 0.0;
         foreach (var x in iflLwList)
         {
-            _lwToWordFreqs.TryGetValue(x, out var modelItem);
-            totalFreq += modelItem == null ? 0 : modelItem.Ratio;
+            _lwToWordFreqs.TryGetValue(x, out var wordFreq);
+            totalFreq += wordFreq == null ? 0 : wordFreq.Ratio;
         }
 
         return totalFreq;
@@ -416,51 +414,51 @@ public class WordIdDbBuilder
 
     private List<IflEntity> FindIflEntitiesByIflLw(string lw)
     {
-        return !_iflLwToEntities.TryGetValue(lw, out var etymologies)
+        return !_iflLwToEntities.TryGetValue(lw, out var iflEntities)
             ? new List<IflEntity>()
-            : etymologies;
+            : iflEntities;
     }
     private List<IflEntity> FindIflEntitiesByRefLw(string lw)
     {
-        return !_refLwToEntities.TryGetValue(lw, out var etymologies)
+        return !_refLwToEntities.TryGetValue(lw, out var iflEntities)
             ? new List<IflEntity>()
-            : etymologies;
+            : iflEntities;
     }
 
     private string FindRefLw(string lw)
     {
-        var underlyings = FindIflEntitiesByIflLw(lw);
-        if (underlyings.Count == 0) return lw;
-        if (underlyings.Count == 1) return underlyings[0].RefLw;
+        var iflEntities = FindIflEntitiesByIflLw(lw);
+        if (iflEntities.Count == 0) return lw;
+        if (iflEntities.Count == 1) return iflEntities[0].RefLw;
 
 
         // handle one-level deep recursion here
         var terminationList = new List<string>();
-        foreach (var etymology in underlyings)
+        foreach (var iflEntity in iflEntities)
         {
-            var lwInit = etymology.RefLw;
-            var descendants = FindIflEntitiesByIflLw(lwInit)
-                .Where(x => x.RefLw != lwInit)
+            var refLw = iflEntity.RefLw;
+            var descendants = FindIflEntitiesByIflLw(refLw)
+                .Where(x => x.RefLw != refLw)
                 .ToList();
 
             if (descendants.Count == 0)
             {
-                terminationList.Add(lwInit);
+                terminationList.Add(refLw);
                 continue;
             }
 
-            var champions = descendants.Where(x => x.IsSingularIfl)
+            var singularLws = descendants.Where(x => x.IsSingularIfl)
                 .Select(x => x.IflLw)
                 .Distinct()
                 .ToList();
 
-            terminationList.AddRange(champions!);
+            terminationList.AddRange(singularLws!);
         }
 
         terminationList = terminationList.Distinct().ToList();
         if (terminationList.Count == 0)
         {
-            var list = underlyings.Select(x => x.RefLw).ToList();
+            var list = iflEntities.Select(x => x.RefLw).ToList();
             ConEx.Ln();
             foreach (var item in list)
             {

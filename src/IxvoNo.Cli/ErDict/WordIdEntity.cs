@@ -36,14 +36,14 @@ public class WordIdEntity : Entity
             return entity;
         }
 
-        public override Entity.Builder<WordIdEntity> CopyFrom (WordIdEntity lemmaEntity)
+        public override Entity.Builder<WordIdEntity> CopyFrom (WordIdEntity entity)
         {
-            Obid = lemmaEntity.Obid;
-            RefId = lemmaEntity.RefId;
-            RefLw = lemmaEntity.RefLw;
-            Lw = lemmaEntity.Lw;
-            FreqRatio = lemmaEntity.FreqRatio;
-            return base.CopyFrom(lemmaEntity);
+            Obid = entity.Obid;
+            RefId = entity.RefId;
+            RefLw = entity.RefLw;
+            Lw = entity.Lw;
+            FreqRatio = entity.FreqRatio;
+            return base.CopyFrom(entity);
         }
     }
 }
