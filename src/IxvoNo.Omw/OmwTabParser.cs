@@ -59,13 +59,13 @@ public class OmwTabParser(Stream stream, ILogger? log) : IDisposable
     void ParseRow(string line, int lineNum)
     {
         string[] fields = line.Split('\t');
-        string[] synset = fields[0].Split('-');
-        if (fields.Length < 3 || synset.Length != 2 || !int.TryParse(synset[0], out int offset))
+        string[] synsetId = fields[0].Split('-');
+        if (fields.Length < 3 || synsetId.Length != 2 || !int.TryParse(synsetId[0], out int offset))
         {
             throw new FormatException($"Invalid OMW tab line {lineNum}: '{line}'");
         }
 
-        var key = ((byte)PartOfSpeech.Of(synset[1]).Flag, offset);
+        var key = ((byte)PartOfSpeech.Of(synsetId[1]).Flag, offset);
         int colon = fields[1].IndexOf(':');
         string? langCode = colon < 0 ? HeaderBuilder.LangCode : fields[1][..colon];
         OmwItemAttribute? attribute = fields[1][(colon + 1)..] switch

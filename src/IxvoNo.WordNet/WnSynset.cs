@@ -57,7 +57,7 @@ public class WnSynset
     public ICollection<WnFrame> Frames { get; } = new List<WnFrame>();
 
     /// <summary>The gloss, null when the line has none.</summary>
-    public string? Defination { get; private set; }
+    public string? Definition { get; private set; }
 
     /// <summary>
     /// Parses <c>offset lex_filenum ss_type w_cnt {word lex_id}... p_cnt {symbol offset pos source/target}...
@@ -74,7 +74,7 @@ public class WnSynset
         {
             Hereiam = int.Parse(Next()),
             Fnum = int.Parse(Next()),
-            Defination = bar < 0 ? null : dataLine[(bar + 1)..].Trim(),
+            Definition = bar < 0 ? null : dataLine[(bar + 1)..].Trim(),
         };
         var pos = PartOfSpeech.Of(Next());
         synset.AdjSynSetType = pos.Flag switch

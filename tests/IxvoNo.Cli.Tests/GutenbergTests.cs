@@ -21,7 +21,7 @@ public class GutenbergTests
         $"<{property}><rdf:Description>" + (memberOf == "" ? "" : $"<dcam:memberOf rdf:resource=\"{memberOf}\"/>")
         + $"<rdf:value>{value}</rdf:value></rdf:Description></{property}>";
 
-    const string Carroll = "<pgterms:birthdate>1832</pgterms:birthdate>";
+    const string CarrollBirthDate = "<pgterms:birthdate>1832</pgterms:birthdate>";
 
     /// <summary>Three books: two by one author, one in two languages, one on two shelves, one not Text.</summary>
     static string BuildCatalogDb(string dir, bool zip)
@@ -29,11 +29,11 @@ public class GutenbergTests
         string rdfDir = Path.Combine(dir, "rdf");
         Directory.CreateDirectory(Path.Combine(rdfDir, "12"));
         File.WriteAllText(Path.Combine(rdfDir, "pg11.rdf"), Rdf(11, "<dcterms:title>Alice</dcterms:title>"
-            + Agent("dcterms:creator", "Carroll, Lewis", Carroll) + Agent("marcrel:trl", "Doe, Jane")
+            + Agent("dcterms:creator", "Carroll, Lewis", CarrollBirthDate) + Agent("marcrel:trl", "Doe, Jane")
             + Value("dcterms:language", "en") + Value("dcterms:type", "Text") + "<pgterms:downloads>100</pgterms:downloads>"
             + Value("pgterms:bookshelf", "Children") + Value("pgterms:bookshelf", "Best")));
         File.WriteAllText(Path.Combine(rdfDir, "12", "pg12.rdf"), Rdf(12, "<dcterms:title>Looking-Glass</dcterms:title>"
-            + Agent("dcterms:creator", "Carroll, Lewis", Carroll + "<pgterms:webpage rdf:resource=\"w\"/>")
+            + Agent("dcterms:creator", "Carroll, Lewis", CarrollBirthDate + "<pgterms:webpage rdf:resource=\"w\"/>")
             + Value("dcterms:language", "en") + Value("dcterms:language", "fr") + Value("dcterms:type", "Text")
             + "<pgterms:downloads>300</pgterms:downloads>" + Value("pgterms:bookshelf", "Children")));
         File.WriteAllText(Path.Combine(rdfDir, "pg13.rdf"), Rdf(13, "<dcterms:title>Poems</dcterms:title>"

@@ -83,7 +83,7 @@ public class WordNetTests
         var synset = WnSynset.Parse("00000012 38 v 02 run 0 go_fast 1 001 + 00000097 n 0102 02 + 01 00 + 08 02 | move fast  ");
 
         Assert.Equal((12, 38, AdjSynSetType.None, "v", "move fast"),
-            (synset.Hereiam, synset.Fnum, synset.AdjSynSetType, synset.PartOfSpeech.Symbol, synset.Defination));
+            (synset.Hereiam, synset.Fnum, synset.AdjSynSetType, synset.PartOfSpeech.Symbol, synset.Definition));
         Assert.Equal(["run:0", "go_fast:1"], synset.Words.Select(w => $"{w.Word}:{w.UniqueId}"));
         var pointer = Assert.Single(synset.Pointers);
         Assert.Equal(("+", 97, "n", 1, 2),

@@ -89,12 +89,12 @@ public class EasyReadController
             onnxRegistry.RegisterModelsDirectory(onnxDir);
         }
 
-        var onnxPipelines = new OnnxPipelineFactory(onnxRegistry);
+        var onnxPipelineFactory = new OnnxPipelineFactory(onnxRegistry);
         var fileStore = IoC.GetRequiredService<IFileStore>();
         var modelRegistry = new OpenNlpModelRegistry();
         modelRegistry.RegisterModelsDirectory(nlpModelsDir);
 
-        var pipelineFactory = new NlpPipelineFactory(fileStore, modelRegistry, onnxPipelines.CreatePipeline);
+        var pipelineFactory = new NlpPipelineFactory(fileStore, modelRegistry, onnxPipelineFactory.CreatePipeline);
         var pipeline = pipelineFactory.CreatePipeline(lang, nlpTier);
 
         foreach (var toc in rootToc.TocItems ?? Array.Empty<ITocItem>())

@@ -239,10 +239,10 @@ namespace IxvoNo.Cli.Controllers
             foreach (var pair in entries)
             {
                 var items = pair.Value;
-                int id = 0;
+                int iid = 0;
                 foreach (var item in items)
                 {
-                    id++;
+                    iid++;
                     var key = item.Key;
                     var links = item.Links;
                     if (links is null || links.Count != 0)
@@ -259,20 +259,20 @@ namespace IxvoNo.Cli.Controllers
                         continue;
                     }
 
-                    var meta = contents[0];
-                    var pageNumber = contents[1];
-                    var pageContent = contents[2];
-                    var pageSerialNumber = contents[3];
-                    var orthography = contents[4].Replace("\t", "    ").Replace("\r\n", "\n").Replace("\r", "\n").Replace("\n", "<br />");
+                    var id = contents[0];
+                    var rid = contents[1];
+                    var question = contents[2];
+                    var phonetic = contents[3];
+                    var answer = contents[4].Replace("\t", "    ").Replace("\r\n", "\n").Replace("\r", "\n").Replace("\n", "<br />");
 
                     if (discardNote)
                     {
-                        writer.WriteLine($"{id}\t{meta}\t{pageNumber}\t{pageContent}\t{pageSerialNumber}\t{orthography}");
+                        writer.WriteLine($"{iid}\t{id}\t{rid}\t{question}\t{phonetic}\t{answer}");
                     }
                     else
                     {
-                        var annotation = contents[5].Replace("\t", "    ").Replace("\r\n", "\n").Replace("\r", "\n").Replace("\n", "<br />");
-                        writer.WriteLine($"{id}\t{meta}\t{pageNumber}\t{pageContent}\t{pageSerialNumber}\t{orthography}\t{annotation}");
+                        var notes = contents[5].Replace("\t", "    ").Replace("\r\n", "\n").Replace("\r", "\n").Replace("\n", "<br />");
+                        writer.WriteLine($"{iid}\t{id}\t{rid}\t{question}\t{phonetic}\t{answer}\t{notes}");
                     }
                 }
             }

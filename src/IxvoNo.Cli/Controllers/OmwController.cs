@@ -31,20 +31,20 @@ public class OmwController
                 ConEx.Error("lexiconFilePath not set.");
                 return;
             }
-            using IOmwLexiconReader lr = new OmwLexiconFactory(IoC.GetRequiredService<IFileStore>(), NullLogger<OmwLexiconReader>.Instance)
+            using IOmwLexiconReader lexicon = new OmwLexiconFactory(IoC.GetRequiredService<IFileStore>(), NullLogger<OmwLexiconReader>.Instance)
                 .OpenLexicon(lexiconFilePath);
-            var rlst = lr.LookupLemmas(word);
-            if (rlst.Count == 0)
+            var senses = lexicon.LookupLemmas(word);
+            if (senses.Count == 0)
             {
                 ConEx.Error($"'{word}' not found in OMW lexicon '{lexiconFilePath}'");
                 return;
             }
 
             ConEx.EmInfo(word);
-            ConEx.Info($": {rlst.Count} senses found");
-            for (int i = 0; i < rlst.Count; i++)
+            ConEx.Info($": {senses.Count} senses found");
+            for (int i = 0; i < senses.Count; i++)
             {
-                var item = rlst[i];
+                var item = senses[i];
                 ConEx.InfoText($"{i + 1:00}");
                 ConEx.Text($": Lang Code: {item.LangCode}, ");
                 ConEx.Text($"POS: {PartOfSpeechDef.ByteToChar(item.PosByte)}, ");

@@ -41,16 +41,16 @@ public class WordNetController
             posList.Add(PartOfSpeech.Of(pos));
         }
 
-        foreach (var pPos in posList)
+        foreach (var partOfSpeech in posList)
         {
-            var si = WnSenseIndex.Create(WnSenseQuerier.Query(wnDb, word, pPos));
-            if (si != null)
+            var senseIndex = WnSenseIndex.Create(WnSenseQuerier.Query(wnDb, word, partOfSpeech));
+            if (senseIndex != null)
             {
-                string json = System.Text.Json.JsonSerializer.Serialize(si, new System.Text.Json.JsonSerializerOptions()
+                string json = System.Text.Json.JsonSerializer.Serialize(senseIndex, new System.Text.Json.JsonSerializerOptions()
                 {
                     WriteIndented = true,
                 });
-                ConEx.MagentaLn(pPos.Name.ToUpperInvariant());
+                ConEx.MagentaLn(partOfSpeech.Name.ToUpperInvariant());
                 ConEx.Ln(json);
             }
         }
@@ -75,31 +75,31 @@ public class WordNetController
             posList.Add(PartOfSpeech.Of(pos));
         }
 
-        foreach (var pPos in posList)
+        foreach (var partOfSpeech in posList)
         {
-            var si = WnSenseIndex.Create(WnSenseQuerier.Query(wnDb, word, pPos));
-            if (si != null)
+            var senseIndex = WnSenseIndex.Create(WnSenseQuerier.Query(wnDb, word, partOfSpeech));
+            if (senseIndex != null)
             {
-                ConEx.MagentaLn(pPos.Name.ToUpperInvariant());
-                for (int i = 0; i < si.SynsetOffsets.Length; i++)
+                ConEx.MagentaLn(partOfSpeech.Name.ToUpperInvariant());
+                for (int i = 0; i < senseIndex.SynsetOffsets.Length; i++)
                 {
-                    int offset = si.SynsetOffsets[i];
-                    var syn = WnSynSetReader.Read(wnDb, offset, pPos,si.Word,0);
-                    var wl = syn.Words.Select(t=>t.Word.Replace('_',' ')).Join(", ");
-                    ConEx.Cyan($"{pPos.Symbol.ToUpperInvariant()} {i + 1:00}) ");
-                    ConEx.YellowLn(wl??"");
-                    ConEx.Ln(syn.Defination??"[NULL]");
+                    int offset = senseIndex.SynsetOffsets[i];
+                    var synset = WnSynSetReader.Read(wnDb, offset, partOfSpeech,senseIndex.Word,0);
+                    var words = synset.Words.Select(t=>t.Word.Replace('_',' ')).Join(", ");
+                    ConEx.Cyan($"{partOfSpeech.Symbol.ToUpperInvariant()} {i + 1:00}) ");
+                    ConEx.YellowLn(words??"");
+                    ConEx.Ln(synset.Definition??"[NULL]");
                     foreach (var pointerType in PointerType.All)
                     {
-                        var p = syn.Pointers.Where(t=>t.PointerType.Id == pointerType.Id).ToList();
-                        if (p.Count == 0) continue;
-                        ConEx.CyanLn("\t=> " + p[0].PointerType.Label);
-                        foreach (var ptr in p)
+                        var pointers = synset.Pointers.Where(t=>t.PointerType.Id == pointerType.Id).ToList();
+                        if (pointers.Count == 0) continue;
+                        ConEx.CyanLn("\t=> " + pointers[0].PointerType.Label);
+                        foreach (var ptr in pointers)
                         {
-                            var rl = WnSynSetReader.Read(wnDb, ptr.TargetOffset, ptr.PartOfSpeech, "", 0);
-                            var rw = rl.Words.Select(t=>t.Word.Replace('_',' ')).Join(", ");
+                            var targetSynset = WnSynSetReader.Read(wnDb, ptr.TargetOffset, ptr.PartOfSpeech, "", 0);
+                            var targetWords = targetSynset.Words.Select(t=>t.Word.Replace('_',' ')).Join(", ");
                             ConEx.Gray($"\t{ptr.TargetOffset:D8} {ptr.PointerType.Symbol} ");
-                            ConEx.BlueLn(rw??"");
+                            ConEx.BlueLn(targetWords??"");
                         }
                     }
                 }
@@ -117,14 +117,11 @@ public class WordNetController
         {
             SqliteHelper.RunInTransaction(conn, conn1 =>
             {
-                var senseIdx = new SenseIdxTableBuilder(conn1, wn3Dir);
-                int senseCount = senseIdx.Build(ct);
+                int senseCount = new SenseIdxTableBuilder(conn1, wn3Dir).Build(ct);
                 ConEx.GreenLn($"{senseCount} Sense Index items saved.");
-                var wnDbIdx = new WnDbIndexBuilder(conn1, wn3Dir);
-                int wnIdxCount = wnDbIdx.Build(ct);
+                int wnIdxCount = new WnDbIndexBuilder(conn1, wn3Dir).Build(ct);
                 ConEx.DarkGreenLn($"{wnIdxCount} WnDb index items saved.");
-                var wnDbData = new WnDbDataBuilder(conn1, wn3Dir);
-                int wnDataCount = wnDbData.Build(ct);
+                int wnDataCount = new WnDbDataBuilder(conn1, wn3Dir).Build(ct);
                 ConEx.DarkGreenLn($"{wnDataCount} WnDb data items saved.");
                 if (senseCount < 0 || wnIdxCount < 0 || wnDataCount < 0)
                 {

@@ -21,26 +21,26 @@ namespace IxvoNo.Cli.Corpus
         {
             if (Type.Equals("Integer", StringComparison.InvariantCultureIgnoreCase))
             {
-                var span = value.ToLowerInvariant().Trim([' ', '\t', '\r', '\n', '\'', '"']).Replace(",", string.Empty);
-                if (span is "null") return null;
-                if (string.IsNullOrEmpty(span)) return 0;
+                var text = value.ToLowerInvariant().Trim([' ', '\t', '\r', '\n', '\'', '"']).Replace(",", string.Empty);
+                if (text is "null") return null;
+                if (string.IsNullOrEmpty(text)) return 0;
 
                 var yes_values = new string[] { "yes", "y", "true", "t" };
                 var no_values = new string[] { "no", "n", "false", "f" };
-                if (yes_values.Contains(span)) return 1;
-                if (no_values.Contains(span)) return 0;
+                if (yes_values.Contains(text)) return 1;
+                if (no_values.Contains(text)) return 0;
 
                 try
                 {
-                    var num = Convert.ToInt64(span);
-                    if (num >= 0 && num <= Byte.MaxValue) return (byte) num;
-                    if (num >= Int16.MinValue && num <= Int16.MaxValue) return (short) num;
-                    if (num >= Int32.MinValue && num <= Int32.MaxValue) return (int) num;
-                    return num;
+                    var number = Convert.ToInt64(text);
+                    if (number >= 0 && number <= Byte.MaxValue) return (byte) number;
+                    if (number >= Int16.MinValue && number <= Int16.MaxValue) return (short) number;
+                    if (number >= Int32.MinValue && number <= Int32.MaxValue) return (int) number;
+                    return number;
                 }
                 catch (FormatException ex)
                 {
-                    Warn($"Convert {value}({span}) to integer failed. {ex.Message}");
+                    Warn($"Convert {value}({text}) to integer failed. {ex.Message}");
                     throw;
                 }
             }

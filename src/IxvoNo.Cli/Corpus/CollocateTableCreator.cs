@@ -52,32 +52,32 @@ namespace IxvoNo.Cli.Corpus
             {
                 if (maxLines >= 0 && c >= maxLines) break;
 
-                _lemmaDict.TryGetValue(reader.GetInt32(2), out var a_m3);
-                _lemmaDict.TryGetValue(reader.GetInt32(3), out var a_m2);
-                _lemmaDict.TryGetValue(reader.GetInt32(4), out var a_m1);
-                _lemmaDict.TryGetValue(reader.GetInt32(5), out var a_m0);
-                _lemmaDict.TryGetValue(reader.GetInt32(6), out var a_cw);
-                _lemmaDict.TryGetValue(reader.GetInt32(7), out var a_p1);
-                _lemmaDict.TryGetValue(reader.GetInt32(8), out var a_p2);
-                _lemmaDict.TryGetValue(reader.GetInt32(9), out var a_p3);
-                _lemmaDict.TryGetValue(reader.GetInt32(10), out var a_p4);
+                _lemmaDict.TryGetValue(reader.GetInt32(2), out var m4);
+                _lemmaDict.TryGetValue(reader.GetInt32(3), out var m3);
+                _lemmaDict.TryGetValue(reader.GetInt32(4), out var m2);
+                _lemmaDict.TryGetValue(reader.GetInt32(5), out var m1);
+                _lemmaDict.TryGetValue(reader.GetInt32(6), out var node_lemma);
+                _lemmaDict.TryGetValue(reader.GetInt32(7), out var p1);
+                _lemmaDict.TryGetValue(reader.GetInt32(8), out var p2);
+                _lemmaDict.TryGetValue(reader.GetInt32(9), out var p3);
+                _lemmaDict.TryGetValue(reader.GetInt32(10), out var p4);
 
-                if (!string.IsNullOrEmpty(a_cw))
+                if (!string.IsNullOrEmpty(node_lemma))
                 {
-                    if (!coll_dict.TryGetValue(a_cw, out var node))
+                    if (!coll_dict.TryGetValue(node_lemma, out var node))
                     {
                         node = new CollNode();
-                        coll_dict.Add(a_cw, node);
+                        coll_dict.Add(node_lemma, node);
                     }
                     node.IncCount();
-                    node.AddColl(a_m3, -4);
-                    node.AddColl(a_m2, -3);
-                    node.AddColl(a_m1, -2);
-                    node.AddColl(a_m0, -1);
-                    node.AddColl(a_p1, +1);
-                    node.AddColl(a_p2, +2);
-                    node.AddColl(a_p3, +3);
-                    node.AddColl(a_p4, +4);
+                    node.AddColl(m4, -4);
+                    node.AddColl(m3, -3);
+                    node.AddColl(m2, -2);
+                    node.AddColl(m1, -1);
+                    node.AddColl(p1, +1);
+                    node.AddColl(p2, +2);
+                    node.AddColl(p3, +3);
+                    node.AddColl(p4, +4);
 
                     c++;
                     if (c % 100000 == 0)
@@ -191,9 +191,8 @@ namespace IxvoNo.Cli.Corpus
         private SqliteConnection CreateCollocatesDb (string filePath)
         {
             var conn = SqliteHelper.Open(filePath, read_only: false);
-            var table = TableName;
-            var create_sql = $"DROP TABLE IF EXISTS {table}; " +
-                $"CREATE TABLE {table} (Node Text, Freq Integer, Coll Text, CollFreq Integer, Distance Double)";
+            var create_sql = $"DROP TABLE IF EXISTS {TableName}; " +
+                $"CREATE TABLE {TableName} (Node Text, Freq Integer, Coll Text, CollFreq Integer, Distance Double)";
             conn.ExecuteAll(create_sql);
             return conn;
         }

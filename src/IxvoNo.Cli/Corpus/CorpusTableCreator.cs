@@ -34,13 +34,13 @@ public class CorpusTableCreator
 
 
     public void CreateTable(string textFilePathsOrDirs, string dbFilePath,
-        Func<string[], int>? beforePrecessLineFunc = null, Func<string, string[]>? splitLineFunc = null,
+        Func<string[], int>? beforeProcessLineFunc = null, Func<string, string[]>? splitLineFunc = null,
         CancellationToken ct = default)
     {
         using var conn = SqliteHelper.Open(dbFilePath);
         
-        CreateLexiconTable(conn);
-        var result = ImportFiles(conn, textFilePathsOrDirs, beforePrecessLineFunc, splitLineFunc, ct);
+        RecreateTable(conn);
+        var result = ImportFiles(conn, textFilePathsOrDirs, beforeProcessLineFunc, splitLineFunc, ct);
         PrintSummary(result);
 
         ct.ThrowIfCancellationRequested();
@@ -66,12 +66,12 @@ public class CorpusTableCreator
     }
 
 
-    private void CreateLexiconTable(SqliteConnection conn)
+    private void RecreateTable(SqliteConnection conn)
     {
-        var note =
+        var sql =
             $"DROP TABLE IF EXISTS {TableName};" +
             $"CREATE TABLE {TableName}({ConstructCols()});";
-        conn.ExecuteAll(note);
+        conn.ExecuteAll(sql);
     }
 
     private string ConstructCols()
@@ -95,26 +95,26 @@ public class CorpusTableCreator
     }
 
     private CorpusCreationResult ImportFiles(SqliteConnection conn, string filePathOrDir,
-        Func<string[], int>? beforePrecessLineFunc, Func<string, string[]>? splitLineFunc,
+        Func<string[], int>? beforeProcessLineFunc, Func<string, string[]>? splitLineFunc,
         CancellationToken ct)
     {
         var result = new CorpusCreationResult();
 
-        string? existFolderFullPath = Path.GetDirectoryName(filePathOrDir);
+        string? inputDir = Path.GetDirectoryName(filePathOrDir);
 
         foreach(var streamReaderEntryPath in OpenFiles(filePathOrDir))
         {
             using var streamReader = streamReaderEntryPath.StreamReader;
-            string path = string.IsNullOrEmpty(existFolderFullPath)
+            string path = string.IsNullOrEmpty(inputDir)
                 ? streamReaderEntryPath.EntryPath
-                : streamReaderEntryPath.EntryPath.Substring(existFolderFullPath.Length + 1);
+                : streamReaderEntryPath.EntryPath.Substring(inputDir.Length + 1);
 
             ConEx.Ln($"Importing '{path}'...");
             try
             {
                 conn.RunInTransaction(conn1 =>
                 {
-                    ImportStream(conn1, streamReaderEntryPath, result, beforePrecessLineFunc, splitLineFunc, ct);
+                    ImportStream(conn1, streamReaderEntryPath, result, beforeProcessLineFunc, splitLineFunc, ct);
                 });
             }
             catch
@@ -144,26 +144,26 @@ public class CorpusTableCreator
             var files = Directory.GetFileSystemEntries(Path.GetDirectoryName(filePathOrDir) ?? throw new InvalidOperationException(), pattern);
             foreach (var file in files)
             {
-                foreach (var file1 in OpenFiles(file))
+                foreach (var entry in OpenFiles(file))
                 {
-                    yield return file1;
+                    yield return entry;
                 }
             }
         }
         else if(Directory.Exists(filePathOrDir))
         {
-            foreach (var file1 in LookupFilesInDir(filePathOrDir))
+            foreach (var entry in LookupFilesInDir(filePathOrDir))
             {
-                yield return file1;
+                yield return entry;
             }
         }
         else if (File.Exists(filePathOrDir))
         {
             if (Path.GetExtension(filePathOrDir).ToLowerInvariant() == ".zip")
             {
-                foreach (var kvp in OpenFilesInZip(filePathOrDir))
+                foreach (var entry in OpenFilesInZip(filePathOrDir))
                 {
-                    yield return kvp;
+                    yield return entry;
                 }
             }
             else
@@ -194,23 +194,23 @@ public class CorpusTableCreator
         var files = Directory.GetFiles(dir);
         foreach (var file in files)
         {
-            foreach (var file1 in OpenFiles(file))
+            foreach (var entry in OpenFiles(file))
             {
-                yield return file1;
+                yield return entry;
             }
         }
         var subDirs = Directory.GetDirectories(dir);
         foreach (var subDir in subDirs)
         {
-            foreach (var kvp in LookupFilesInDir(subDir))
+            foreach (var entry in LookupFilesInDir(subDir))
             {
-                yield return kvp;
+                yield return entry;
             }
         }
     }
 
     private void ImportStream(SqliteConnection conn, StreamReaderEntryPath streamReaderEntryPath, CorpusCreationResult result,
-        Func<string[], int>? beforePrecessLineFunc,
+        Func<string[], int>? beforeProcessLineFunc,
         Func<string, string[]>? splitLineFunc,
         CancellationToken ct)
     {
@@ -233,18 +233,15 @@ public class CorpusTableCreator
             else
             {
                 line = sr.ReadLine()!;
-                unchecked
-                {
-                    result.LineCount++;
-                    lineCountInThisStream++;
-                }
+                result.LineCount++;
+                lineCountInThisStream++;
             }
             if (string.IsNullOrEmpty(line))
             {
                 if (isStarted)
                 {
                     ++result.IgnoredLineCount;
-                    ConEx.Info(sLine());
+                    ConEx.Info(DescribeLine());
                     if (ct.IsCancellationRequested)
                     {
                         break;
@@ -252,19 +249,16 @@ public class CorpusTableCreator
                 }
                 else
                 {
-                    unchecked
-                    {
-                        ++result.LinesSkippedBeforeStarted;
-                    }
+                    ++result.LinesSkippedBeforeStarted;
                 }
 
                 continue;
             }
             string[] stringValues = splitLineFunc != null ? splitLineFunc(line) : line.Split('\t');
             combineLines = false;
-            if (beforePrecessLineFunc != null)
+            if (beforeProcessLineFunc != null)
             {
-                int procRes = beforePrecessLineFunc(stringValues);
+                int procRes = beforeProcessLineFunc(stringValues);
                 if (procRes == -1)
                 {
                     combineLines = true;
@@ -276,11 +270,8 @@ public class CorpusTableCreator
                     // skip this record
                     if (isStarted)
                     {
-                        unchecked
-                        {
-                            result.IgnoredLineCount++;
-                        }
-                        ConEx.Warn(sLine());
+                        result.IgnoredLineCount++;
+                        ConEx.Warn(DescribeLine());
                         if (ct.IsCancellationRequested)
                         {
                             break;
@@ -288,10 +279,7 @@ public class CorpusTableCreator
                     }
                     else
                     {
-                        unchecked
-                        {
-                            result.LinesSkippedBeforeStarted++;
-                        }
+                        result.LinesSkippedBeforeStarted++;
                     }
 
                     continue;
@@ -313,11 +301,8 @@ public class CorpusTableCreator
                 {
                     if (isStarted)
                     {
-                        unchecked
-                        {
-                            result.IgnoredLineCount++;
-                        }
-                        ConEx.Error(sLine());
+                        result.IgnoredLineCount++;
+                        ConEx.Error(DescribeLine());
                         ConEx.Error($"Invalid line (cols={stringValues.Length}, should be {ColDefs.Count})");
                         if (ct.IsCancellationRequested)
                         {
@@ -326,10 +311,7 @@ public class CorpusTableCreator
                     }
                     else
                     {
-                        unchecked
-                        {
-                            result.LinesSkippedBeforeStarted++;
-                        }
+                        result.LinesSkippedBeforeStarted++;
                     }
 
                     continue;
@@ -340,11 +322,8 @@ public class CorpusTableCreator
             {
                 if (isStarted)
                 {
-                    unchecked
-                    {
-                        result.IgnoredLineCount++;
-                    }
-                    ConEx.Error(sLine());
+                    result.IgnoredLineCount++;
+                    ConEx.Error(DescribeLine());
                     if (ct.IsCancellationRequested)
                     {
                         break;
@@ -352,10 +331,7 @@ public class CorpusTableCreator
                 }
                 else
                 {
-                    unchecked
-                    {
-                        result.LinesSkippedBeforeStarted++;
-                    }
+                    result.LinesSkippedBeforeStarted++;
                 }
 
                 continue;
@@ -368,15 +344,12 @@ public class CorpusTableCreator
             try
             {
                 var cols = string.Join(",", ColDefs.Select(t => t.Name));
-                var ps = string.Join(",", ColDefs.Select((_, i) => $"@p{i}"));
-                var ps1 = ColDefs.Select((colDef, i) => colDef.ToObject(stringValues[i])).ToArray();
-                sql = $"INSERT INTO {TableName} ({cols}) VALUES({ps});";
-                var kvp = ps1.Select((v, i) => ("p" + i, v)).ToArray();
-                conn.Execute(sql, kvp);
-                unchecked
-                {
-                    result.SucceededLineCount++;
-                }
+                var placeholders = string.Join(",", ColDefs.Select((_, i) => $"@p{i}"));
+                var values = ColDefs.Select((colDef, i) => colDef.ToObject(stringValues[i])).ToArray();
+                sql = $"INSERT INTO {TableName} ({cols}) VALUES({placeholders});";
+                var parameters = values.Select((v, i) => ("p" + i, v)).ToArray();
+                conn.Execute(sql, parameters);
+                result.SucceededLineCount++;
             }
             catch(OperationCanceledException)
             {
@@ -384,14 +357,11 @@ public class CorpusTableCreator
             }
             catch(SqliteException caught)
             {
-                ConEx.Error(sLine());
+                ConEx.Error(DescribeLine());
                 var caughtMsg = caught.ToString().Split('\r', '\n')[0];
                 ConEx.Error($"SQL:\n{sql}\nException\n{caughtMsg}\n");
 
-                unchecked
-                {
-                    result.FailedLineCount++;
-                }
+                result.FailedLineCount++;
 
                 if (ct.IsCancellationRequested)
                 {
@@ -400,13 +370,10 @@ public class CorpusTableCreator
             }
             catch (Exception caught)
             {
-                ConEx.Error(sLine());
+                ConEx.Error(DescribeLine());
                 ConEx.Error($"SQL:\n{sql}\nException\n{caught.Message}\n");
 
-                unchecked
-                {
-                    result.FailedLineCount++;
-                }
+                result.FailedLineCount++;
 
                 if (ct.IsCancellationRequested)
                 {
@@ -433,7 +400,7 @@ public class CorpusTableCreator
         }
         return;
 
-        string sLine() => 
+        string DescribeLine() => 
             string.IsNullOrEmpty(line) ? 
                 "[EMPTY]\n" +
                 $"@File: {streamReaderEntryPath.EntryPath}" :

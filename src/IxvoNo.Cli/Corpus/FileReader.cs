@@ -40,21 +40,21 @@ public static class FileReader
 
             foreach (var path in paths)
             {
-                var dirs2 = OpenFiles(path);
+                var entries = OpenFiles(path);
 
-                foreach (var dir2 in dirs2)
+                foreach (var entry in entries)
                 {
-                    yield return dir2;
+                    yield return entry;
                 }
             }
         }
         else if (Directory.Exists(filePathOrDir))
         {
-            var dirs = OpenFilesInDir(filePathOrDir);
+            var entries = OpenFilesInDir(filePathOrDir);
 
-            foreach (var dir in dirs)
+            foreach (var entry in entries)
             {
-                yield return dir;
+                yield return entry;
             }
         }
         else if (File.Exists(filePathOrDir))
@@ -97,11 +97,11 @@ public static class FileReader
 
         foreach (var file in files)
         {
-            var files2 = OpenFiles(file);
+            var entries = OpenFiles(file);
 
-            foreach (var file2 in files2)
+            foreach (var entry in entries)
             {
-                yield return file2;
+                yield return entry;
             }
         }
 
@@ -109,11 +109,11 @@ public static class FileReader
 
         foreach (var subdir in subdirs)
         {
-            var subdirs2 = OpenFilesInDir(subdir);
+            var entries = OpenFilesInDir(subdir);
 
-            foreach (var subdir2 in subdirs2)
+            foreach (var entry in entries)
             {
-                yield return subdir2;
+                yield return entry;
             }
         }
     }
@@ -135,9 +135,9 @@ public static class FileReader
         }
     }
     
-    private static IEnumerable<StreamReaderEntryPath> OpenTarFiles(string tgzFilePath)
+    private static IEnumerable<StreamReaderEntryPath> OpenTarFiles(string tarFilePath)
     {
-        using var inStream = File.OpenRead(tgzFilePath);
+        using var inStream = File.OpenRead(tarFilePath);
         var tarStream = new TarInputStream(inStream, System.Text.Encoding.Default);
 
         // iterate over all entries in the tar file
@@ -159,13 +159,13 @@ public static class FileReader
                 path = path.Substring(Path.GetPathRoot(path)!.Length);
             }
 
-            var fullPath = Path.Combine(tgzFilePath, path);
+            var fullPath = Path.Combine(tarFilePath, path);
 
             var stream = new MemoryStream();
             tarStream.CopyEntryContents(stream);
             stream.Seek(0, SeekOrigin.Begin);
 
-            yield return new StreamReaderEntryPath(new StreamReader(stream), fullPath ?? "");
+            yield return new StreamReaderEntryPath(new StreamReader(stream), fullPath);
         }
     }
 }

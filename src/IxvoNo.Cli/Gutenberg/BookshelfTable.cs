@@ -13,7 +13,7 @@ namespace IxvoNo.Cli.Gutenberg
         private int _currentIid = 0;
         private readonly SqliteConnection _conn;
         private readonly string _tableName;
-        private readonly Dictionary<string, int> _keyIiDictionary = new();
+        private readonly Dictionary<string, int> _iidsByKey = new();
 
         public BookshelfTable(SqliteConnection conn, string tableName)
         {
@@ -43,10 +43,10 @@ namespace IxvoNo.Cli.Gutenberg
             foreach (var title in bookshelfTitles.Distinct())
             {
                 int iid;
-                if (!_keyIiDictionary.TryGetValue(title, out iid))
+                if (!_iidsByKey.TryGetValue(title, out iid))
                 {
                     iid = ++_currentIid;
-                    _keyIiDictionary.Add(title, iid);
+                    _iidsByKey.Add(title, iid);
                 }
                 result.Add(iid);
             }
@@ -58,7 +58,7 @@ namespace IxvoNo.Cli.Gutenberg
         // ------------------------------------------------------------
         public void Save(Func<int, int>? itemCountFunc)
         {
-            foreach (var kv in _keyIiDictionary)
+            foreach (var kv in _iidsByKey)
             {
                 int itemCount = itemCountFunc is not null
                     ? itemCountFunc.Invoke(kv.Value)
@@ -72,9 +72,9 @@ namespace IxvoNo.Cli.Gutenberg
                 SqliteHelper.Execute(_conn,
                     $"INSERT OR REPLACE INTO \"{_tableName}\" (\"{IidCol}\",\"{TitleCol}\",\"{ItemCountCol}\") " +
                     "VALUES (@Iid, @Title, @ItemCount)",
-                    (IidCol, (object)entity.Iid),
-                    (TitleCol, (object)entity.Title),
-                    (ItemCountCol, (object)entity.ItemCount)
+                    (IidCol, entity.Iid),
+                    (TitleCol, entity.Title),
+                    (ItemCountCol, entity.ItemCount)
                 );
             }
         }

@@ -46,9 +46,9 @@ namespace IxvoNo.Cli.Gutenberg
             SqliteHelper.Execute(_conn,
                 $"INSERT OR REPLACE INTO \"{_tableName}\" (\"{Iid1Col}\",\"{Iid2Col}\",\"{RoleCol}\") " +
                 "VALUES (@Iid1, @Iid2, @Role)",
-                (Iid1Col, (object)entity.Item1),
-                (Iid2Col, (object)entity.Item2),
-                (RoleCol, (object)entity.Item3)
+                (Iid1Col, entity.Item1),
+                (Iid2Col, entity.Item2),
+                (RoleCol, entity.Item3)
             );
 
             return SqliteHelper.QueryScalar<int>(_conn, "SELECT last_insert_rowid()");

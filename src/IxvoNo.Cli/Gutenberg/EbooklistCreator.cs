@@ -70,7 +70,7 @@ namespace IxvoNo.Cli.Gutenberg
                         r.IsDBNull(4) ? null : r.GetString(4),
                         r.IsDBNull(5) ? null : r.GetString(5),
                         r.IsDBNull(6) ? null : r.GetString(6)),
-                    ("BookshelfIid", (object)bookshelfIid));
+                    ("BookshelfIid", bookshelfIid));
 
                 list.Items.AddRange(items);
 

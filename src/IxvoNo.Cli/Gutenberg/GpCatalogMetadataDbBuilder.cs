@@ -23,8 +23,7 @@ public class GpCatalogMetadataDbBuilder(string dbFilePath)
     private void Build(Microsoft.Data.Sqlite.SqliteConnection conn,
         string sourceFilePath, int limit, int countPerDot, CancellationToken ct)
     {
-        var count = 0;
-        ConEx.DotProgress(count, false, ct);
+        ConEx.DotProgress(0, false, ct);
         // Tables
         var mainTable = new EbookTable(conn, "Ebooks");
         mainTable.Init();
@@ -46,17 +45,17 @@ public class GpCatalogMetadataDbBuilder(string dbFilePath)
 
         var rdfParser = new GpEbookRdfFileParser();
         var dbMapping = new GpEbookTableGpEbookEntityMapping();
-        FileReader.ReadFiles(sourceFilePath, (itemCount, fil, chl) =>
+        FileReader.ReadFiles(sourceFilePath, (itemCount, entry, ct1) =>
         {
             if (limit >= 0 && itemCount >= limit)
                 return false;
 
-            var filePathRel = fil.EntryPath.Substring(sourceFilePath.Length + 1);
+            var filePathRel = entry.EntryPath.Substring(sourceFilePath.Length + 1);
 
             PgEbookEntity? ebookEntity;
-            using (var strm = fil.StreamReader)
+            using (var reader = entry.StreamReader)
             {
-                var fileContent = strm.ReadToEnd();
+                var fileContent = reader.ReadToEnd();
                 ebookEntity = rdfParser.Parse(fileContent);
                 if (ebookEntity == null)
                 {
@@ -110,7 +109,7 @@ public class GpCatalogMetadataDbBuilder(string dbFilePath)
                     }
                     
                     InputItemCount++;
-                    return ConEx.DotProgress(InputItemCount, false, chl,
+                    return ConEx.DotProgress(InputItemCount, false, ct1,
                         countPerDot);
                 }
             }

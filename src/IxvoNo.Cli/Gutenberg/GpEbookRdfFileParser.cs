@@ -143,7 +143,7 @@ public class GpEbookRdfFileParser
         {
             var elem = x as IElement;
 
-            var title = (x as IElement)?.QuerySelector("rdf|value")
+            var title = elem?.QuerySelector("rdf|value")
                 ?.TextContent;
             var member = elem!.QuerySelector("dcam|memberOf")
                 ?.GetAttribute("rdf:resource");
@@ -202,20 +202,20 @@ public class GpEbookTableGpEbookEntityMapping
     public (string Name, object? Value)[] GetValues(PgEbookEntity entity)
         => new (string, object?)[]
         {
-            ("Iid", entity.Iid == 0 ? null : entity.Iid),
-            ("Title", entity.Title),
-            ("AltTitles", Internal.JsonUtils.Serialize(entity.AltTitles)),
-            ("Language", entity.Language),
-            ("Languages",
+            (EbookTable.IidCol, entity.Iid == 0 ? null : entity.Iid),
+            (EbookTable.TitleCol, entity.Title),
+            (EbookTable.AltTitlesCol, Internal.JsonUtils.Serialize(entity.AltTitles)),
+            (EbookTable.LanguageCol, entity.Language),
+            (EbookTable.LanguagesCol,
                 entity.Languages?.Count <= 1 ? null : Internal.JsonUtils.Serialize(entity.Languages)),
-            ("TableOfContents", entity.TableOfContents),
-            ("LoCNo", entity.LoCNo),
-            ("Category", entity.Category),
-            ("Publisher", entity.Publisher),
-            ("ReleaseDate", entity.ReleaseDate),
-            ("Downloads", entity.Downloads),
-            ("Copyright", entity.Copyright),
-            ("Notes", Internal.JsonUtils.Serialize(entity.Notes))
+            (EbookTable.TableOfContentsCol, entity.TableOfContents),
+            (EbookTable.LoCNoCol, entity.LoCNo),
+            (EbookTable.CategoryCol, entity.Category),
+            (EbookTable.PublisherCol, entity.Publisher),
+            (EbookTable.ReleaseDateCol, entity.ReleaseDate),
+            (EbookTable.DownloadsCol, entity.Downloads),
+            (EbookTable.CopyrightCol, entity.Copyright),
+            (EbookTable.NotesCol, Internal.JsonUtils.Serialize(entity.Notes))
         };
 
     public static PgEbookEntity MapFromReader(

@@ -11,7 +11,7 @@ public class SubjectTable
 
   private readonly SqliteConnection _conn;
   private readonly string _tableName;
-  private readonly Dictionary<(string, string), int /*Iid*/> _keyIiDictionary = [];
+  private readonly Dictionary<(string, string), int /*Iid*/> _iidsByKey = [];
   private int _currentIid;
 
   public SubjectTable(SqliteConnection conn, string tableName)
@@ -35,10 +35,10 @@ public class SubjectTable
     var result = new List<int>();
     foreach (var subject in subjects.Distinct())
     {
-      if (!_keyIiDictionary.TryGetValue(subject, out var iid))
+      if (!_iidsByKey.TryGetValue(subject, out var iid))
       {
         iid = ++_currentIid;
-        _keyIiDictionary.Add(subject, iid);
+        _iidsByKey.Add(subject, iid);
       }
  
       result.Add(iid);
@@ -48,7 +48,7 @@ public class SubjectTable
 
   public void Save()
   {
-    foreach ((var key, var iid) in _keyIiDictionary)
+    foreach ((var key, var iid) in _iidsByKey)
     {
       var e = new SubjectEntity
       {

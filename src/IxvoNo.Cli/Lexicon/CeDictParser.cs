@@ -152,19 +152,19 @@ public class CeDictParser(IFileStore fileStore) : LexiconSourceParser, ISimpleLe
 
     private IEnumerable<KeyValuePair<string, IDataSetEntry<string, string>>> ParseDataLine(string line)
     {
-        int[] indexer = [-1, -1];
+        int[] spaceIndexes = [-1, -1];
         bool hasParsed = false;
-        int spInd;
+        int tokenStart;
         for (int i = 0; i < line.Length; i++)
         {
             if (line[i] == ' ') // met
             {
-                for (int j = 0; j < indexer.Length; j++)
+                for (int j = 0; j < spaceIndexes.Length; j++)
                 {
-                    if (indexer[j] == -1)
+                    if (spaceIndexes[j] == -1)
                     {
-                        indexer[j] = i;
-                        if (j != indexer.Length - 1) break;
+                        spaceIndexes[j] = i;
+                        if (j != spaceIndexes.Length - 1) break;
                         hasParsed = true;
                         break;
                     }
@@ -179,15 +179,15 @@ public class CeDictParser(IFileStore fileStore) : LexiconSourceParser, ISimpleLe
         }
         string?[] tokens = new string[2];
         bool hasRead = false;
-        spInd = 0;
-        for (int i = 0; i < indexer.Length; i++)
+        tokenStart = 0;
+        for (int i = 0; i < spaceIndexes.Length; i++)
         {
-            var startIndex = indexer[i];
+            var spaceIndex = spaceIndexes[i];
             for (int j = 0; j < tokens.Length; j++)
             {
                 if (tokens[j] == null)
                 {
-                    tokens[j] = (line.Substring(spInd, startIndex - spInd)).Trim();
+                    tokens[j] = (line.Substring(tokenStart, spaceIndex - tokenStart)).Trim();
                     if (tokens[j]?.Length == 0)
                     {
                         yield break;
@@ -197,14 +197,14 @@ public class CeDictParser(IFileStore fileStore) : LexiconSourceParser, ISimpleLe
                     break;
                 }
             }
-            spInd = startIndex + 1;
+            tokenStart = spaceIndex + 1;
             if (hasRead)
                 break;
         }
-        string key0 = tokens[0]!.ToLowerInvariant();
-        string key1 = tokens[1]!.ToLowerInvariant();
-        var kwgs = new List<string> { key0 == key1 ? (tokens[0] ?? "") : tokens[0] + " " + tokens[1] };
-        string[] meanings = (spInd < line.Length ? line.Substring(spInd).Trim() : string.Empty).Split('/');
+        string traditionalKey = tokens[0]!.ToLowerInvariant();
+        string simplifiedKey = tokens[1]!.ToLowerInvariant();
+        var contents = new List<string> { traditionalKey == simplifiedKey ? (tokens[0] ?? "") : tokens[0] + " " + tokens[1] };
+        string[] meanings = (tokenStart < line.Length ? line.Substring(tokenStart).Trim() : string.Empty).Split('/');
         if (meanings.Length < 2)
         {
             //ignore, line format error!
@@ -214,18 +214,16 @@ public class CeDictParser(IFileStore fileStore) : LexiconSourceParser, ISimpleLe
         {
             var s = meaning.Trim();
             if (s.Length > 0)
-                kwgs.Add(s);
+                contents.Add(s);
         }
-        var entryData = new DataSetEntry<string, string> { Key = key0, };
-        entryData.AddContents(kwgs);
-        var result = new KeyValuePair<string, IDataSetEntry<string, string>>(key0, entryData);
-        yield return result;
-        if (key1 != key0)
+        var entry = new DataSetEntry<string, string> { Key = traditionalKey, };
+        entry.AddContents(contents);
+        yield return new KeyValuePair<string, IDataSetEntry<string, string>>(traditionalKey, entry);
+        if (simplifiedKey != traditionalKey)
         {
-            var entryData0 = new StringDataSetEntry { Key = key1 };
-            entryData0.AddLink(key0);
-            var result0 = new KeyValuePair<string, IDataSetEntry<string, string>>(key1, entryData0);
-            yield return result0;
+            var linkEntry = new StringDataSetEntry { Key = simplifiedKey };
+            linkEntry.AddLink(traditionalKey);
+            yield return new KeyValuePair<string, IDataSetEntry<string, string>>(simplifiedKey, linkEntry);
         }
     }
 

@@ -102,7 +102,7 @@ public partial class WebsterParser
 
     private static string GreekToUtf8(string curEntryKey, string input)
     {
-        string sb = "";
+        string output = "";
         int startIndex = 0;
         int end = input.Length;
         while (startIndex < end)
@@ -115,11 +115,11 @@ public partial class WebsterParser
                 {
                     if (checkStr == "s" && (startIndex == end - 1 || !char.IsLetter(input[startIndex + 1])))
                     {
-                        sb += "ς";
+                        output += "ς";
                     }
                     else
                     {
-                        sb += CodeTables.Greek[checkStr];
+                        output += CodeTables.Greek[checkStr];
                     }
                     startIndex += checkStr.Length;
                     break;
@@ -132,13 +132,13 @@ public partial class WebsterParser
                     {
                         LogWarning?.Invoke($"{curEntryKey}: No greek entity found in '{input.Substring(startIndex)}' of [{input}]");
                     }
-                    sb += input[startIndex];
+                    output += input[startIndex];
                     startIndex += 1;
                     break;
                 }
             }
         }
-        return sb;
+        return output;
     }
 
     public async Task ConvertToXmlAndJsonFile(CancellationToken ct)
@@ -157,9 +157,9 @@ public partial class WebsterParser
 
     private async Task ProcessFiles(CancellationToken ct)
     {
-        var stream = _fileStore.GetFiles(SourceFileDir).Where(f => f.Contains(FileGrep));
+        var filePaths = _fileStore.GetFiles(SourceFileDir).Where(f => f.Contains(FileGrep));
         LogTrace?.Invoke("Finished reading files in :" + SourceFileDir);
-        await ParseFiles(stream, ct);
+        await ParseFiles(filePaths, ct);
     }
 
     void WritePreLim()
@@ -201,31 +201,31 @@ public partial class WebsterParser
 
     bool ProcessDictSrc(IElement elemP)
     {
-        var list = elemP.QuerySelectorAll("dictsrc");
+        var dictSrcs = elemP.QuerySelectorAll("dictsrc");
         var isFirst = true;
-        foreach (var dictSrc in list)
+        foreach (var dictSrc in dictSrcs)
         {
-            var testText = dictSrc.TextContent.Trim().ToLowerInvariant();
-            testText = string.IsNullOrEmpty(testText) ? "NO_SRC" : testText;
-            if (!DictEntryCounts.TryGetValue(testText, out var curCount))
+            var srcName = dictSrc.TextContent.Trim().ToLowerInvariant();
+            srcName = string.IsNullOrEmpty(srcName) ? "NO_SRC" : srcName;
+            if (!DictEntryCounts.TryGetValue(srcName, out var curCount))
             {
-                DictEntryCounts.Add(testText, 1);
+                DictEntryCounts.Add(srcName, 1);
             }
             else
             {
-                DictEntryCounts[testText] = ++curCount;
+                DictEntryCounts[srcName] = ++curCount;
             }
 
-            ParseWebster(dictSrc, !isFirst);
+            RemoveSourceBrackets(dictSrc, !isFirst);
 
-            if (OnlyWebster && !testText.Contains("1913 webster"))
+            if (OnlyWebster && !srcName.Contains("1913 webster"))
             {
                 dictSrc.Remove();
                 return false;
             }
 
-            if (list.Length == 1 &&
-                testText.Equals("1913 webster"))
+            if (dictSrcs.Length == 1 &&
+                srcName.Equals("1913 webster"))
             {
                 dictSrc.Remove();
             }
@@ -235,7 +235,7 @@ public partial class WebsterParser
         return true;
     }
 
-    internal static void ParseWebster(IElement elemDictSrc, bool notFirstElem)
+    internal static void RemoveSourceBrackets(IElement elemDictSrc, bool notFirstElem)
     {
         var prevElem = elemDictSrc.PreviousSibling;
         var prevElemText = prevElem?.TextContent.Trim();
@@ -261,16 +261,16 @@ public partial class WebsterParser
     static IEnumerable<IDataSetEntry<string, string>> PostProcessDictionary(IDictionary<string, IDataSetEntry<string, string>> dictionary)
     {
 
-        if (dictionary.ContainsKey("NOTHING"))
+        if (dictionary.ContainsKey(NoEntryKey))
         {
-            dictionary.Remove("NOTHING");
+            dictionary.Remove(NoEntryKey);
         }
 
         int count = 0;
         var parser = new HtmlParser();
         foreach (var entry in dictionary)
         {
-            var contentsOld = entry.Value.Contents;
+            var contents = entry.Value.Contents;
 
             var item = new StringDataSetEntry
             {
@@ -279,15 +279,14 @@ public partial class WebsterParser
 
             item.AddLinks(entry.Value.Links);
 
-            var contents = contentsOld;
             foreach (var content in contents ?? Array.Empty<string>())
             {
-                var testText = content;
+                var html = content;
 
-                testText = testText.RegexReplace("\\s+[-]{2,3}\\s+", " — ");
-                testText = testText.RegexReplace("\\'", "’");
+                html = html.RegexReplace("\\s+[-]{2,3}\\s+", " — ");
+                html = html.RegexReplace("\\'", "’");
 
-                var doc = parser.ParseDocument(testText);
+                var doc = parser.ParseDocument(html);
                 foreach (var q in doc.QuerySelectorAll("q"))
                 {
                     var elemNextSib = q.NextElementSibling;
@@ -304,8 +303,8 @@ public partial class WebsterParser
 
                 using var textWrite = new StringWriter();
                 doc.Body?.ToHtml(textWrite, new XmlMarkupFormatter());
-                var testText2 = textWrite.ToString();
-                item.AddContent(testText2[6..(testText2.Length - 7)].Trim());
+                var bodyHtml = textWrite.ToString();
+                item.AddContent(bodyHtml[6..(bodyHtml.Length - 7)].Trim());
             }
 
             yield return item;

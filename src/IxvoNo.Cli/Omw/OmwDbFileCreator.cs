@@ -77,17 +77,17 @@ public class OmwDbFileCreator
 
                 SqliteHelper.RunInTransaction(c, tc =>
                 {
-                    foreach (var l in defs)
+                    foreach (var def in defs)
                     {
                         SqliteHelper.Execute(tc,
                             @"INSERT OR REPLACE INTO Defs (rowid, Offset, Pos, Def, SubId, LangCode) VALUES(@rowid, @Offset, @Pos, @Def, @SubId, @LangCode)",
                         [
-                            ("rowid", (object?)l.Iid ?? DBNull.Value),
-                            ("Offset", l.Offset),
-                            ("Pos", l.Pos ?? (object)DBNull.Value),
-                            ("Def", l.Def ?? (object)DBNull.Value),
-                            ("SubId", l.SubId),
-                            ("LangCode", l.LangCode ?? (object)DBNull.Value),
+                            ("rowid", (object?)def.Iid ?? DBNull.Value),
+                            ("Offset", def.Offset),
+                            ("Pos", def.Pos ?? (object)DBNull.Value),
+                            ("Def", def.Def ?? (object)DBNull.Value),
+                            ("SubId", def.SubId),
+                            ("LangCode", def.LangCode ?? (object)DBNull.Value),
                         ]);
                     }
                 });
@@ -100,17 +100,17 @@ public class OmwDbFileCreator
 
                 SqliteHelper.RunInTransaction(c, tc =>
                 {
-                    foreach (var l in examples)
+                    foreach (var example in examples)
                     {
                         SqliteHelper.Execute(tc,
                             @"INSERT OR REPLACE INTO Examples (rowid, Offset, Pos, Example, SubId, LangCode) VALUES(@rowid, @Offset, @Pos, @Example, @SubId, @LangCode)",
                         [
-                            ("rowid", (object?)l.Iid ?? DBNull.Value),
-                            ("Offset", l.Offset),
-                            ("Pos", l.Pos ?? (object)DBNull.Value),
-                            ("Example", l.Example ?? (object)DBNull.Value),
-                            ("SubId", l.SubId),
-                            ("LangCode", l.LangCode ?? (object)DBNull.Value),
+                            ("rowid", (object?)example.Iid ?? DBNull.Value),
+                            ("Offset", example.Offset),
+                            ("Pos", example.Pos ?? (object)DBNull.Value),
+                            ("Example", example.Example ?? (object)DBNull.Value),
+                            ("SubId", example.SubId),
+                            ("LangCode", example.LangCode ?? (object)DBNull.Value),
                         ]);
                     }
                 });
@@ -120,8 +120,8 @@ public class OmwDbFileCreator
 
             foreach (var synset in parser.SynsetEntries)
             {
-                var wordNetPos = PartOfSpeechDef.ByteToChar(synset.Key.Item1).ToString();
-                var offset = synset.Key.Item2;
+                var wordNetPos = PartOfSpeechDef.ByteToChar(synset.Key.Pos).ToString();
+                var offset = synset.Key.Offset;
                 if (synset.Contents != null)
                 {
                     foreach (var item in synset.Contents)

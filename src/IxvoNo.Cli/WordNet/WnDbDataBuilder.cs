@@ -115,7 +115,7 @@ public class WnDbDataBuilder(SqliteConnection conn, string wn3Dir)
             ("p6", synset.Pointers.Length),
             ("p7", ptrs),
             ("p8", frames),
-            ("p9", synset.Defination)
+            ("p9", synset.Definition)
         );
     }
 }
