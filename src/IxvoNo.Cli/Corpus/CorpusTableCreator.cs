@@ -110,17 +110,10 @@ public class CorpusTableCreator
                 : streamReaderEntryPath.EntryPath.Substring(inputDir.Length + 1);
 
             ConEx.Ln($"Importing '{path}'...");
-            try
+            conn.RunInTransaction(conn1 =>
             {
-                conn.RunInTransaction(conn1 =>
-                {
-                    ImportStream(conn1, streamReaderEntryPath, result, beforeProcessLineFunc, splitLineFunc, ct);
-                });
-            }
-            catch
-            {
-                throw;
-            }
+                ImportStream(conn1, streamReaderEntryPath, result, beforeProcessLineFunc, splitLineFunc, ct);
+            });
             if (MaxLines >= 0 && result.LineCount >= MaxLines)
             {
                 break;
